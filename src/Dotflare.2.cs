@@ -1,0 +1,42 @@
+/*
+ * Registers the Dotflare skin achievements. Two derive from the game's per-survivor achievement
+ * bases, and each chooses its survivor by body name in LookUpRequiredBodyIndex. Each pairs with a
+ * nested server class that only reuses the matching server base. The other three are plain
+ * ServerTrackedAchievement classes tracked by DotflareServer. DfDeepDemon names CompleteVoidEnding
+ * as its prerequisite achievement.
+ */
+using RoR2;
+using RoR2.Achievements;
+
+namespace ChallengingUnlocks;
+
+[RegisterAchievement("EvrotorDfGrad", "Skins.Evrotor.EvrotorDfGrad", null, 5, typeof(DfGradAchievement.KarmaServer))]
+public class DfGradAchievement : BasePerSurvivorBeatBrotherMaxKarmaAchievement
+{
+    protected override BodyIndex LookUpRequiredBodyIndex()
+    {
+        return BodyCatalog.FindBodyIndex("ToolbotBody");
+    }
+
+    protected class KarmaServer : BasePerSurvivorBeatBrotherMaxKarmaServerAchievement { }
+}
+
+[RegisterAchievement("EvrotorDfShugoki", "Skins.Evrotor.EvrotorDfShugoki", null, 5, typeof(DfShugokiAchievement.ProvidenceServer))]
+public class DfShugokiAchievement : BasePerSurvivorClearUltimaAchievement
+{
+    protected override BodyIndex LookUpRequiredBodyIndex()
+    {
+        return BodyCatalog.FindBodyIndex("MercBody");
+    }
+
+    protected class ProvidenceServer : BasePerSurvivorClearUltimaServerAchievement { }
+}
+
+[RegisterAchievement("EvrotorDfNoble", "Skins.Evrotor.EvrotorDfNoble", null, 5, typeof(DotflareServer))]
+public class DfNobleAchievement : ServerTrackedAchievement { }
+
+[RegisterAchievement("EvrotorDfShaitan", "Skins.Evrotor.EvrotorDfShaitan", null, 5, typeof(DotflareServer))]
+public class DfShaitanAchievement : ServerTrackedAchievement { }
+
+[RegisterAchievement("EvrotorDfDeepDemon", "Skins.Evrotor.EvrotorDfDeepDemon", "CompleteVoidEnding", 5, typeof(DotflareServer))]
+public class DfDeepDemonAchievement : ServerTrackedAchievement { }

@@ -1,0 +1,16 @@
+/*
+ * Registers three achievements that share JudgementAchievement's behaviour and the JudgementServer
+ * tracker. They differ only in identifier and unlockable name.
+ */
+using RoR2;
+
+namespace ChallengingUnlocks;
+
+[RegisterAchievement("EvrotorJudgementEngi", "Skins.Evrotor.EvrotorJudgementEngi", null, 5, typeof(JudgementServer))]
+public class JudgementEngi : JudgementAchievement { }
+
+[RegisterAchievement("EvrotorJudgementDrifter", "Skins.Evrotor.EvrotorJudgementDrifter", null, 5, typeof(JudgementServer))]
+public class JudgementDrifter : JudgementAchievement { }
+
+[RegisterAchievement("EvrotorJudgementAcrid", "Skins.Evrotor.EvrotorJudgementAcrid", null, 5, typeof(JudgementServer))]
+public class JudgementAcrid : JudgementAchievement { }

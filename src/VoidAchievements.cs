@@ -1,0 +1,24 @@
+/*
+ * Forwards each delta stat sheet applied to a user profile to SteelCaptainAchievement, and grants
+ * a void-run achievement when a void run completes and VoidRunTracker accepts the user for the
+ * body mapped to that identifier.
+ */
+using System;
+using RoR2;
+using RoR2.Stats;
+using RoR2.Achievements;
+namespace ChallengingUnlocks {
+    [HarmonyLib.HarmonyPatch(typeof(UserProfile), "ApplyDeltaStatSheet")]
+    static class StatDeltaPatch {
+        static void Postfix(UserProfile __instance, StatSheet __0) { try { SteelCaptainAchievement.RaiseDelta(__instance, __0); } catch (Exception e) { Plugin.Log.LogError(e); } }
+    }
+    public class ShackledServer : BaseServerAchievement {
+        public override void OnInstall() { base.OnInstall(); Plugin.OnVoidRunComplete += Handle; }
+        public override void OnUninstall() { Plugin.OnVoidRunComplete -= Handle; base.OnUninstall(); }
+        void Handle() {
+            // Identifiers without a VoidRunBodies entry are never granted here.
+            string body; if (achievementDef == null || !Plugin.VoidRunBodies.TryGetValue(achievementDef.identifier, out body)) return;
+            if (VoidRunTracker.Qualifies(base.networkUser, body)) Grant();
+        }
+    }
+}

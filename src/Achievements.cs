@@ -47,34 +47,20 @@ namespace ChallengingUnlocks {
     /// </summary>
     [RegisterAchievement("EvrotorNoirBandit", "Skins.Evrotor.EvrotorNoirBandit", null, 5u, typeof(NoirServer))]
     public class NoirBandit : ServerTrackedAchievement { }
-    [RegisterAchievement("EvrotorNoirCommando", "Skins.Evrotor.EvrotorNoirCommando", null, 5u, typeof(NoirServer))]
-    public class NoirCommando : ServerTrackedAchievement { }
-    [RegisterAchievement("EvrotorNoirEngi", "Skins.Evrotor.EvrotorNoirEngi", null, 5u, typeof(NoirServer))]
-    public class NoirEngi : ServerTrackedAchievement { }
     [RegisterAchievement("EvrotorNoirRex", "Skins.Evrotor.EvrotorNoirRex", null, 5u, typeof(NoirServer))]
     public class NoirRex : ServerTrackedAchievement { }
     [RegisterAchievement("EvrotorNoirHuntress", "Skins.Evrotor.EvrotorNoirHuntress", null, 5u, typeof(NoirServer))]
     public class NoirHuntress : ServerTrackedAchievement { }
     [RegisterAchievement("EvrotorNoirCaptain", "Skins.Evrotor.EvrotorNoirCaptain", null, 5u, typeof(NoirServer))]
     public class NoirCaptain : ServerTrackedAchievement { }
-    [RegisterAchievement("EvrotorNoirLoader", "Skins.Evrotor.EvrotorNoirLoader", null, 5u, typeof(NoirServer))]
-    public class NoirLoader : ServerTrackedAchievement { }
     [RegisterAchievement("EvrotorNoirMage", "Skins.Evrotor.EvrotorNoirMage", null, 5u, typeof(NoirServer))]
     public class NoirMage : ServerTrackedAchievement { }
-    [RegisterAchievement("EvrotorNoirVoidfiend", "Skins.Evrotor.EvrotorNoirVoidfiend", null, 5u, typeof(NoirServer))]
-    public class NoirVoidfiend : ServerTrackedAchievement { }
-    [RegisterAchievement("EvrotorNoirMerc", "Skins.Evrotor.EvrotorNoirMerc", null, 5u, typeof(NoirServer))]
-    public class NoirMerc : ServerTrackedAchievement { }
     [RegisterAchievement("EvrotorNoirDrifter", "Skins.Evrotor.EvrotorNoirDrifter", null, 5u, typeof(NoirServer))]
     public class NoirDrifter : ServerTrackedAchievement { }
     [RegisterAchievement("EvrotorNoirDronetech", "Skins.Evrotor.EvrotorNoirDronetech", null, 5u, typeof(NoirServer))]
     public class NoirDronetech : ServerTrackedAchievement { }
-    [RegisterAchievement("EvrotorNoirToolbot", "Skins.Evrotor.EvrotorNoirToolbot", null, 5u, typeof(NoirServer))]
-    public class NoirToolbot : ServerTrackedAchievement { }
     [RegisterAchievement("EvrotorNoirSeeker", "Skins.Evrotor.EvrotorNoirSeeker", null, 5u, typeof(NoirServer))]
     public class NoirSeeker : ServerTrackedAchievement { }
     [RegisterAchievement("EvrotorNoirRailgunner", "Skins.Evrotor.EvrotorNoirRailgunner", null, 5u, typeof(NoirServer))]
     public class NoirRailgunner : ServerTrackedAchievement { }
-    [RegisterAchievement("EvrotorNoirChef", "Skins.Evrotor.EvrotorNoirChef", null, 5u, typeof(NoirServer))]
-    public class NoirChef : ServerTrackedAchievement { }
 }

@@ -45,15 +45,6 @@ namespace ChallengingUnlocks
     [RoR2.RegisterAchievement("EvrotorJudgementArtificer", "Skins.Evrotor.EvrotorJudgementArtificer", null, 5U, typeof(JudgementServer))]
     public class JudgementArtificer : JudgementAchievement { }
 
-    [RoR2.RegisterAchievement("EvrotorSkCrate", "Skins.Evrotor.EvrotorSkCrate", null, 5U, typeof(SkillServer))]
-    public class SkCrateAchievement : ServerTrackedAchievement { }
-
-    [RoR2.RegisterAchievement("EvrotorSkTrackerGlaive", "Skins.Evrotor.EvrotorSkTrackerGlaive", null, 5U, typeof(SkillServer))]
-    public class SkTrackerGlaiveAchievement : ServerTrackedAchievement { }
-
-    [RoR2.RegisterAchievement("EvrotorSkCrashingWave", "Skins.Evrotor.EvrotorSkCrashingWave", null, 5U, typeof(SkillServer))]
-    public class SkCrashingWaveAchievement : ServerTrackedAchievement { }
-
     [RoR2.RegisterAchievement("EvrotorSkCrossingStorms", "Skins.Evrotor.EvrotorSkCrossingStorms", null, 5U, typeof(SkillServer))]
     public class SkCrossingStormsAchievement : ServerTrackedAchievement { }
 
@@ -66,9 +57,6 @@ namespace ChallengingUnlocks
 
     [RoR2.RegisterAchievement("EvrotorNoirCommando", "Skins.Evrotor.EvrotorNoirCommando", null, 5U, typeof(NoirServer))]
     public class NoirCommando : ServerTrackedAchievement { }
-
-    [RoR2.RegisterAchievement("EvrotorJudgementCommando", "Skins.Evrotor.EvrotorJudgementCommando", null, 5U, typeof(JudgementServer))]
-    public class JudgementCommando : JudgementAchievement { }
 
     [RoR2.RegisterAchievement("EvrotorDfJollymancer", "Skins.Evrotor.EvrotorDfJollymancer", null, 5U, typeof(DotflareServer))]
     public class DfJollymancerAchievement : ServerTrackedAchievement { }

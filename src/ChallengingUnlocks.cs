@@ -321,12 +321,6 @@ namespace ChallengingUnlocks
         }
     }
 
-    [RegisterAchievement("EvrotorMechaFiendDecompile", "Skins.Evrotor.EvrotorMechaFiendDecompile", "CompleteVoidEnding", 5u, null)]
-    public class MechaFiendAchievement : RoR2.Achievements.BasePerSurvivorDecompileAchievement
-    {
-        protected override BodyIndex LookUpRequiredBodyIndex() => BodyCatalog.FindBodyIndex("VoidSurvivorBody");
-    }
-
     [RegisterAchievement("EvrotorDfShikari", "Skins.Evrotor.EvrotorDfShikari", null, 5u, typeof(DfShikariAchievement.KarmaServer))]
     public class DfShikariAchievement : RoR2.Achievements.BasePerSurvivorBeatBrotherMaxKarmaAchievement
     {
@@ -349,31 +343,6 @@ namespace ChallengingUnlocks
         private static void Postfix(CharacterBody __instance, BuffDef __0)
         {
             try { CorruptTracker.Lost(__instance, __0); } catch { }
-        }
-    }
-
-    [HarmonyPatch(typeof(global::EntityStates.VoidSurvivor.CorruptMode.CorruptMode), "FixedUpdate")]
-    internal static class CorruptTimePatch
-    {
-        /// <summary>
-        /// Holds each CorruptMode state that has already granted, so a state grants once and not on
-        /// every later frame.
-        /// </summary>
-        private static readonly HashSet<global::EntityStates.EntityState> done = new HashSet<global::EntityStates.EntityState>();
-
-        private static void Postfix(global::EntityStates.VoidSurvivor.CorruptMode.CorruptMode __instance)
-        {
-            try
-            {
-                if (!NetworkServer.active || done.Contains(__instance)) return;
-                // fixedAge and characterBody are read through Traverse, which reaches members
-                // without public access. The grant waits until this state has run for 60 seconds.
-                if (Traverse.Create(__instance).Property("fixedAge").GetValue<float>() < 60f) return;
-                done.Add(__instance);
-                CharacterBody body = Traverse.Create(__instance).Property("characterBody").GetValue<CharacterBody>();
-                if (body != null) Noir.Grant("EvrotorNoirVoidfiend", body.master);
-            }
-            catch (Exception e) { Plugin.Log.LogError(e); }
         }
     }
 
@@ -403,12 +372,6 @@ namespace ChallengingUnlocks
     [RegisterAchievement("EvrotorSkNeutropenia", "Skins.Evrotor.EvrotorSkNeutropenia", null, 5u, typeof(SkillServer))]
     public class SkNeutropeniaAchievement : ServerTrackedAchievement { public SkNeutropeniaAchievement() { } }
 
-    [RegisterAchievement("EvrotorNoirBandit", "Skins.Evrotor.EvrotorNoirBandit", null, 5u, typeof(NoirServer))]
-    public class NoirBandit : ServerTrackedAchievement { public NoirBandit() { } }
-
-    [RegisterAchievement("EvrotorJudgementLoader", "Skins.Evrotor.EvrotorJudgementLoader", null, 5u, typeof(JudgementServer))]
-    public class JudgementLoader : JudgementAchievement { public JudgementLoader() { } }
-
     [RegisterAchievement("EvrotorJudgementBandit", "Skins.Evrotor.EvrotorJudgementBandit", null, 5u, typeof(JudgementServer))]
     public class JudgementBandit : JudgementAchievement { public JudgementBandit() { } }
 
@@ -430,47 +393,8 @@ namespace ChallengingUnlocks
     [RegisterAchievement("EvrotorSummerVoidFiend", "Skins.Evrotor.EvrotorSummerVoidFiend", "CompleteVoidEnding", 5u, typeof(SummerServer))]
     public class SummerVoidAchievement : ServerTrackedAchievement { public SummerVoidAchievement() { } }
 
-    [HarmonyPatch(typeof(PingerController), "CmdPing")]
-    internal static class PingPatch
-    {
-        private static void Postfix(PingerController __instance, PingerController.PingInfo __0)
-        {
-            try
-            {
-                // Only the host handles pings, and only pings on bodies outside the player team go
-                // on, together with the pinging master, to Noir.EnemyPinged.
-                if (!NetworkServer.active) return;
-                // __0 is the ping info given to CmdPing; pings at empty ground have no target
-                // object.
-                GameObject target = __0.targetGameObject;
-                if (target == null) return;
-                CharacterBody body = target.GetComponent<CharacterBody>();
-                if (body == null || body.teamComponent == null || body.teamComponent.teamIndex == TeamIndex.Player) return;
-                Noir.EnemyPinged(__instance.GetComponent<CharacterMaster>(), body);
-            }
-            catch (Exception e) { Plugin.Log.LogError(e); }
-        }
-    }
-
     [RegisterAchievement("EvrotorExecutionerTaser", "Skins.Evrotor.EvrotorExecutionerTaser", null, 5u, typeof(ExtraServer))]
     public class ExeTaserAchievement : ServerTrackedAchievement { public ExeTaserAchievement() { } }
-
-    [HarmonyPatch]
-    internal static class SeedSelfPatchHost
-    {
-        [HarmonyPatch(typeof(CharacterMaster), "RespawnExtraLifeHealAndRevive")]
-        [HarmonyPostfix]
-        private static void Postfix(CharacterMaster __instance)
-        {
-            // Runs after the game's extra-life revive on the host and passes the revived master to
-            // Plugin.RaiseSeedRevive.
-            try { if (NetworkServer.active) Plugin.RaiseSeedRevive(__instance); }
-            catch (Exception e) { Plugin.Log.LogError(e); }
-        }
-    }
-
-    [RegisterAchievement("EvrotorSkNanoStream", "Skins.Evrotor.EvrotorSkNanoStream", null, 5u, typeof(SkillServer))]
-    public class SkNanoStreamAchievement : ServerTrackedAchievement { public SkNanoStreamAchievement() { } }
 
     [RegisterAchievement("EvrotorSkBrimstone", "Skins.Evrotor.EvrotorSkBrimstone", null, 5u, typeof(SkillServer))]
     public class SkBrimstoneAchievement : ServerTrackedAchievement { public SkBrimstoneAchievement() { } }

@@ -32,11 +32,5 @@ public class DfShugokiAchievement : BasePerSurvivorClearUltimaAchievement
     protected class ProvidenceServer : BasePerSurvivorClearUltimaServerAchievement { }
 }
 
-[RegisterAchievement("EvrotorDfNoble", "Skins.Evrotor.EvrotorDfNoble", null, 5, typeof(DotflareServer))]
-public class DfNobleAchievement : ServerTrackedAchievement { }
-
 [RegisterAchievement("EvrotorDfShaitan", "Skins.Evrotor.EvrotorDfShaitan", null, 5, typeof(DotflareServer))]
 public class DfShaitanAchievement : ServerTrackedAchievement { }
-
-[RegisterAchievement("EvrotorDfDeepDemon", "Skins.Evrotor.EvrotorDfDeepDemon", "CompleteVoidEnding", 5, typeof(DotflareServer))]
-public class DfDeepDemonAchievement : ServerTrackedAchievement { }

@@ -278,10 +278,6 @@ namespace ChallengingUnlocks {
 
     [RegisterAchievement("EvrotorDfNoble", "Skins.Evrotor.EvrotorDfNoble", null, 5, typeof(DotflareServer))]
     public class DfNobleAchievement : ServerTrackedAchievement { }
-    [RegisterAchievement("EvrotorDfShaitan", "Skins.Evrotor.EvrotorDfShaitan", null, 5, typeof(DotflareServer))]
-    public class DfShaitanAchievement : ServerTrackedAchievement { }
-    [RegisterAchievement("EvrotorDfSherwood", "Skins.Evrotor.EvrotorDfSherwood", null, 5, typeof(DotflareServer))]
-    public class DfSherwoodAchievement : ServerTrackedAchievement { }
     [RegisterAchievement("EvrotorDfLovestruck", "Skins.Evrotor.EvrotorDfLovestruck", null, 5, typeof(DotflareServer))]
     public class DfLovestruckAchievement : ServerTrackedAchievement { }
     /// <summary>
@@ -291,10 +287,6 @@ namespace ChallengingUnlocks {
     public class DfDeepDemonAchievement : ServerTrackedAchievement { }
     [RegisterAchievement("EvrotorDfCryopath", "Skins.Evrotor.EvrotorDfCryopath", null, 5, typeof(DotflareServer))]
     public class DfCryopathAchievement : ServerTrackedAchievement { }
-    [RegisterAchievement("EvrotorDfSnowmando", "Skins.Evrotor.EvrotorDfSnowmando", null, 5, typeof(DotflareServer))]
-    public class DfSnowmandoAchievement : ServerTrackedAchievement { }
-    [RegisterAchievement("EvrotorDfJollymancer", "Skins.Evrotor.EvrotorDfJollymancer", null, 5, typeof(DotflareServer))]
-    public class DfJollymancerAchievement : ServerTrackedAchievement { }
 
     /// <summary>
     /// The karma achievements use the game's per-survivor tracker; the survivor is looked up by
@@ -306,32 +298,5 @@ namespace ChallengingUnlocks {
         protected override BodyIndex LookUpRequiredBodyIndex() =>
             BodyCatalog.FindBodyIndex("CommandoBody");
         protected class KarmaServer : BasePerSurvivorBeatBrotherMaxKarmaServerAchievement { }
-    }
-    [RegisterAchievement("EvrotorDfShikari", "Skins.Evrotor.EvrotorDfShikari", null, 5,
-        typeof(DfShikariAchievement.KarmaServer))]
-    public class DfShikariAchievement : BasePerSurvivorBeatBrotherMaxKarmaAchievement {
-        protected override BodyIndex LookUpRequiredBodyIndex() =>
-            BodyCatalog.FindBodyIndex("HuntressBody");
-        protected class KarmaServer : BasePerSurvivorBeatBrotherMaxKarmaServerAchievement { }
-    }
-    [RegisterAchievement("EvrotorDfGrad", "Skins.Evrotor.EvrotorDfGrad", null, 5, typeof(DfGradAchievement.KarmaServer))]
-    public class DfGradAchievement : BasePerSurvivorBeatBrotherMaxKarmaAchievement {
-        protected override BodyIndex LookUpRequiredBodyIndex() =>
-            BodyCatalog.FindBodyIndex("ToolbotBody");
-        protected class KarmaServer : BasePerSurvivorBeatBrotherMaxKarmaServerAchievement { }
-    }
-    [RegisterAchievement("EvrotorDfLunarDevotee", "Skins.Evrotor.EvrotorDfLunarDevotee", null, 5,
-        typeof(DfLunarDevoteeAchievement.KarmaServer))]
-    public class DfLunarDevoteeAchievement : BasePerSurvivorBeatBrotherMaxKarmaAchievement {
-        protected override BodyIndex LookUpRequiredBodyIndex() =>
-            BodyCatalog.FindBodyIndex("MageBody");
-        protected class KarmaServer : BasePerSurvivorBeatBrotherMaxKarmaServerAchievement { }
-    }
-    [RegisterAchievement("EvrotorDfShugoki", "Skins.Evrotor.EvrotorDfShugoki", null, 5,
-        typeof(DfShugokiAchievement.ProvidenceServer))]
-    public class DfShugokiAchievement : BasePerSurvivorClearUltimaAchievement {
-        protected override BodyIndex LookUpRequiredBodyIndex() =>
-            BodyCatalog.FindBodyIndex("MercBody");
-        protected class ProvidenceServer : BasePerSurvivorClearUltimaServerAchievement { }
     }
 }

@@ -329,15 +329,6 @@ namespace ChallengingUnlocks {
         }
     }
 
-    [HarmonyPatch(typeof(CharacterBody), "OnBuffFinalStackLost")]
-    internal static class CorruptLossPatch {
-        private static void Postfix(CharacterBody __instance, BuffDef __0) {
-            try {
-                CorruptTracker.Lost(__instance, __0);
-            } catch { }
-        }
-    }
-
     /// <summary>
     /// This is a second path to the same Voidfiend grant, using the state's own fixedAge.
     /// </summary>

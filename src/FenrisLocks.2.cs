@@ -115,45 +115,9 @@ namespace ChallengingUnlocks
         }
     }
 
-    public class FenrisServer : RoR2.Achievements.BaseServerAchievement
-    {
-        private static readonly Dictionary<string, string> bodies = new Dictionary<string, string> {
-            { "EvrotorFenrisCaptainAtlas", "CaptainBody" }, { "EvrotorFenrisRailPyro", "RailgunnerBody" }, { "EvrotorFenrisRailKinetic", "RailgunnerBody" }
-        };
-
-        public override void OnInstall() { base.OnInstall(); FenrisLocks.OnGrant += Handle; }
-        public override void OnUninstall() { FenrisLocks.OnGrant -= Handle; base.OnUninstall(); }
-
-        private void Handle(string id, CharacterMaster master)
-        {
-            // Every grant reaches every instance, so both the identifier and this user's master
-            // must match.
-            if (achievementDef == null || id != achievementDef.identifier) return;
-            if (networkUser == null || networkUser.master != master) return;
-            if (bodies.TryGetValue(id, out string body) && Util2.PlaysAs(networkUser, body)) Grant();
-        }
-    }
-
     [RegisterAchievement("EvrotorFenrisCaptainAtlas", "Skins.Evrotor.EvrotorFenrisCaptainAtlas", "CompleteMainEnding", 5, typeof(FenrisServer))]
     public class CaptainAtlasAchievement : ServerTrackedAchievement { }
 
-    [RegisterAchievement("EvrotorFenrisRailPyro", "Skins.Evrotor.EvrotorFenrisRailPyro", null, 5, typeof(FenrisServer))]
-    public class RailPyroAchievement : ServerTrackedAchievement { }
-
     [RegisterAchievement("EvrotorFenrisRailKinetic", "Skins.Evrotor.EvrotorFenrisRailKinetic", null, 5, typeof(FenrisServer))]
     public class RailKineticAchievement : ServerTrackedAchievement { }
-
-    // Records the projectile prefabs airstrikes fire, so kills by them can be recognised.
-    [HarmonyPatch(typeof(EntityStates.Captain.Weapon.CallAirstrikeBase), "ModifyProjectile")]
-    internal static class ProbePrefabPatch
-    {
-        /// <summary>
-        /// __0 is the first parameter; as a postfix it sees the info after ModifyProjectile ran.
-        /// Names go into a set, so repeats are ignored.
-        /// </summary>
-        private static void Postfix(ref RoR2.Projectile.FireProjectileInfo __0)
-        {
-            try { FenrisLocks.NoteProbePrefab(__0.projectilePrefab); } catch { }
-        }
-    }
 }

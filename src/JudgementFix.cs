@@ -9,8 +9,5 @@ namespace ChallengingUnlocks;
 [RegisterAchievement("EvrotorJudgementEngi", "Skins.Evrotor.EvrotorJudgementEngi", null, 5, typeof(JudgementServer))]
 public class JudgementEngi : JudgementAchievement { }
 
-[RegisterAchievement("EvrotorJudgementDrifter", "Skins.Evrotor.EvrotorJudgementDrifter", null, 5, typeof(JudgementServer))]
-public class JudgementDrifter : JudgementAchievement { }
-
 [RegisterAchievement("EvrotorJudgementAcrid", "Skins.Evrotor.EvrotorJudgementAcrid", null, 5, typeof(JudgementServer))]
 public class JudgementAcrid : JudgementAchievement { }

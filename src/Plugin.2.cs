@@ -227,41 +227,6 @@ namespace ChallengingUnlocks
         }
     }
 
-    internal class GrantMessage : INetMessage, ISerializableObject
-    {
-        private NetworkInstanceId user;
-        private string id;
-        /// <summary>
-        /// The message is rebuilt from this constructor and Deserialize on receipt.
-        /// </summary>
-        public GrantMessage() { }
-        public GrantMessage(NetworkInstanceId user, string id) { this.user = user; this.id = id; }
-        /// <summary>
-        /// Deserialize must read the fields in the same order: netId, then identifier.
-        /// </summary>
-        public void Serialize(NetworkWriter writer) { writer.Write(user); writer.Write(id); }
-        public void Deserialize(NetworkReader reader) { user = reader.ReadNetworkId(); id = reader.ReadString(); }
-        public void OnReceived()
-        {
-            try
-            {
-                // Every client gets the message. Only a local user whose network user has the
-                // target netId grants. Looping covers several local players on one machine.
-                foreach (var local in LocalUserManager.readOnlyLocalUsersList)
-                {
-                    var u = local.currentNetworkUser;
-                    if (u == null || u.netId != user) continue;
-                    // Looked up by identifier, so differing achievement lists don't matter. A
-                    // client without this achievement grants nothing.
-                    var def = AchievementManager.GetAchievementDef(id);
-                    var umac = AchievementManager.GetUserAchievementManager(local);
-                    if (def != null && umac != null) umac.GrantAchievement(def);
-                }
-            }
-            catch (Exception ex) { Plugin.Log.LogError(ex); }
-        }
-    }
-
     // Some locks want more than counting kills. Turret kills come straight off the damage report.
     internal static class ExtraLocks
     {
@@ -553,13 +518,4 @@ namespace ChallengingUnlocks
     public class RocketAchievement : ServerTrackedAchievement
     { public RocketAchievement() { } }
 
-    [RegisterAchievement("EvrotorExecutionerTaser",
-        "Skins.Evrotor.EvrotorExecutionerTaser", null, 5, typeof(ExtraServer))]
-    public class ExeTaserAchievement : ServerTrackedAchievement
-    { public ExeTaserAchievement() { } }
-
-    [RegisterAchievement("EvrotorExecutionerConsecration",
-        "Skins.Evrotor.EvrotorExecutionerConsecration", null, 5, typeof(ExtraServer))]
-    public class ExeConsecrationAchievement : ServerTrackedAchievement
-    { public ExeConsecrationAchievement() { } }
 }

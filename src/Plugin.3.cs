@@ -42,70 +42,6 @@ namespace ChallengingUnlocks
         }
     }
 
-    public class RiptideAchievementBase : BaseAchievement
-    {
-        const int Goal = 20;
-        const float Grace = 0.75f; // seconds between a refill and its use
-        int streak;
-        int prevStock = -1;
-        float readySince = -1f;
-
-        protected override BodyIndex LookUpRequiredBodyIndex()
-        {
-            return BodyCatalog.FindBodyIndex("MercBody");
-        }
-
-        protected override void OnBodyRequirementMet()
-        {
-            base.OnBodyRequirementMet();
-            // Tick runs only while the required MercBody is in use. Breaking the requirement
-            // unsubscribes it and clears the streak, so a streak never carries over between
-            // bodies.
-            RoR2Application.onFixedUpdate += Tick;
-        }
-
-        protected override void OnBodyRequirementBroken()
-        {
-            RoR2Application.onFixedUpdate -= Tick;
-            streak = 0;
-            prevStock = -1;
-            readySince = -1f;
-            base.OnBodyRequirementBroken();
-        }
-
-        void Tick()
-        {
-            try
-            {
-                var body = localUser != null ? localUser.cachedBody : null;
-                var sk = body && body.skillLocator ? body.skillLocator.secondary : null;
-                // Any secondary other than the default one (matched by token), or a dead body,
-                // resets all tracking state.
-                if (!sk || !sk.skillDef || sk.skillDef.skillNameToken != "MERC_SECONDARY_NAME"
-                    || !body.healthComponent.alive) { streak = 0; prevStock = -1; readySince = -1f; return; }
-
-                float now = Time.time;
-                int stock = sk.stock;
-                // prevStock >= 0 means the first tick after a reset only records the stock and
-                // never counts a use. A drop of several charges within one tick counts as one
-                // dash.
-                if (prevStock >= 0 && stock < prevStock)
-                {
-                    bool chained = readySince >= 0f && (now - readySince) <= Grace;
-                    streak = chained ? streak + 1 : 1;
-                    if (streak >= Goal) Grant();
-                    readySince = stock > 0 ? now : -1f;
-                }
-                else if (stock > 0 && readySince < 0f) readySince = now;
-
-                // A charge left unused for longer than Grace breaks the chain.
-                if (readySince >= 0f && stock > 0 && now - readySince > Grace) streak = 0;
-                prevStock = stock;
-            }
-            catch { }
-        }
-    }
-
     // Deus Ex Machina parrying an attack by the final boss unlocks Focused Strike.
     [HarmonyPatch(typeof(HealthComponent), "ProcParry")]
     static class ParryHook
@@ -170,9 +106,6 @@ namespace ChallengingUnlocks
     [RegisterAchievement("EvrotorSkBurstFire", "Skins.Evrotor.EvrotorSkBurstFire", null, 5, typeof(SkillServer))]
     public class SkBurstFireAchievement : ServerTrackedAchievement { }
 
-    [RegisterAchievement("EvrotorSkHeavyBullets", "Skins.Evrotor.EvrotorSkHeavyBullets", null, 5, typeof(SkillServer))]
-    public class SkHeavyBulletsAchievement : ServerTrackedAchievement { }
-
     [RegisterAchievement("EvrotorSkPhaseBeam", "Skins.Evrotor.EvrotorSkPhaseBeam", null, 5, typeof(SkillServer))]
     public class SkPhaseBeamAchievement : ServerTrackedAchievement { }
 
@@ -197,14 +130,8 @@ namespace ChallengingUnlocks
     [RegisterAchievement("EvrotorSkFlashbang", "Skins.Evrotor.EvrotorSkFlashbang", null, 5, typeof(SkillServer))]
     public class SkFlashbangAchievement : ServerTrackedAchievement { }
 
-    [RegisterAchievement("EvrotorSkDynamite", "Skins.Evrotor.EvrotorSkDynamite", null, 5, typeof(SkillServer))]
-    public class SkDynamiteAchievement : ServerTrackedAchievement { }
-
     [RegisterAchievement("EvrotorSkCrate", "Skins.Evrotor.EvrotorSkCrate", null, 5, typeof(SkillServer))]
     public class SkCrateAchievement : ServerTrackedAchievement { }
-
-    [RegisterAchievement("EvrotorSkUpdateMode", "Skins.Evrotor.EvrotorSkUpdateMode", null, 5, typeof(SkillServer))]
-    public class SkUpdateModeAchievement : ServerTrackedAchievement { }
 
     [RegisterAchievement("EvrotorSkEnergyShield", "Skins.Evrotor.EvrotorSkEnergyShield", null, 5, typeof(SkillServer))]
     public class SkEnergyShieldAchievement : ServerTrackedAchievement { }
@@ -221,23 +148,14 @@ namespace ChallengingUnlocks
     [RegisterAchievement("EvrotorSkWaterBolt", "Skins.Evrotor.EvrotorSkWaterBolt", null, 5, typeof(SkillServer))]
     public class SkWaterBoltAchievement : ServerTrackedAchievement { }
 
-    [RegisterAchievement("EvrotorSkLitRocket", "Skins.Evrotor.EvrotorSkLitRocket", null, 5, typeof(SkillServer))]
-    public class SkLitRocketAchievement : ServerTrackedAchievement { }
-
     [RegisterAchievement("EvrotorSkBoulder", "Skins.Evrotor.EvrotorSkBoulder", null, 5, typeof(SkillServer))]
     public class SkBoulderAchievement : ServerTrackedAchievement { }
 
     [RegisterAchievement("EvrotorSkNanoStream", "Skins.Evrotor.EvrotorSkNanoStream", null, 5, typeof(SkillServer))]
     public class SkNanoStreamAchievement : ServerTrackedAchievement { }
 
-    [RegisterAchievement("EvrotorSkBrimstone", "Skins.Evrotor.EvrotorSkBrimstone", null, 5, typeof(SkillServer))]
-    public class SkBrimstoneAchievement : ServerTrackedAchievement { }
-
     [RegisterAchievement("EvrotorSkThunderbolt", "Skins.Evrotor.EvrotorSkThunderbolt", null, 5, typeof(SkillServer))]
     public class SkThunderboltAchievement : ServerTrackedAchievement { }
-
-    [RegisterAchievement("EvrotorSkTectonic", "Skins.Evrotor.EvrotorSkTectonic", null, 5, typeof(SkillServer))]
-    public class SkTectonicAchievement : ServerTrackedAchievement { }
 
     [RegisterAchievement("EvrotorSkCumulonimbus", "Skins.Evrotor.EvrotorSkCumulonimbus", null, 5, typeof(SkillServer))]
     public class SkCumulonimbusAchievement : ServerTrackedAchievement { }
@@ -260,150 +178,11 @@ namespace ChallengingUnlocks
     [RegisterAchievement("EvrotorSkZandatsu", "Skins.Evrotor.EvrotorSkZandatsu", null, 5, typeof(SkillServer))]
     public class SkZandatsuAchievement : ServerTrackedAchievement { }
 
-    [RegisterAchievement("EvrotorSkCrossingStorms", "Skins.Evrotor.EvrotorSkCrossingStorms", null, 5, typeof(SkillServer))]
-    public class SkCrossingStormsAchievement : ServerTrackedAchievement { }
-
-    [RegisterAchievement("EvrotorSkFocusedStrike", "Skins.Evrotor.EvrotorSkFocusedStrike", null, 5, typeof(SkillServer))]
-    public class SkFocusedStrikeAchievement : ServerTrackedAchievement { }
-
     [RegisterAchievement("EvrotorSkUprooting", "Skins.Evrotor.EvrotorSkUprooting", null, 5, typeof(SkillServer))]
     public class SkUprootingAchievement : ServerTrackedAchievement { }
 
-    [RegisterAchievement("EvrotorSkStimulate", "Skins.Evrotor.EvrotorSkStimulate", null, 5, typeof(SkillServer))]
-    public class SkStimulateAchievement : ServerTrackedAchievement { }
-
-    [RegisterAchievement("EvrotorSkOrganism", "Skins.Evrotor.EvrotorSkOrganism", null, 5, typeof(SkillServer))]
-    public class SkOrganismAchievement : ServerTrackedAchievement { }
-
-    [RegisterAchievement("EvrotorSkNeutropenia", "Skins.Evrotor.EvrotorSkNeutropenia", null, 5, typeof(SkillServer))]
-    public class SkNeutropeniaAchievement : ServerTrackedAchievement { }
-
     [RegisterAchievement("EvrotorSkHelpingHand", "Skins.Evrotor.EvrotorSkHelpingHand", null, 5, typeof(SkillServer))]
     public class SkHelpingHandAchievement : ServerTrackedAchievement { }
-
-    // Skill variants: remove a few, reorder a few, and swap in embedded icons.
-    [HarmonyPatch(typeof(SkillCatalog), "SetSkillFamilies")]
-    static class SkillTweaks
-    {
-        internal static readonly System.Collections.Generic.HashSet<string> Removed = new System.Collections.Generic.HashSet<string>
-        {
-            "HUNTRESS_SKILLSMAS_MANUALAIM_NAME",
-            "CAPTAIN_SKILLSMAS_REUSEABLEBEACON_NAME",
-            "BANDIT2_SKILLSMAS_CHAINKILLBUFF_NAME",
-            "BANDIT2_SKILLSMAS_SUPERBLEEDBARRAGE_NAME",
-            "LOADER_SKILLSMAS_QUICKGRAPPLE_NAME",
-            "LOADER_SKILLSMAS_STOPBARRIERDECAY_NAME",
-        };
-
-        // Icons by skill name token, loaded from embedded resources.
-        private static readonly System.Collections.Generic.Dictionary<string, string> Icons = new System.Collections.Generic.Dictionary<string, string>
-        {
-            {"MAGE_SKILLSMAS_PRIMARY_WATER_NAME", "WaterBolt.png"},
-            {"MAGE_SKILLSMAS_SPECIAL_WATER_NAME", "CrashingWave.png"},
-        };
-
-        // Runs before the catalog populates itself from the families, so
-        // removal here carries through.
-        static void Prefix(SkillFamily[] newSkillFamilies)
-        {
-            try
-            {
-                if (newSkillFamilies == null) return;
-                foreach (var family in newSkillFamilies)
-                {
-                    if (family == null || family.variants == null) continue;
-                    var list = new System.Collections.Generic.List<SkillFamily.Variant>(family.variants);
-                    // An out-of-range default index gives null here, which later maps the default
-                    // to variant 0.
-                    var def = family.defaultVariantIndex < (uint)list.Count ? list[(int)family.defaultVariantIndex].skillDef : null;
-                    int removed = list.RemoveAll(v => v.skillDef != null && Removed.Contains(v.skillDef.skillNameToken));
-                    // Move Rapid Fire With Reload ahead of Heavy Bullets, after the
-                    // remove pass.
-                    int rfwr = list.FindIndex(v => v.skillDef != null && v.skillDef.skillNameToken == "COMMANDO_SKILLSMAS_RAPIDFIREWITHRELOAD_NAME");
-                    int hb = list.FindIndex(v => v.skillDef != null && v.skillDef.skillNameToken == "COMMANDO_SKILLSMAS_HEAVYBULLETS_NAME");
-                    bool reordered = false;
-                    // hb >= 0 together with rfwr > hb means both variants were found and Rapid
-                    // Fire With Reload sits later. Because rfwr > hb, RemoveAt(rfwr) does not
-                    // shift hb, so the insert lands exactly in Heavy Bullets' old slot.
-                    if (rfwr > hb && hb >= 0)
-                    {
-                        var v = list[rfwr];
-                        list.RemoveAt(rfwr);
-                        list.Insert(hb, v);
-                        reordered = true;
-                    }
-                    // Put the ice utility first.
-                    int ice = list.FindIndex(v => v.skillDef != null && v.skillDef.skillNameToken == "MAGE_UTILITY_ICE_NAME");
-                    // When ice is 0 it is already first, and when it is -1 it is absent; both
-                    // cases are left alone.
-                    if (ice > 0)
-                    {
-                        var v = list[ice];
-                        list.RemoveAt(ice);
-                        list.Insert(0, v);
-                        reordered = true;
-                    }
-                    // Families that nothing changed keep their original variants array.
-                    if (removed == 0 && !reordered) continue;
-                    family.variants = list.ToArray();
-                    // defaultVariantIndex is an index into the old array; map the
-                    // recorded default's skillDef to its new position.
-                    int newDefault = def != null ? list.FindIndex(v => v.skillDef == def) : 0;
-                    // If the recorded default was removed, FindIndex returns -1 and the default
-                    // falls back to 0. Example: variants [A, B, C] with default 1 (B); removing A
-                    // gives [B, C] with default 0. Moving the ice utility to the front does not
-                    // make it the default.
-                    family.defaultVariantIndex = (uint)Math.Max(0, newDefault);
-                    if (removed > 0) Plugin.Log.LogInfo("Removed " + removed + " skill(s) from " + family.name + ".");
-                }
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogError(e);
-            }
-        }
-
-        /// <summary>
-        /// This reads SkillCatalog.allSkillDefs, so it must run after the catalog is populated.
-        /// </summary>
-        internal static void SwapIcons()
-        {
-            foreach (var def in SkillCatalog.allSkillDefs)
-            {
-                string file;
-                if (def == null || def.skillNameToken == null || !Icons.TryGetValue(def.skillNameToken, out file)) continue;
-                var sprite = Load(file);
-                if (sprite) def.icon = sprite;
-            }
-        }
-
-        static Sprite Load(string file)
-        {
-            try
-            {
-                // The name must equal the manifest resource name exactly. A null stream leaves the
-                // skill's existing icon unchanged.
-                using (var s = typeof(SkillTweaks).Assembly.GetManifestResourceStream(file))
-                {
-                    if (s == null) return null;
-                    var bytes = new byte[s.Length];
-                    s.Read(bytes, 0, bytes.Length);
-                    // The 2x2 size is only a placeholder; LoadImage resizes the texture to the
-                    // image.
-                    var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                    if (!ImageConversion.LoadImage(tex, bytes)) return null;
-                    // Clamp keeps the sprite edges from sampling the opposite side of the texture.
-                    tex.wrapMode = TextureWrapMode.Clamp;
-                    return Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
-                }
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogWarning("Couldn't load icon " + file + ": " + e.Message);
-                return null;
-            }
-        }
-    }
 
     // Polar Vortex: a cold-element kill on the final boss counts, not just a
     // kill on a frozen target. Also rewrites the achievement's description.

@@ -86,7 +86,4 @@ namespace ChallengingUnlocks
 
     [RegisterAchievement("EvrotorSummerRailgunner", "Skins.Evrotor.EvrotorSummerRailgunner", null, 5, typeof(SummerServer))]
     public class SummerRailAchievement : ServerTrackedAchievement { }
-
-    [RegisterAchievement("EvrotorSummerVoidFiend", "Skins.Evrotor.EvrotorSummerVoidFiend", "CompleteVoidEnding", 5, typeof(SummerServer))]
-    public class SummerVoidAchievement : ServerTrackedAchievement { }
 }

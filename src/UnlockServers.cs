@@ -60,20 +60,4 @@ namespace ChallengingUnlocks
                 Grant();
         }
     }
-
-    // Grants when SkillLocks reports the unlock for this player's master on the entry's body.
-    public class SkillServer : BaseServerAchievement
-    {
-        public override void OnInstall() { base.OnInstall(); SkillLocks.OnGrant += Handle; }
-        public override void OnUninstall() { SkillLocks.OnGrant -= Handle; base.OnUninstall(); }
-
-        private void Handle(string id, CharacterMaster master)
-        {
-            // The required body comes from the SkillLocks entry, so an identifier missing from
-            // SkillLocks.ById never grants.
-            if (achievementDef != null && id == achievementDef.identifier && networkUser != null &&
-                networkUser.master == master && SkillLocks.ById.TryGetValue(id, out Entry entry) && Util2.PlaysAs(networkUser, entry.Body))
-                Grant();
-        }
-    }
 }

@@ -12,13 +12,4 @@ namespace ChallengingUnlocks {
     static class StatDeltaPatch {
         static void Postfix(UserProfile __instance, StatSheet __0) { try { SteelCaptainAchievement.RaiseDelta(__instance, __0); } catch (Exception e) { Plugin.Log.LogError(e); } }
     }
-    public class ShackledServer : BaseServerAchievement {
-        public override void OnInstall() { base.OnInstall(); Plugin.OnVoidRunComplete += Handle; }
-        public override void OnUninstall() { Plugin.OnVoidRunComplete -= Handle; base.OnUninstall(); }
-        void Handle() {
-            // Identifiers without a VoidRunBodies entry are never granted here.
-            string body; if (achievementDef == null || !Plugin.VoidRunBodies.TryGetValue(achievementDef.identifier, out body)) return;
-            if (VoidRunTracker.Qualifies(base.networkUser, body)) Grant();
-        }
-    }
 }

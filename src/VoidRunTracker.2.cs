@@ -78,10 +78,4 @@ namespace ChallengingUnlocks
                 Grant();
         }
     }
-
-    [RegisterAchievement("EvrotorLunarVoidRex", "Skins.Evrotor.EvrotorLunarVoidRex", null, 5, typeof(ShackledServer))]
-    public class LunarVoidRexAchievement : ServerTrackedAchievement { }
-
-    [RegisterAchievement("EvrotorBondrewdCaptain", "Skins.Evrotor.EvrotorBondrewdCaptain", null, 5, typeof(ShackledServer))]
-    public class BondrewdCaptainAchievement : ServerTrackedAchievement { }
 }

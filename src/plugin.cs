@@ -372,57 +372,6 @@ namespace ChallengingUnlocks
         }
     }
 
-    /// <summary>
-    /// Tracked per profile: it listens for inspections only while the body requirement holds, and
-    /// grants once 25 distinct item or equipment names are saved. It needs the UnlockFalseSon
-    /// achievement first.
-    /// </summary>
-    [RegisterAchievement("EvrotorNoirFalseson", "Skins.Evrotor.EvrotorNoirFalseson", "UnlockFalseSon", 5u)]
-    public class NoirFalseSon : BaseAchievement
-    {
-        internal static event Action<PickupIndex> OnInspect;
-        internal static void RaiseInspect(PickupIndex p) { if (OnInspect != null) OnInspect(p); }
-        protected override BodyIndex LookUpRequiredBodyIndex() { return BodyCatalog.FindBodyIndex("FalseSonBody"); }
-        /// <summary>
-        /// The handler is subscribed after the base call and removed before the base call, so it is
-        /// live only while the body requirement holds.
-        /// </summary>
-        protected override void OnBodyRequirementMet() { base.OnBodyRequirementMet(); OnInspect += Handle; }
-        protected override void OnBodyRequirementBroken() { OnInspect -= Handle; base.OnBodyRequirementBroken(); }
-
-        // The seen items carry over between runs, so keep them on disk per profile.
-        private string SavePath()
-        {
-            // A missing profile or file name falls back to "default". Characters that are invalid
-            // in file names become '_', so a name containing ':' is still a valid file name.
-            string profile = userProfile == null || userProfile.fileName == null ? "default" : userProfile.fileName;
-            foreach (char c in Path.GetInvalidFileNameChars()) profile = profile.Replace(c, '_');
-            // The file sits in the BepInEx config folder, with one file per profile.
-            return Path.Combine(Paths.ConfigPath, "evrotor.challengingunlocks.inspected." + profile + ".txt");
-        }
-
-        private void Handle(PickupIndex p)
-        {
-            try
-            {
-                var pickup = PickupCatalog.GetPickupDef(p);
-                // Pickups that are neither an item nor equipment do not count.
-                if (pickup == null || (pickup.itemIndex == ItemIndex.None && pickup.equipmentIndex == EquipmentIndex.None)) return; // not an item or equipment
-                string path = SavePath();
-                // The file is re-read on every inspection. The HashSet drops duplicate lines, so
-                // its Count is the number of distinct names.
-                var seen = new HashSet<string>(File.Exists(path) ? File.ReadAllLines(path) : new string[0]);
-                // The file is rewritten only when the name is new.
-                if (seen.Add(pickup.internalName))
-                    File.WriteAllLines(path, new List<string>(seen).ToArray());
-                // The check runs on every inspection once the total reaches 25, repeats included.
-                // For example, 24 saved names plus one new one gives 25 and calls Grant.
-                if (seen.Count >= 25) Grant();
-            }
-            catch (Exception e) { Plugin.Log.LogError(e); }
-        }
-    }
-
     // Counts this profile's own kills as the game records them.
     [RegisterAchievement("EvrotorSteelConvictionCaptain", "Skins.Evrotor.EvrotorSteelConvictionCaptain", "CompleteMainEnding", 5u)]
     public class SteelCaptainAchievement : BaseAchievement

@@ -134,6 +134,32 @@ namespace ChallengingUnlocks
     }
 
     /// <summary>
+    /// The meshes whose parts DotflareBoneFixer keeps updating offscreen, and the bone names each
+    /// remapped mesh expects. Apply, run at load, puts the fixer on every mesh renderer of every
+    /// body model and the diagnostic reporter on every model with skins.
+    /// </summary>
+    internal static class DotflareFix
+    {
+        internal static readonly HashSet<Mesh> Meshes = new HashSet<Mesh>();
+        internal static readonly Dictionary<Mesh, string[]> BoneRemaps = new Dictionary<Mesh, string[]>();
+
+        internal static void Apply()
+        {
+            foreach (GameObject body in BodyCatalog.allBodyPrefabs)
+            {
+                ModelLocator loc = body ? body.GetComponent<ModelLocator>() : null;
+                Transform model = loc ? loc.modelTransform : null;
+                if (!model) continue;
+                if (model.GetComponent<ModelSkinController>() && !model.GetComponent<DotflareModelReporter>())
+                    model.gameObject.AddComponent<DotflareModelReporter>();
+                foreach (Renderer r in model.GetComponentsInChildren<Renderer>(true))
+                    if ((r is SkinnedMeshRenderer || r is MeshRenderer) && !r.GetComponent<DotflareBoneFixer>())
+                        r.gameObject.AddComponent<DotflareBoneFixer>();
+            }
+        }
+    }
+
+    /// <summary>
     /// Per-renderer component that rebinds a skinned mesh's bones whenever its shared mesh becomes
     /// one listed in DotflareFix.BoneRemaps. It also keeps listed meshes updating while offscreen.
     /// </summary>

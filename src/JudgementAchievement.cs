@@ -1,3 +1,4 @@
+using RoR2;
 using RoR2.Achievements;
 using RoR2.ContentManagement;
 

@@ -153,6 +153,17 @@ namespace ChallengingUnlocks
         }
     }
 
+    /// <summary>
+    /// The revive respawns the master from its body prefab. The prefab it had before the revive is
+    /// kept, so body checks on the revived player still see the survivor who died.
+    /// </summary>
+    [HarmonyPatch(typeof(CharacterMaster), "RespawnExtraLifeHealAndRevive")]
+    static class RevivedBodyKeep
+    {
+        static void Prefix(CharacterMaster __instance, out GameObject __state) { __state = __instance.bodyPrefab; }
+        static void Postfix(CharacterMaster __instance, GameObject __state) { if (__state && __instance.bodyPrefab != __state) __instance.bodyPrefab = __state; }
+    }
+
     [HarmonyPatch]
     static class SeedSelfPatchHost
     {

@@ -14,6 +14,9 @@ namespace UnityEngine
         public static void Destroy(Object o) { if (!ReferenceEquals(o, null)) o.destroyed = true; }
         public static T Instantiate<T>(T original) where T : Object => original;
         public override string ToString() => name;
+        private static int nextId;
+        private readonly int instanceId = ++nextId;
+        public int GetInstanceID() => instanceId;
     }
 
     public class ScriptableObject : Object
@@ -87,6 +90,8 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static float Distance(Vector3 a, Vector3 b) => (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
         public static Vector3 zero => new Vector3();
+        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+        public float sqrMagnitude => x * x + y * y + z * z;
     }
     public struct Quaternion { public static Quaternion LookRotation(Vector3 forward) => new Quaternion(); }
     public struct Rect { public float x, y, width, height; public Rect(float x, float y, float w, float h) { this.x = x; this.y = y; width = w; height = h; } }
@@ -135,6 +140,12 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public static Sprite Create(Texture2D tex, Rect rect, Vector2 pivot) => new Sprite { texture = tex, rect = rect };
+    }
+
+    public class AssetBundle : Object
+    {
+        public readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
+        public T LoadAsset<T>(string name) where T : Object => assets.TryGetValue(name, out var a) ? a as T : null;
     }
 
     public class Shader : Object

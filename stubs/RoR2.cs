@@ -171,7 +171,11 @@ namespace RoR2
 
     public class Language
     {
-        public static readonly Dictionary<string, string> strings = new Dictionary<string, string>();
+        public static readonly Dictionary<string, string> strings = new Dictionary<string, string>
+        {
+            { "UNLOCK_VIA_ACHIEVEMENT_FORMAT", "Complete the \"{0}\" challenge: {1}" },
+            { "UNLOCKED_FORMAT", "Unlocked with \"{0}\": {1}" },
+        };
         public static Language currentLanguage = new Language();
         public string GetLocalizedStringByToken(string token) => strings.TryGetValue(token ?? "", out var s) ? s : token;
         public static string GetString(string token) => currentLanguage.GetLocalizedStringByToken(token);
@@ -543,7 +547,7 @@ namespace RoR2
     {
         public Interactor interactor;
         public int cooked;
-        public void BeginCookingServer() { cooked++; }
+        public void BeginCookingServer(Interactor activator) { interactor = activator; cooked++; }
     }
 
     public class CharacterSelectController : MonoBehaviour

@@ -1,0 +1,103 @@
+// Test host: does the loader's and the game's part once per test run (the plug-in's Awake and its
+// Harmony patches are process-wide), then gives each test fresh players and a fresh run.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ChallengingUnlocks;
+using RoR2;
+using RoR2.ContentManagement;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ChallengingUnlocks.Tests
+{
+    internal sealed class Player
+    {
+        public NetworkUser user;
+        public CharacterMaster master;
+        public CharacterBody body;
+        public LocalUser local;
+        public UserProfile profile => local.userProfile;
+        public bool Has(string id) => profile.HasAchievement(id);
+    }
+
+    internal static class Game
+    {
+        public static Plugin plugin;
+        public static readonly Dictionary<string, SkinDef> Skins = new Dictionary<string, SkinDef>();
+        static readonly string[] ExtraBodies = { "MercBody", "CommandoBody", "VoidSurvivorBody", "FalseSonBody", "MageBody", "RailgunnerBody",
+            "CaptainBody", "SeekerBody", "DrifterBody", "AcolyteBody", "EngiBody", "BrotherBody", "SuperRoboBallBossBody" };
+
+        public static SkinDef Skin(string token)
+        {
+            var s = ScriptableObject.CreateInstance<SkinDef>();
+            s.name = token; s.nameToken = token;
+            s.icon = Sprite.Create(new Texture2D(2, 2, TextureFormat.RGBA32, false), new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f));
+            return Skins[token] = s;
+        }
+
+        /// <summary>Starts the plug-in and loads the game once; later calls only reset the session.</summary>
+        public static void Start()
+        {
+            NetworkServer.active = true; NetworkClient.active = true;
+            if (plugin == null)
+            {
+                plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+                var bodies = Plugin.NoirBodies.Values.Concat(Plugin.JudgementBodies.Values).Concat(Plugin.VoidRunBodies.Values).Concat(ExtraBodies).Distinct();
+                foreach (var b in bodies)
+                    BodyCatalog.Add(b, b == "MercBody" ? new[] { Skin("ORBITAL_SKIN_HONOR_NAME"), Skin("ORBITAL_SKIN_MALICE_NAME"), Skin("SKIN_MERC_DEFAULT") }
+                        : b == "Bandit2Body" ? new[] { Skin("BIGBADPIGEON_SKIN_NOIRBANDIT_NAME") } : new SkinDef[0]);
+                ContentManager.LoadContent();
+                AchievementManager.CollectAchievementDefs(typeof(Plugin).Assembly);
+                SkinCatalog.Init();
+                RoR2Application.onLoad?.Invoke();
+            }
+            AchievementManager.Reset();
+            PlayerCharacterMasterController.instances.Clear();
+            CharacterMaster.instancesList.Clear();
+            CharacterBody.instancesList.Clear();
+            NewRun();
+        }
+
+        public static Run NewRun()
+        {
+            var run = new GameObject("Run").AddComponent<Run>();
+            Run.instance = run;
+            Run.onRunStartGlobal?.Invoke(run);
+            return run;
+        }
+
+        /// <summary>A signed-in player whose master has a live body of the given name.</summary>
+        public static Player Join(string bodyName)
+        {
+            var p = new Player();
+            p.user = new GameObject("NetworkUser").AddComponent<NetworkUser>();
+            var mgo = new GameObject("PlayerMaster");
+            p.master = mgo.AddComponent<CharacterMaster>();
+            mgo.AddComponent<PlayerCharacterMasterController>().networkUser = p.user;
+            p.user.master = p.master;
+            p.local = new LocalUser { currentNetworkUser = p.user };
+            p.local.userProfile.name = "player" + p.user.netId.Value;
+            AchievementManager.AddLocalUser(p.local);
+            p.body = Spawn(bodyName, p.master);
+            return p;
+        }
+
+        public static CharacterBody Spawn(string bodyName, CharacterMaster master = null, TeamIndex team = TeamIndex.Player)
+        {
+            var go = new GameObject(bodyName);
+            var body = go.AddComponent<CharacterBody>();
+            go.AddComponent<HealthComponent>();
+            go.AddComponent<CharacterMotor>();
+            go.AddComponent<TeamComponent>().teamIndex = team;
+            body.bodyIndex = BodyCatalog.FindBodyIndex(bodyName);
+            body.teamIndex = team;
+            if (master) { body.master = master; master.body = body; master.bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName); }
+            body.Start();
+            return body;
+        }
+    }
+}

@@ -43,6 +43,8 @@ namespace BepInEx
             Directory.CreateDirectory(Paths.ConfigPath);
             Config = new Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, guid + ".cfg"), true);
             Info = new PluginInfo { Metadata = meta, Instance = this };
+            // The loader lists every plug-in it creates.
+            Bootstrap.Chainloader.PluginInfos[guid] = Info;
         }
         public Configuration.ConfigFile Config { get; }
         protected Logging.ManualLogSource Logger { get; }

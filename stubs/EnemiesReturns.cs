@@ -1,10 +1,18 @@
-// Stand-in for the EnemiesReturns add-on: the Judgement mission's ending state and its event, raised
-// when the Arraign boss is defeated.
+// Stand-in for the EnemiesReturns add-on: its plug-in with its own "Enable Anointed Skins" setting,
+// and the Judgement mission's ending state whose event is raised when the Arraign boss is defeated.
 using System;
+using BepInEx;
+using BepInEx.Configuration;
 
 namespace EnemiesReturns
 {
-    public static class EnemiesReturnsPlugin { public const string GUID = "com.Viliger.EnemiesReturns"; }
+    [BepInPlugin(GUID, "EnemiesReturns", "0.0.0")]
+    public class EnemiesReturnsPlugin : BaseUnityPlugin
+    {
+        public const string GUID = "com.Viliger.EnemiesReturns";
+        public static ConfigEntry<bool> EnableAnointedSkins;
+        public void Awake() { EnableAnointedSkins = Config.Bind("Anointed", "Enable Anointed Skins", true, "Generates Anointed skins."); }
+    }
 }
 
 namespace EnemiesReturns.ModdedEntityStates.Judgement.Mission

@@ -45,7 +45,11 @@ namespace ChallengingUnlocks.Tests
             NetworkServer.active = true; NetworkClient.active = true;
             if (plugin == null)
             {
-                plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+                BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cu-tests-" + Guid.NewGuid().ToString("N"));
+                // The loader creates the hard dependency first, then this plug-in.
+                var manager = new GameObject("BepInEx_Manager");
+                manager.AddComponent<EnemiesReturns.EnemiesReturnsPlugin>();
+                plugin = manager.AddComponent<Plugin>();
                 var bodies = Plugin.NoirBodies.Values.Concat(Plugin.JudgementBodies.Values).Concat(Plugin.VoidRunBodies.Values).Concat(ExtraBodies).Distinct();
                 foreach (var b in bodies)
                     BodyCatalog.Add(b, b == "MercBody" ? new[] { Skin("ORBITAL_SKIN_HONOR_NAME"), Skin("ORBITAL_SKIN_MALICE_NAME"), Skin("SKIN_MERC_DEFAULT") }

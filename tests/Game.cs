@@ -26,6 +26,19 @@ namespace ChallengingUnlocks.Tests
 
     internal static class Game
     {
+        public static void Interact(CharacterBody who, GameObject what) =>
+            GlobalEventManager.OnInteractionsGlobal?.Invoke(who.GetComponent<Interactor>(), null, what);
+
+        public static DamageReport Kill(CharacterBody attacker, CharacterBody victim = null, bool boss = false)
+        {
+            victim = victim ?? Spawn("BeetleBody", null, TeamIndex.Monster);
+            var r = new DamageReport { attackerBody = attacker, attackerMaster = attacker ? attacker.master : null, victimBody = victim,
+                victimMaster = victim.master, victimIsBoss = boss, victimTeamIndex = victim.teamIndex, damageInfo = new DamageInfo { attacker = attacker ? attacker.gameObject : null } };
+            GlobalEventManager.onCharacterDeathGlobal?.Invoke(r);
+            GlobalEventManager.onDeathProcServer?.Invoke(r);
+            return r;
+        }
+
         public static Plugin plugin;
         public static readonly Dictionary<string, SkinDef> Skins = new Dictionary<string, SkinDef>();
         static readonly string[] ExtraBodies = { "MercBody", "CommandoBody", "VoidSurvivorBody", "FalseSonBody", "MageBody", "RailgunnerBody",
@@ -84,7 +97,7 @@ namespace ChallengingUnlocks.Tests
             mgo.AddComponent<PlayerCharacterMasterController>().networkUser = p.user;
             p.user.master = p.master;
             p.local = new LocalUser { currentNetworkUser = p.user };
-            p.local.userProfile.name = "player" + p.user.netId.Value;
+            p.local.userProfile.name = p.local.userProfile.fileName = "player" + p.user.netId.Value + "-" + Guid.NewGuid().ToString("N");
             AchievementManager.AddLocalUser(p.local);
             p.body = Spawn(bodyName, p.master);
             return p;
@@ -100,6 +113,7 @@ namespace ChallengingUnlocks.Tests
             body.bodyIndex = BodyCatalog.FindBodyIndex(bodyName);
             body.teamIndex = team;
             if (master) { body.master = master; master.body = body; master.bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName); }
+            go.AddComponent<Interactor>();
             body.Start();
             return body;
         }

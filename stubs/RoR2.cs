@@ -136,14 +136,17 @@ namespace RoR2
         public static string GetBodyName(BodyIndex i) => GetBodyPrefab(i)?.name;
         public static SkinDef[] GetBodySkins(BodyIndex i) => skins.TryGetValue(i, out var s) ? s : new SkinDef[0];
 
-        /// <summary>Host helper: catalogues a body prefab with its skins.</summary>
+        /// <summary>Host helper: catalogues a body prefab whose model carries the given skins.</summary>
         public static BodyIndex Add(string name, params SkinDef[] bodySkins)
         {
             var go = new GameObject(name);
             var body = go.AddComponent<CharacterBody>();
             body.bodyIndex = (BodyIndex)bodyPrefabs.Count;
+            var model = new GameObject(name.Replace("Body", "") + "Model");
+            model.transform.SetParent(go.transform);
+            model.AddComponent<ModelSkinController>().skins = bodySkins;
+            go.AddComponent<ModelLocator>().modelTransform = model.transform;
             bodyPrefabs.Add(go);
-            skins[body.bodyIndex] = bodySkins;
             return body.bodyIndex;
         }
     }
@@ -151,7 +154,18 @@ namespace RoR2
     public static class SkinCatalog
     {
         public static int skinCount;
-        public static void Init() { skinCount = BodyCatalog.skins.Values.Sum(s => s.Length); }
+        /// <summary>Reads each body model's skin controller into the body catalog's skin lists.</summary>
+        public static void Init()
+        {
+            BodyCatalog.skins.Clear();
+            foreach (var prefab in BodyCatalog.bodyPrefabs)
+            {
+                var loc = prefab.GetComponent<ModelLocator>();
+                var controller = loc && loc.modelTransform ? loc.modelTransform.GetComponent<ModelSkinController>() : null;
+                BodyCatalog.skins[BodyCatalog.FindBodyIndex(prefab.name)] = controller ? controller.skins.ToArray() : new SkinDef[0];
+            }
+            skinCount = BodyCatalog.skins.Values.Sum(s => s.Length);
+        }
     }
 
     public class SurvivorDef : ScriptableObject

@@ -40,9 +40,15 @@ namespace ChallengingUnlocks.Tests
         }
 
         public static Plugin plugin;
+        static readonly Dictionary<string, string[]> BodySkins = new Dictionary<string, string[]>
+        {
+            { "MercBody", new[] { "ORBITAL_SKIN_HONOR_NAME", "ORBITAL_SKIN_MALICE_NAME", "SKIN_MERC_DEFAULT" } },
+            { "Bandit2Body", new[] { "BIGBADPIGEON_SKIN_NOIRBANDIT_NAME" } },
+            { "TreebotBody", new[] { "DOTFLARE_SKIN_SREX_NAME", "SKIN_TREEBOT_DEFAULT" } },
+        };
         public static readonly Dictionary<string, SkinDef> Skins = new Dictionary<string, SkinDef>();
         static readonly string[] ExtraBodies = { "MercBody", "CommandoBody", "VoidSurvivorBody", "FalseSonBody", "MageBody", "RailgunnerBody",
-            "CaptainBody", "SeekerBody", "DrifterBody", "AcolyteBody", "EngiBody", "BrotherBody", "SuperRoboBallBossBody" };
+            "CaptainBody", "SeekerBody", "DrifterBody", "AcolyteBody", "EngiBody", "BrotherBody", "SuperRoboBallBossBody", "HuntressBody", "MinerBody", "ToolbotBody" };
 
         public static SkinDef Skin(string token)
         {
@@ -65,8 +71,11 @@ namespace ChallengingUnlocks.Tests
                 plugin = manager.AddComponent<Plugin>();
                 var bodies = Plugin.NoirBodies.Values.Concat(Plugin.JudgementBodies.Values).Concat(Plugin.VoidRunBodies.Values).Concat(ExtraBodies).Distinct();
                 foreach (var b in bodies)
-                    BodyCatalog.Add(b, b == "MercBody" ? new[] { Skin("ORBITAL_SKIN_HONOR_NAME"), Skin("ORBITAL_SKIN_MALICE_NAME"), Skin("SKIN_MERC_DEFAULT") }
-                        : b == "Bandit2Body" ? new[] { Skin("BIGBADPIGEON_SKIN_NOIRBANDIT_NAME") } : new SkinDef[0]);
+                    BodyCatalog.Add(b, BodySkins.TryGetValue(b, out var tokens) ? tokens.Select(Skin).ToArray() : new SkinDef[0]);
+                // A survivor's display prefab carries its own skin controller.
+                var display = new GameObject("TreebotDisplay");
+                display.AddComponent<ModelSkinController>().skins = new[] { Skin("DOTFLARE_SKIN_SREX_NAME"), Skin("SKIN_TREEBOT_DISPLAY") };
+                SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab("TreebotBody"), displayPrefab = display });
                 ContentManager.LoadContent();
                 AchievementManager.CollectAchievementDefs(typeof(Plugin).Assembly);
                 SkinCatalog.Init();

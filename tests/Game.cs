@@ -6,6 +6,7 @@ using System.Linq;
 using ChallengingUnlocks;
 using RoR2;
 using RoR2.ContentManagement;
+using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
@@ -50,6 +51,28 @@ namespace ChallengingUnlocks.Tests
         static readonly string[] ExtraBodies = { "MercBody", "CommandoBody", "VoidSurvivorBody", "FalseSonBody", "MageBody", "RailgunnerBody",
             "CaptainBody", "SeekerBody", "DrifterBody", "AcolyteBody", "EngiBody", "BrotherBody", "SuperRoboBallBossBody", "HuntressBody", "MinerBody", "ToolbotBody" };
 
+        public static readonly Dictionary<string, SkillDef> SkillDefs = new Dictionary<string, SkillDef>();
+        /// <summary>Family name, then its body, then its skills' name tokens.</summary>
+        static readonly Dictionary<string, string[]> SkillSlots = new Dictionary<string, string[]>
+        {
+            { "CommandoPrimary", new[] { "CommandoBody", "COMMANDO_PRIMARY_NAME", "COMMANDO_SKILLSMAS_HEAVYBULLETS_NAME", "COMMANDO_SKILLSMAS_TRUEFMJ_NAME", "COMMANDO_SKILLSMAS_RAPIDFIREWITHRELOAD_NAME" } },
+            { "CommandoUtility", new[] { "CommandoBody", "COMMANDO_UTILITY_NAME", "COMMANDO_SKILLSMAS_JETUP_NAME" } },
+            { "HuntressPrimary", new[] { "HuntressBody", "HUNTRESS_PRIMARY_NAME", "HUNTRESS_SKILLSMAS_MANUALAIM_NAME", "HUNTRESS_SKILLSMAS_TRACKERGLAIVE_NAME" } },
+            { "MagePrimary", new[] { "MageBody", "MAGE_PRIMARY_NAME", "MAGE_SKILLSMAS_PRIMARY_WATER_NAME" } },
+            { "MageUtility", new[] { "MageBody", "MAGE_UTILITY_WALL_NAME", "MAGE_SKILLSMAS_UTILITY_WATER_NAME", "MAGE_UTILITY_ICE_NAME" } },
+            { "MageSpecial", new[] { "MageBody", "MAGE_SPECIAL_NAME", "MAGE_SKILLSMAS_SPECIAL_WATER_NAME" } },
+            { "TreebotUtility", new[] { "TreebotBody", "TREEBOT_UTILITY_NAME", "TREEBOT_SKILLSMAS_WALKINGHEALER_NAME" } },
+            { "CaptainUtility", new[] { "CaptainBody", "CAPTAIN_UTILITY_NAME", "CAPTAIN_SKILLSMAS_LENDMICROBOTS_NAME" } },
+        };
+
+        public static SkillDef Skill(string token)
+        {
+            var d = ScriptableObject.CreateInstance<SkillDef>();
+            d.skillName = d.skillNameToken = token;
+            d.icon = Sprite.Create(new Texture2D(2, 2, TextureFormat.RGBA32, false), new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f));
+            return SkillDefs[token] = d;
+        }
+
         public static SkinDef Skin(string token)
         {
             var s = ScriptableObject.CreateInstance<SkinDef>();
@@ -76,6 +99,20 @@ namespace ChallengingUnlocks.Tests
                 var display = new GameObject("TreebotDisplay");
                 display.AddComponent<ModelSkinController>().skins = new[] { Skin("DOTFLARE_SKIN_SREX_NAME"), Skin("SKIN_TREEBOT_DISPLAY") };
                 SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab("TreebotBody"), displayPrefab = display });
+                // A skill mod is installed, and its skills sit in the bodies' families.
+                BepInEx.Bootstrap.Chainloader.PluginInfos[SkillLocks.Skillsmas] = new BepInEx.PluginInfo();
+                var families = new List<SkillFamily>();
+                foreach (var slot in SkillSlots)
+                {
+                    var family = ScriptableObject.CreateInstance<SkillFamily>();
+                    family.name = slot.Key;
+                    family.variants = slot.Value.Skip(1).Select(t => new SkillFamily.Variant { skillDef = Skill(t) }).ToArray();
+                    BodyCatalog.FindBodyPrefab(slot.Value[0]).AddComponent<GenericSkill>().skillFamily = family;
+                    families.Add(family);
+                }
+                ContentManager.skillFamilies = families.ToArray();
+                SkillCatalog.SetSkillFamilies(ContentManager.skillFamilies);
+                SkillCatalog.SetSkillDefs(SkillDefs.Values.ToArray());
                 ContentManager.LoadContent();
                 AchievementManager.CollectAchievementDefs(typeof(Plugin).Assembly);
                 SkinCatalog.Init();

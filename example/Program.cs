@@ -28,7 +28,7 @@ Console.WriteLine($"EnemiesReturns Anointed skins after Awake: {EnemiesReturns.E
 
 // The game's load.
 ContentManager.LoadContent();
-AchievementManager.CollectAchievementDefs(typeof(Plugin).Assembly);
+AchievementManager.CollectAchievementDefs(typeof(Plugin).Assembly, typeof(RoR2.Achievements.BaseAchievement).Assembly);
 SkinCatalog.Init();
 RoR2Application.onLoad?.Invoke();
 

@@ -313,3 +313,10 @@ namespace RoR2.Achievements
         }
     }
 }
+
+namespace RoR2.Achievements
+{
+    /// <summary>One of the game's own achievements: beating the main ending unlocks Captain.</summary>
+    [RegisterAchievement("CompleteMainEnding", "Characters.Captain", null, 10u)]
+    public class CompleteMainEndingAchievement : BaseAchievement { }
+}

@@ -93,7 +93,7 @@ namespace ChallengingUnlocks.Tests
         {
             var rex = BodyCatalog.GetBodySkins(BodyCatalog.FindBodyIndex("TreebotBody")).Select(s => s.nameToken);
             Assert.Equal(new[] { "SKIN_TREEBOT_DEFAULT" }, rex);
-            var display = SurvivorCatalog.survivorDefs[0].displayPrefab.GetComponent<ModelSkinController>();
+            var display = SurvivorCatalog.survivorDefs.First(d => d.displayPrefab).displayPrefab.GetComponent<ModelSkinController>();
             display.skins = new[] { Game.Skin("DOTFLARE_SKIN_PCAP_NAME"), Game.Skin("SKIN_TREEBOT_DISPLAY") };
             DotflareDisable.Recheck();
             Assert.Equal(new[] { "SKIN_TREEBOT_DISPLAY" }, display.skins.Select(s => s.nameToken));

@@ -49,7 +49,7 @@ namespace ChallengingUnlocks.Tests
         };
         public static readonly Dictionary<string, SkinDef> Skins = new Dictionary<string, SkinDef>();
         static readonly string[] ExtraBodies = { "MercBody", "CommandoBody", "VoidSurvivorBody", "FalseSonBody", "MageBody", "RailgunnerBody",
-            "CaptainBody", "SeekerBody", "DrifterBody", "AcolyteBody", "EngiBody", "BrotherBody", "SuperRoboBallBossBody", "HuntressBody", "MinerBody", "ToolbotBody" };
+            "CaptainBody", "SeekerBody", "DrifterBody", "AcolyteBody", "EngiBody", "BrotherBody", "SuperRoboBallBossBody", "HuntressBody", "MinerBody", "ToolbotBody", "Executioner2Body", "RocketSurvivorBody" };
 
         public static readonly Dictionary<string, SkillDef> SkillDefs = new Dictionary<string, SkillDef>();
         /// <summary>Family name, then its body, then its skills' name tokens.</summary>
@@ -95,6 +95,10 @@ namespace ChallengingUnlocks.Tests
                 var bodies = Plugin.NoirBodies.Values.Concat(Plugin.JudgementBodies.Values).Concat(Plugin.VoidRunBodies.Values).Concat(ExtraBodies).Distinct();
                 foreach (var b in bodies)
                     BodyCatalog.Add(b, BodySkins.TryGetValue(b, out var tokens) ? tokens.Select(Skin).ToArray() : new SkinDef[0]);
+                // Captain is unlocked by one of the game's achievements; Rocket by another mod's unlock.
+                SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab("CaptainBody"), unlockableDef = new UnlockableDef { cachedName = "Characters.Captain" } });
+                SurvivorCatalog.survivorDefs.Add(new SurvivorDef { bodyPrefab = BodyCatalog.FindBodyPrefab("RocketSurvivorBody"), unlockableDef = new UnlockableDef { cachedName = "Characters.Rocket" } });
+                BuffCatalog.Register(new BuffDef { name = "BuffFear" });
                 // A survivor's display prefab carries its own skin controller.
                 var display = new GameObject("TreebotDisplay");
                 display.AddComponent<ModelSkinController>().skins = new[] { Skin("DOTFLARE_SKIN_SREX_NAME"), Skin("SKIN_TREEBOT_DISPLAY") };
@@ -114,7 +118,7 @@ namespace ChallengingUnlocks.Tests
                 SkillCatalog.SetSkillFamilies(ContentManager.skillFamilies);
                 SkillCatalog.SetSkillDefs(SkillDefs.Values.ToArray());
                 ContentManager.LoadContent();
-                AchievementManager.CollectAchievementDefs(typeof(Plugin).Assembly);
+                AchievementManager.CollectAchievementDefs(typeof(Plugin).Assembly, typeof(RoR2.Achievements.BaseAchievement).Assembly);
                 SkinCatalog.Init();
                 RoR2Application.onLoad?.Invoke();
             }

@@ -36,6 +36,7 @@ namespace ChallengingUnlocks
             Bodies["EvrotorFenrisRailKinetic"] = "RailgunnerBody";
             Bodies["EvrotorSummerRailgunner"] = "RailgunnerBody";
             Bodies["EvrotorSolusRailgunnerPurge"] = "RailgunnerBody";
+            Bodies["EvrotorTechAcolytePurge"] = "AcolyteBody";
             Bodies["EvrotorSummerVoidFiend"] = "VoidSurvivorBody";
             Bodies["EvrotorFreereinSeeker"] = "SeekerBody";
             Bodies["EvrotorAdornedFalseSon"] = "FalseSonBody";

@@ -26,7 +26,8 @@ namespace ChallengingUnlocks
 
 			private void OnFalseSonDefeated()
 			{
-				base.Grant();
+				// SafeGrant keeps every player's tracker on, so the body is checked here too.
+				if (Util2.PlaysAs(base.networkUser, "AcolyteBody")) base.Grant();
 			}
 		}
 
@@ -38,8 +39,8 @@ namespace ChallengingUnlocks
 		protected override void OnBodyRequirementMet()
 		{
 			base.OnBodyRequirementMet();
-			// Server tracking is on only while the player uses AcolyteBody, so the boss-death
-			// grant applies to that character alone.
+			// Server tracking is asked for only while the player uses AcolyteBody; the server
+			// side checks the body as well.
 			base.SetServerTracked(true);
 		}
 

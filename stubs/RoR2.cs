@@ -316,6 +316,8 @@ namespace RoR2
         public int revivals;
         /// <summary>Seed of Life / Dio revive: the game revives the body here.</summary>
         public void RespawnExtraLifeHealAndRevive() { revivals++; }
+        /// <summary>An ally's Seed of Life brings the master back without its own extra life.</summary>
+        public void Revive() { revivals++; }
     }
 
     public class CharacterMotor : MonoBehaviour { public bool isGrounded = true; }
@@ -530,13 +532,13 @@ namespace RoR2
         {
             public float age;
             public float delayDuration = 1f;
-            public CharacterMaster master;
             public void FixedUpdate()
             {
                 age += Time.fixedDeltaTime;
                 if (age >= delayDuration)
                 {
-                    if (master) master.RespawnExtraLifeHealAndRevive();
+                    var master = GetComponent<CharacterMaster>();
+                    if (master) master.Revive();
                     Destroy(this);
                 }
             }

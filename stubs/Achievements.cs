@@ -99,6 +99,7 @@ namespace RoR2
         public static void Reset()
         {
             foreach (var m in userManagers.Values) m.UninstallAll();
+            foreach (var t in ServerAchievementTracker.instances.ToList()) t.OnDestroy();
             userManagers.Clear();
             LocalUserManager.localUsersList.Clear();
             grants.Clear();
@@ -169,6 +170,10 @@ namespace RoR2
     public class ServerAchievementTracker : NetworkBehaviour
     {
         public NetworkUser networkUser => GetComponent<NetworkUser>();
+        internal static readonly List<ServerAchievementTracker> instances = new List<ServerAchievementTracker>();
+        public void Awake() { instances.Add(this); }
+        /// <summary>The player left: every server achievement it tracked is uninstalled.</summary>
+        public void OnDestroy() { foreach (var s in tracked.Values.ToList()) s.OnUninstall(); tracked.Clear(); instances.Remove(this); }
         internal readonly Dictionary<int, bool> requests = new Dictionary<int, bool>();
         internal readonly Dictionary<int, BaseServerAchievement> tracked = new Dictionary<int, BaseServerAchievement>();
 

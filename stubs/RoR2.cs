@@ -88,7 +88,7 @@ namespace RoR2
     {
         public static class Buffs
         {
-            public static BuffDef AffixBlue = Make("AffixBlue"), OnFire = Make("OnFire"), Poisoned = Make("Poisoned"), Blight = Make("Blight"), Cloak = Make("Cloak");
+            public static BuffDef AffixBlue = Make("AffixBlue"), OnFire = Make("OnFire"), Poisoned = Make("Poisoned"), Blight = Make("Blight"), Cloak = Make("Cloak"), SureProc = Make("SureProc");
         }
         internal static BuffDef Make(string name) { var b = new BuffDef { name = name }; BuffCatalog.Register(b); return b; }
     }
@@ -424,7 +424,8 @@ namespace RoR2
         public void OnBuffFirstStackGained(BuffDef buffDef) { UpdateAllTemporaryVisualEffects(); }
         public void OnBuffFinalStackLost(BuffDef buffDef) { UpdateAllTemporaryVisualEffects(); }
         public int visualUpdates;
-        public void UpdateAllTemporaryVisualEffects() { visualUpdates++; }
+        public bool sureProcEffect;
+        public void UpdateAllTemporaryVisualEffects() { visualUpdates++; sureProcEffect = HasBuff(RoR2Content.Buffs.SureProc); }
         public void Start() { instancesList.Add(this); onBodyStartGlobal?.Invoke(this); }
         public string GetDisplayName() => Language.GetString(baseNameToken);
     }

@@ -117,6 +117,7 @@ namespace ChallengingUnlocks.Tests
                 ContentManager.skillFamilies = families.ToArray();
                 SkillCatalog.SetSkillFamilies(ContentManager.skillFamilies);
                 SkillCatalog.SetSkillDefs(SkillDefs.Values.ToArray());
+                UnityEngine.AddressableAssets.Addressables.Assets["RoR2/Base/Merc/MercExposeConsumeEffect.prefab"] = new GameObject("MercExposeConsumeEffect");
                 ContentManager.LoadContent();
                 AchievementManager.CollectAchievementDefs(typeof(Plugin).Assembly, typeof(RoR2.Achievements.BaseAchievement).Assembly);
                 SkinCatalog.Init();

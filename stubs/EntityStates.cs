@@ -10,7 +10,7 @@ namespace EntityStates
     public class EntityState
     {
         public EntityStateMachine outer;
-        public float fixedAge;
+        public float fixedAge { get; set; }
         public GameObject gameObject => outer ? outer.gameObject : null;
         public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
         public bool isAuthority = true;

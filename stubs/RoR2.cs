@@ -526,7 +526,8 @@ namespace RoR2
     {
         public CharacterBody characterBody;
         public int scans;
-        public bool FireScanner() { scans++; return true; }
+        public bool ready = true;
+        public bool FireScanner() { if (ready) scans++; return ready; }
 
         /// <summary>Keeps a Seed of Life revive pending until its delay runs out.</summary>
         public class HealAndReviveLock : MonoBehaviour

@@ -61,6 +61,7 @@ namespace ChallengingUnlocks.Tests
             { "MagePrimary", new[] { "MageBody", "MAGE_PRIMARY_NAME", "MAGE_SKILLSMAS_PRIMARY_WATER_NAME" } },
             { "MageUtility", new[] { "MageBody", "MAGE_UTILITY_WALL_NAME", "MAGE_SKILLSMAS_UTILITY_WATER_NAME", "MAGE_UTILITY_ICE_NAME" } },
             { "MageSpecial", new[] { "MageBody", "MAGE_SPECIAL_NAME", "MAGE_SKILLSMAS_SPECIAL_WATER_NAME" } },
+            { "MercUtility", new[] { "MercBody", "MERC_UTILITY_NAME", "MERC_SKILLSMAS_BLADEROLL_NAME" } },
             { "TreebotUtility", new[] { "TreebotBody", "TREEBOT_UTILITY_NAME", "TREEBOT_SKILLSMAS_WALKINGHEALER_NAME" } },
             { "CaptainUtility", new[] { "CaptainBody", "CAPTAIN_UTILITY_NAME", "CAPTAIN_SKILLSMAS_LENDMICROBOTS_NAME" } },
         };

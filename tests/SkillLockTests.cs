@@ -113,5 +113,32 @@ namespace ChallengingUnlocks.Tests
             Assert.Equal(0u, removedDefault.defaultVariantIndex);
             SkillCatalog.SetSkillFamilies(RoR2.ContentManagement.ContentManager.skillFamilies);
         }
+
+        /// <summary>Dashes with Mercenary's default secondary, each the given seconds after its charge came back.</summary>
+        static void Dash(Player merc, params float[] waits)
+        {
+            var locator = merc.body.GetComponent<SkillLocator>() ?? merc.body.gameObject.AddComponent<SkillLocator>();
+            locator.secondary = locator.secondary ?? merc.body.gameObject.AddComponent<GenericSkill>();
+            locator.secondary.skillDef = locator.secondary.skillDef ?? Game.Skill("MERC_SECONDARY_NAME");
+            foreach (var wait in waits)
+            {
+                locator.secondary.stock = 1; RoR2Application.onFixedUpdate();
+                Time.time += wait;
+                locator.secondary.stock = 0; RoR2Application.onFixedUpdate();
+                Time.time += 2f;
+            }
+        }
+
+        [Fact]
+        public void TwentyDashesEachAsSoonAsReadyGrantRiptideAndALateOneRestarts()
+        {
+            var merc = Game.Join("MercBody");
+            Dash(merc, Enumerable.Repeat(0.5f, 19).ToArray());
+            Dash(merc, 1f);
+            Dash(merc, 0.5f);
+            Assert.False(merc.Has("EvrotorSkRiptide"));
+            Dash(merc, Enumerable.Repeat(0.5f, 19).ToArray());
+            Assert.True(merc.Has("EvrotorSkRiptide"));
+        }
     }
 }

@@ -155,12 +155,14 @@ namespace ChallengingUnlocks
 
     /// <summary>
     /// The revive respawns the master from its body prefab. The prefab it had before the revive is
-    /// kept, so body checks on the revived player still see the survivor who died.
+    /// kept, so body checks on the revived player still see the survivor who died. The attributes
+    /// sit on the methods, so Awake's loop over patch classes leaves it to its own call.
     /// </summary>
-    [HarmonyPatch(typeof(CharacterMaster), "RespawnExtraLifeHealAndRevive")]
     static class RevivedBodyKeep
     {
+        [HarmonyPatch(typeof(CharacterMaster), "RespawnExtraLifeHealAndRevive"), HarmonyPrefix]
         static void Prefix(CharacterMaster __instance, out GameObject __state) { __state = __instance.bodyPrefab; }
+        [HarmonyPatch(typeof(CharacterMaster), "RespawnExtraLifeHealAndRevive"), HarmonyPostfix]
         static void Postfix(CharacterMaster __instance, GameObject __state) { if (__state && __instance.bodyPrefab != __state) __instance.bodyPrefab = __state; }
     }
 

@@ -32,7 +32,7 @@ namespace ChallengingUnlocks.Tests
             // Awake ran with the add-on's setting on and ours off.
             Assert.False(EnemiesReturnsPlugin.EnableAnointedSkins.Value);
             var revive = Harmony.GetPatchInfo(AccessTools.Method(typeof(CharacterMaster), "RespawnExtraLifeHealAndRevive"));
-            Assert.Contains(revive.Prefixes, p => p.PatchMethod.DeclaringType.Name == "RevivedBodyKeep" && p.owner == Plugin.Guid);
+            Assert.Single(revive.Prefixes, p => p.PatchMethod.DeclaringType.Name == "RevivedBodyKeep" && p.owner == Plugin.Guid);
             Assert.Contains(revive.Postfixes, p => p.PatchMethod.DeclaringType.Name == "SeedSelfPatchHost");
             var healLock = Harmony.GetPatchInfo(AccessTools.Method(typeof(EquipmentSlot.HealAndReviveLock), "FixedUpdate"));
             Assert.Single(healLock.Prefixes);

@@ -79,7 +79,6 @@ namespace RoR2
             achievementDefs = sorted;
         }
 
-        public static int achievementCount => achievementDefs.Length;
         public static AchievementDef GetAchievementDef(string id) => id != null && achievementNamesToDefs.TryGetValue(id, out var d) ? d : null;
         public static AchievementDef GetAchievementDef(ServerAchievementIndex i) => i.intValue >= 0 && i.intValue < serverAchievementDefs.Length ? serverAchievementDefs[i.intValue] : null;
         public static AchievementDef GetAchievementDefFromUnlockable(string unlockableName) => achievementDefs.FirstOrDefault(d => d.unlockableRewardIdentifier == unlockableName);
@@ -133,8 +132,6 @@ namespace RoR2
         }
 
         private void OnBodyStart(CharacterBody body) { foreach (var a in installed.Values.ToList()) a.UpdateBodyRequirement(); }
-
-        public BaseAchievement GetAchievement(string id) => installed.FirstOrDefault(p => p.Key.identifier == id).Value;
 
         public void GrantAchievement(AchievementDef achievementDef)
         {
@@ -224,7 +221,6 @@ namespace RoR2.Achievements
         public LocalUser localUser => owner.localUser;
         public BodyIndex requiredBodyIndex { get; private set; } = BodyIndex.None;
         public bool meetsBodyRequirement { get; private set; }
-        public bool isUserAlive => localUser.cachedBody && localUser.cachedBody.healthComponent && localUser.cachedBody.healthComponent.alive;
         private bool installed;
 
         public virtual void OnInstall()

@@ -13,7 +13,6 @@ namespace EntityStates
         public float fixedAge { get; set; }
         public GameObject gameObject => outer ? outer.gameObject : null;
         public CharacterBody characterBody => gameObject ? gameObject.GetComponent<CharacterBody>() : null;
-        public bool isAuthority = true;
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() { fixedAge += Time.fixedDeltaTime; }

@@ -26,8 +26,6 @@ namespace UnityEngine.Networking
         public NetworkWriter() { w = new BinaryWriter(stream); }
         public void Write(NetworkInstanceId id) => w.Write(id.Value);
         public void Write(string s) { w.Write(s != null); if (s != null) w.Write(s); }
-        public void Write(int i) => w.Write(i);
-        public void Write(uint i) => w.Write(i);
         public void Write(bool b) => w.Write(b);
         public byte[] ToArray() { w.Flush(); return stream.ToArray(); }
     }
@@ -38,8 +36,6 @@ namespace UnityEngine.Networking
         public NetworkReader(byte[] data) { r = new BinaryReader(new MemoryStream(data)); }
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(r.ReadUInt32());
         public string ReadString() => r.ReadBoolean() ? r.ReadString() : null;
-        public int ReadInt32() => r.ReadInt32();
-        public uint ReadUInt32() => r.ReadUInt32();
         public bool ReadBoolean() => r.ReadBoolean();
     }
 
@@ -47,6 +43,5 @@ namespace UnityEngine.Networking
     {
         static uint next = 1;
         public NetworkInstanceId netId { get; } = new NetworkInstanceId(next++);
-        public bool hasAuthority { get; set; } = true;
     }
 }

@@ -16,7 +16,6 @@ namespace RoR2.Skills
         public string skillNameToken;
         public string skillDescriptionToken;
         public Sprite icon;
-        public int baseMaxStock = 1;
         public EntityStates.SerializableEntityStateType activationState;
         public float baseRechargeInterval;
     }
@@ -27,12 +26,9 @@ namespace RoR2.Skills
         {
             public SkillDef skillDef;
             public UnlockableDef unlockableDef;
-            public string unlockableName;
-            public ViewablesCatalog.Node viewableNode;
         }
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
-        public SkillDef defaultSkillDef => variants.Length > defaultVariantIndex ? variants[defaultVariantIndex].skillDef : null;
     }
 
     public static class SkillCatalog
@@ -40,15 +36,9 @@ namespace RoR2.Skills
         private static SkillFamily[] skillFamilies = new SkillFamily[0];
         private static SkillDef[] skillDefs = new SkillDef[0];
         public static IEnumerable<SkillDef> allSkillDefs => skillDefs;
-        public static IEnumerable<SkillFamily> allSkillFamilies => skillFamilies;
         public static void SetSkillFamilies(SkillFamily[] newSkillFamilies) { skillFamilies = newSkillFamilies.ToArray(); }
         public static void SetSkillDefs(SkillDef[] newSkillDefs) { skillDefs = newSkillDefs.ToArray(); }
     }
-}
-
-namespace RoR2
-{
-    public static class ViewablesCatalog { public class Node { public string name; public Node(string name) { this.name = name; } } }
 }
 
 namespace RoR2.Stats

@@ -27,7 +27,6 @@ namespace RoR2
     {
         public ulong mask;
         public bool HasProc(ProcType p) => (mask & (1UL << (int)p)) != 0;
-        public void AddProc(ProcType p) { mask |= 1UL << (int)p; }
     }
     public enum SceneType { Invalid = -1, Menu, Stage, Cutscene, Intermission }
     public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard }
@@ -69,7 +68,7 @@ namespace RoR2
         public BuffIndex buffIndex = BuffIndex.None;
         public Sprite iconSprite;
         public Color buffColor;
-        public bool canStack, isDebuff, isHidden;
+        public bool canStack, isDebuff;
     }
 
     public static class BuffCatalog
@@ -113,7 +112,6 @@ namespace RoR2
         public string nameToken;
         public Sprite icon;
         public UnlockableDef unlockableDef;
-        public GameObject rootObject;
     }
 
     public class ModelSkinController : MonoBehaviour { public SkinDef[] skins = new SkinDef[0]; public int currentSkinIndex = -1; }
@@ -153,7 +151,6 @@ namespace RoR2
 
     public static class SkinCatalog
     {
-        public static int skinCount;
         /// <summary>Reads each body model's skin controller into the body catalog's skin lists.</summary>
         public static void Init()
         {
@@ -164,7 +161,6 @@ namespace RoR2
                 var controller = loc && loc.modelTransform ? loc.modelTransform.GetComponent<ModelSkinController>() : null;
                 BodyCatalog.skins[BodyCatalog.FindBodyIndex(prefab.name)] = controller ? controller.skins.ToArray() : new SkinDef[0];
             }
-            skinCount = BodyCatalog.skins.Values.Sum(s => s.Length);
         }
     }
 
@@ -200,16 +196,13 @@ namespace RoR2
     {
         public static Action onLoad;
         public static Action onFixedUpdate;
-        public static Action onUpdate;
     }
 
     public class NetworkUser : NetworkBehaviour
     {
-        public static readonly List<NetworkUser> readOnlyInstancesList = new List<NetworkUser>();
         public CharacterMaster master;
         public LocalUser localUser;
         public BodyIndex bodyIndexPreference = BodyIndex.None;
-        public string userName = "";
         public CharacterBody GetCurrentBody() => master ? master.GetBody() : null;
     }
 
@@ -218,14 +211,12 @@ namespace RoR2
         public NetworkUser currentNetworkUser;
         public UserProfile userProfile = new UserProfile();
         public CharacterBody cachedBody => currentNetworkUser ? currentNetworkUser.GetCurrentBody() : null;
-        public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
     }
 
     public static class LocalUserManager
     {
         public static readonly List<LocalUser> localUsersList = new List<LocalUser>();
         public static IReadOnlyList<LocalUser> readOnlyLocalUsersList => localUsersList;
-        public static LocalUser GetFirstLocalUser() => localUsersList.FirstOrDefault();
     }
 
     public class UserProfile
@@ -249,8 +240,6 @@ namespace RoR2
         public readonly List<EquipmentState> equipmentSlots = new List<EquipmentState>();
         public uint GetEquipmentSlotCount() => (uint)equipmentSlots.Count;
         public EquipmentState GetEquipment(uint slot) => slot < equipmentSlots.Count ? equipmentSlots[(int)slot] : new EquipmentState(EquipmentIndex.None);
-        public readonly Dictionary<ItemIndex, int> items = new Dictionary<ItemIndex, int>();
-        public int GetItemCount(ItemIndex i) => items.TryGetValue(i, out var c) ? c : 0;
         public EquipmentIndex currentEquipmentIndex = EquipmentIndex.None;
     }
 
@@ -307,17 +296,14 @@ namespace RoR2
         public TeamIndex teamIndex = TeamIndex.Player;
         public CharacterBody body;
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
-        public Inventory inventory;
         public MinionOwnership minionOwnership;
         public bool hasBody => body;
         public CharacterBody GetBody() => body;
-        public GameObject GetBodyObject() => body ? body.gameObject : null;
-        public void Awake() { minionOwnership = gameObject.GetComponent<MinionOwnership>() ?? gameObject.AddComponent<MinionOwnership>(); inventory = gameObject.GetComponent<Inventory>() ?? gameObject.AddComponent<Inventory>(); instancesList.Add(this); }
-        public int revivals;
+        public void Awake() { minionOwnership = gameObject.GetComponent<MinionOwnership>() ?? gameObject.AddComponent<MinionOwnership>(); instancesList.Add(this); }
         /// <summary>Seed of Life / Dio revive: the game revives the body here.</summary>
-        public void RespawnExtraLifeHealAndRevive() { revivals++; }
+        public void RespawnExtraLifeHealAndRevive() { }
         /// <summary>An ally's Seed of Life brings the master back without its own extra life.</summary>
-        public void Revive() { revivals++; }
+        public void Revive() { }
     }
 
     public class CharacterMotor : MonoBehaviour { public bool isGrounded = true; }
@@ -342,8 +328,7 @@ namespace RoR2
             if ((damageInfo.damageType.damageType & DamageType.Freeze2s) != 0) frozen = true;
             if (health <= 0f) alive = false;
         }
-        public int parries;
-        public void ProcParry(DamageInfo damageInfo) { parries++; }
+        public void ProcParry(DamageInfo damageInfo) { }
     }
 
     public class DamageInfo
@@ -351,8 +336,6 @@ namespace RoR2
         public float damage;
         public GameObject attacker;
         public GameObject inflictor;
-        public Vector3 position;
-        public bool crit;
         public DamageTypeCombo damageType;
         public ProcChainMask procChainMask;
     }
@@ -363,16 +346,13 @@ namespace RoR2
         public CharacterBody attackerBody, victimBody;
         public CharacterMaster attackerMaster, victimMaster;
         public TeamIndex attackerTeamIndex = TeamIndex.Player, victimTeamIndex = TeamIndex.Monster;
-        public bool victimIsBoss, victimIsElite, victimIsChampion;
+        public bool victimIsBoss;
         public float damageDealt;
-        public BodyIndex victimBodyIndex => victimBody ? victimBody.bodyIndex : BodyIndex.None;
-        public BodyIndex attackerBodyIndex => attackerBody ? attackerBody.bodyIndex : BodyIndex.None;
     }
 
     public class SkillLocator : MonoBehaviour
     {
-        public GenericSkill primary, secondary, utility, special;
-        public GenericSkill[] allSkills => new[] { primary, secondary, utility, special }.Where(s => s != null).ToArray();
+        public GenericSkill secondary;
     }
 
     public class GenericSkill : MonoBehaviour
@@ -400,22 +380,18 @@ namespace RoR2
         public BodyIndex bodyIndex = BodyIndex.None;
         public CharacterMaster master;
         public TeamIndex teamIndex = TeamIndex.Player;
-        public string baseNameToken;
         public Texture portraitIcon;
-        public bool isBoss, isChampion, isElite;
+        public bool isBoss, isElite;
         public float radius = 1f, damage = 12f;
         public float maxHealth => healthComponent ? healthComponent.fullHealth : 0f;
         public bool hasCloakBuff => HasBuff(RoR2Content.Buffs.Cloak);
         public TeamComponent teamComponent => gameObject.GetComponent<TeamComponent>();
         public InputBankTest inputBank => gameObject.GetComponent<InputBankTest>();
         public Vector3 corePosition;
-        public Vector3 footPosition => corePosition;
         public readonly List<BuffIndex> activeBuffs = new List<BuffIndex>();
         public SkillLocator skillLocator => gameObject.GetComponent<SkillLocator>();
         public HealthComponent healthComponent => gameObject.GetComponent<HealthComponent>();
         public CharacterMotor characterMotor => gameObject.GetComponent<CharacterMotor>();
-        public Inventory inventory => master ? master.inventory : null;
-        public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public bool HasBuff(BuffIndex b) => activeBuffs.Contains(b);
         public bool HasBuff(BuffDef b) => b && HasBuff(b.buffIndex);
         public int GetBuffCount(BuffDef b) => b ? activeBuffs.Count(x => x == b.buffIndex) : 0;
@@ -423,11 +399,9 @@ namespace RoR2
         public void RemoveBuff(BuffDef b) { activeBuffs.Remove(b.buffIndex); if (!HasBuff(b)) OnBuffFinalStackLost(b); }
         public void OnBuffFirstStackGained(BuffDef buffDef) { UpdateAllTemporaryVisualEffects(); }
         public void OnBuffFinalStackLost(BuffDef buffDef) { UpdateAllTemporaryVisualEffects(); }
-        public int visualUpdates;
         public bool sureProcEffect;
-        public void UpdateAllTemporaryVisualEffects() { visualUpdates++; sureProcEffect = HasBuff(RoR2Content.Buffs.SureProc); }
+        public void UpdateAllTemporaryVisualEffects() { sureProcEffect = HasBuff(RoR2Content.Buffs.SureProc); }
         public void Start() { instancesList.Add(this); onBodyStartGlobal?.Invoke(this); }
-        public string GetDisplayName() => Language.GetString(baseNameToken);
     }
 
     public class CharacterModel : MonoBehaviour
@@ -435,9 +409,8 @@ namespace RoR2
         public struct RendererInfo { public Renderer renderer; public Material defaultMaterial; }
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
         public CharacterBody body;
-        public int overlayUpdates;
-        public void UpdateOverlays() { overlayUpdates++; }
-        public void UpdateOverlayStates() { overlayUpdates++; }
+        public void UpdateOverlays() { }
+        public void UpdateOverlayStates() { }
     }
 
     public interface IInteractable { }
@@ -466,24 +439,19 @@ namespace RoR2
     {
         public static Run instance;
         public static Action<Run> onRunStartGlobal;
-        public static Action<Run> onRunDestroyGlobal;
         public static Action<Run, GameEndingDef> onServerGameOver;
         public static Action<Run, GameEndingDef> onClientGameOver;
         public int karma;
         public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
-        public int stageClearCount;
-        public float time;
-        public float GetRunStopwatch() => time;
     }
 
-    public class GameEndingDef : ScriptableObject { public bool isWin; public string cachedName; }
+    public class GameEndingDef : ScriptableObject { public string cachedName; }
 
     public class SceneDef : ScriptableObject
     {
         public string cachedName;
         public string baseSceneName => cachedName;
         public SceneType sceneType = SceneType.Stage;
-        public bool isFinalStage;
         public int stageOrder;
     }
 
@@ -496,15 +464,12 @@ namespace RoR2
             int i = sceneDefs.FindIndex(d => d.cachedName == sceneName);
             return i < 0 ? SceneIndex.Invalid : (SceneIndex)i;
         }
-        public static Action<SceneDef> onMostRecentSceneDefChanged;
-        public static SceneDef GetSceneDefForCurrentScene() => mostRecentSceneDef;
     }
 
     public class Stage : MonoBehaviour
     {
         public static Stage instance;
         public static Action<Stage> onServerStageBegin;
-        public static Action<Stage> onStageStartGlobal;
         public SceneDef sceneDef;
     }
 
@@ -513,7 +478,6 @@ namespace RoR2
         public static TeleporterInteraction instance;
         public static Action<TeleporterInteraction> onTeleporterBeginChargingGlobal;
         public static Action<TeleporterInteraction> onTeleporterChargedGlobal;
-        public static Action<TeleporterInteraction> onTeleporterFinishGlobal;
     }
 
     public class PortalStatueBehavior : MonoBehaviour { }
@@ -525,9 +489,8 @@ namespace RoR2
     public class EquipmentSlot : MonoBehaviour
     {
         public CharacterBody characterBody;
-        public int scans;
         public bool ready = true;
-        public bool FireScanner() { if (ready) scans++; return ready; }
+        public bool FireScanner() => ready;
 
         /// <summary>Keeps a Seed of Life revive pending until its delay runs out.</summary>
         public class HealAndReviveLock : MonoBehaviour
@@ -557,21 +520,18 @@ namespace RoR2
     public class ScrapperController : MonoBehaviour
     {
         public Interactor interactor;
-        public int scrapped;
-        public void BeginScrapping(UniquePickup uniquePickup) { scrapped++; }
+        public void BeginScrapping(UniquePickup uniquePickup) { }
     }
 
     public class MealPrepController : MonoBehaviour
     {
         public Interactor interactor;
-        public int cooked;
-        public void BeginCookingServer(Interactor activator) { interactor = activator; cooked++; }
+        public void BeginCookingServer(Interactor activator) { interactor = activator; }
     }
 
     public class CharacterSelectController : MonoBehaviour
     {
-        public bool awoken;
-        public void Awake() { awoken = true; }
+        public void Awake() { }
     }
 
     public class AchievementDef

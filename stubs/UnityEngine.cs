@@ -12,7 +12,6 @@ namespace UnityEngine
         public virtual string name { get; set; } = "";
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
         public static void Destroy(Object o) { if (!ReferenceEquals(o, null)) o.destroyed = true; }
-        public static T Instantiate<T>(T original) where T : Object => original;
         public override string ToString() => name;
         private static int nextId;
         private readonly int instanceId = ++nextId;
@@ -29,9 +28,8 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         public GameObject() : this("GameObject") { }
         public GameObject(string name) { this.name = name; var t = new Transform(); Attach(t); }
-        public bool activeSelf { get; private set; } = true;
+        public bool activeSelf { get; } = true;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => activeSelf = value;
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
         void Attach(Component c) { c.gameObject = this; components.Add(c); }
@@ -77,9 +75,6 @@ namespace UnityEngine
         public Transform parent => parentTransform;
         public void SetParent(Transform p) { parentTransform?.children.Remove(this); parentTransform = p; p?.children.Add(this); }
         public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
-        public Vector3 position { get; set; }
         public Vector3 forward { get; set; } = new Vector3(0, 0, 1);
     }
 
@@ -111,7 +106,6 @@ namespace UnityEngine
         public static float unscaledTime { get; set; }
         public static float fixedTime { get; set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float deltaTime { get; set; } = 0.02f;
     }
 
     public class Texture : Object { public int width { get; internal set; } public int height { get; internal set; } public TextureWrapMode wrapMode { get; set; } }
@@ -157,15 +151,10 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<int, Texture> textures = new Dictionary<int, Texture>();
-        readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
         public Shader shader { get; set; }
-        public Material() { }
-        public Material(Material source) { shader = source.shader; name = source.name; foreach (var kv in source.textures) textures[kv.Key] = kv.Value; foreach (var kv in source.colors) colors[kv.Key] = kv.Value; }
         public bool HasProperty(int id) => true;
         public Texture GetTexture(int id) => textures.TryGetValue(id, out var t) ? t : null;
         public void SetTexture(int id, Texture t) => textures[id] = t;
-        public Color GetColor(int id) => colors.TryGetValue(id, out var c) ? c : new Color(1, 1, 1, 1);
-        public void SetColor(int id, Color c) => colors[id] = c;
     }
 
     public class Mesh : Object { public object[] bindposes { get; set; } = new object[0]; }
@@ -174,7 +163,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
-        public Material[] sharedMaterials { get; set; } = new Material[0];
     }
     public class SkinnedMeshRenderer : Renderer
     {

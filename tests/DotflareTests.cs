@@ -9,19 +9,6 @@ namespace ChallengingUnlocks.Tests
     {
         public DotflareTests() { Game.Start(); }
 
-        static void End(string ending, int karma)
-        {
-            Run.instance.karma = karma;
-            Run.onServerGameOver?.Invoke(Run.instance, new GameEndingDef { cachedName = ending });
-        }
-
-        static void EnterStage(string scene, int order = 1)
-        {
-            var stage = new GameObject("Stage").AddComponent<Stage>();
-            SceneCatalog.mostRecentSceneDef = stage.sceneDef = new SceneDef { cachedName = scene, stageOrder = order };
-            Stage.onServerStageBegin?.Invoke(stage);
-        }
-
         [Fact]
         public void EachDotflareChallengeGrantsItsSurvivor()
         {
@@ -43,12 +30,10 @@ namespace ChallengingUnlocks.Tests
             var commando = Game.Join("CommandoBody");
             for (int i = 0; i < 100; i++) Game.Interact(commando.body, new GameObject("Chest1").AddComponent<ChestBehavior>().gameObject);
             var miner = Game.Join("MinerBody");
-            EnterStage("skymeadow", order: 5);
-            var gold = new GameObject("GoldChest");
-            gold.AddComponent<PurchaseInteraction>();
-            Game.Interact(miner.body, gold);
+            Game.EnterStage("skymeadow", order: 5);
+            Game.OpenChest(miner, "GoldChest");
             var merc = Game.Join("MercBody");
-            EnterStage("goolake");
+            Game.EnterStage("goolake");
             foreach (var elder in new[] { "LemurianBruiserMasterFire", "LemurianBruiserMasterIce" })
             {
                 var master = new GameObject(elder).AddComponent<CharacterMaster>();
@@ -58,7 +43,7 @@ namespace ChallengingUnlocks.Tests
             Game.Kill(fiend.body, Game.Spawn("SuperRoboBallBossBody", null, TeamIndex.Monster));
             huntress.body.healthComponent.fullHealth = 1000f;
             for (int i = 0; i < 25; i++) RoR2Application.onFixedUpdate();
-            End("MainEnding", karma: 8);
+            Game.End("MainEnding", karma: 8);
 
             Assert.True(huntress.Has("EvrotorDfSherwood"));
             Assert.True(huntress.Has("EvrotorDfLovestruck"));
@@ -78,12 +63,12 @@ namespace ChallengingUnlocks.Tests
         {
             var mult = Game.Join("ToolbotBody");
             var merc = Game.Join("MercBody");
-            End("MainEnding", karma: 7);
+            Game.End("MainEnding", karma: 7);
             Assert.False(mult.Has("EvrotorDfGrad"));
-            End("UltimaEnding", karma: 0);
+            Game.End("UltimaEnding", karma: 0);
             Assert.True(merc.Has("EvrotorDfShugoki"));
             Assert.DoesNotContain(AchievementManager.grants, g => g.StartsWith(mult.profile.name));
-            End("MainEnding", karma: 8);
+            Game.End("MainEnding", karma: 8);
             Assert.True(mult.Has("EvrotorDfGrad"));
             Assert.False(merc.Has("EvrotorDfGrad"));
         }

@@ -17,13 +17,6 @@ namespace ChallengingUnlocks.Tests
             return boss;
         }
 
-        static void OpenChest(Player p, string name)
-        {
-            var chest = new GameObject(name);
-            chest.AddComponent<PurchaseInteraction>();
-            Game.Interact(p.body, chest);
-        }
-
         [Fact]
         public void FenrisKillsGrantTheirAchievements()
         {
@@ -68,11 +61,11 @@ namespace ChallengingUnlocks.Tests
             var rail = Game.Join("RailgunnerBody");
             var fiend = Game.Join("VoidSurvivorBody");
             var commando = Game.Join("CommandoBody");
-            OpenChest(rail, "Chest1");
+            Game.OpenChest(rail, "Chest1");
             Assert.False(rail.Has("EvrotorSummerRailgunner"));
-            OpenChest(rail, "GoldChest");
-            OpenChest(fiend, "GoldChest(Clone)");
-            OpenChest(commando, "GoldChest");
+            Game.OpenChest(rail, "GoldChest");
+            Game.OpenChest(fiend, "GoldChest(Clone)");
+            Game.OpenChest(commando, "GoldChest");
             Assert.True(rail.Has("EvrotorSummerRailgunner"));
             Assert.True(fiend.Has("EvrotorSummerVoidFiend"));
             Assert.DoesNotContain(AchievementManager.grants, g => g.StartsWith(commando.profile.name));

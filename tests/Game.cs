@@ -30,6 +30,31 @@ namespace ChallengingUnlocks.Tests
         public static void Interact(CharacterBody who, GameObject what) =>
             GlobalEventManager.OnInteractionsGlobal?.Invoke(who.GetComponent<Interactor>(), null, what);
 
+        public static void OpenChest(Player p, string name)
+        {
+            var chest = new GameObject(name);
+            chest.AddComponent<PurchaseInteraction>();
+            Interact(p.body, chest);
+        }
+
+        /// <summary>The run ends with the given ending, seen by the server and the client.</summary>
+        public static void End(string ending, int karma = 0)
+        {
+            Run.instance.karma = karma;
+            var def = new GameEndingDef { cachedName = ending };
+            Run.onServerGameOver?.Invoke(Run.instance, def);
+            Run.onClientGameOver?.Invoke(Run.instance, def);
+        }
+
+        public static void EnterStage(string scene, int order = 1)
+        {
+            var stage = new GameObject("Stage").AddComponent<Stage>();
+            SceneCatalog.mostRecentSceneDef = stage.sceneDef = new SceneDef { cachedName = scene, stageOrder = order };
+            Stage.onServerStageBegin?.Invoke(stage);
+        }
+
+        static Sprite Icon() => Sprite.Create(new Texture2D(2, 2, TextureFormat.RGBA32, false), new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f));
+
         public static DamageReport Kill(CharacterBody attacker, CharacterBody victim = null, bool boss = false)
         {
             victim = victim ?? Spawn("BeetleBody", null, TeamIndex.Monster);
@@ -70,7 +95,7 @@ namespace ChallengingUnlocks.Tests
         {
             var d = ScriptableObject.CreateInstance<SkillDef>();
             d.skillName = d.skillNameToken = token;
-            d.icon = Sprite.Create(new Texture2D(2, 2, TextureFormat.RGBA32, false), new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f));
+            d.icon = Icon();
             return SkillDefs[token] = d;
         }
 
@@ -78,7 +103,7 @@ namespace ChallengingUnlocks.Tests
         {
             var s = ScriptableObject.CreateInstance<SkinDef>();
             s.name = token; s.nameToken = token;
-            s.icon = Sprite.Create(new Texture2D(2, 2, TextureFormat.RGBA32, false), new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f));
+            s.icon = Icon();
             return Skins[token] = s;
         }
 

@@ -61,8 +61,7 @@ namespace ChallengingUnlocks.Tests
             Game.Kill(rail.body, boss, boss: true);
 
             var acrid = Game.Join("CrocoBody");
-            Run.instance.karma = 8;
-            Run.onServerGameOver?.Invoke(Run.instance, new GameEndingDef { cachedName = "MainEnding" });
+            Game.End("MainEnding", karma: 8);
 
             Assert.True(bandit.Has("EvrotorNoirBandit"));
             Assert.True(rex.Has("EvrotorNoirRex"));

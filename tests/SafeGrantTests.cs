@@ -53,7 +53,7 @@ namespace ChallengingUnlocks.Tests
             var drifter = Game.Join("DrifterBody");
             var falseSon = Game.Join("FalseSonBody");
             int sent = NetworkingAPI.Sent.Count;
-            Run.onServerGameOver?.Invoke(Run.instance, new GameEndingDef { cachedName = "UltimaEnding" });
+            Game.End("UltimaEnding");
             // Drifter's tracker runs False Son's Ultima check too, but nothing is sent for it.
             Assert.Equal(sent + 2, NetworkingAPI.Sent.Count);
             Assert.False(drifter.Has("EvrotorAdornedFalseSon"));

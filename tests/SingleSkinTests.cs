@@ -12,20 +12,6 @@ namespace ChallengingUnlocks.Tests
     {
         public SingleSkinTests() { Game.Start(); }
 
-        static void End(string ending)
-        {
-            var def = new GameEndingDef { cachedName = ending };
-            Run.onServerGameOver?.Invoke(Run.instance, def);
-            Run.onClientGameOver?.Invoke(Run.instance, def);
-        }
-
-        static void OpenLegendary(Player p)
-        {
-            var chest = new GameObject("GoldChest");
-            chest.AddComponent<PurchaseInteraction>();
-            Game.Interact(p.body, chest);
-        }
-
         static void AllySeed(Player p)
         {
             var seed = p.master.gameObject.AddComponent<EquipmentSlot.HealAndReviveLock>();
@@ -39,10 +25,10 @@ namespace ChallengingUnlocks.Tests
             var fiend = Game.Join("VoidSurvivorBody");
             var rail = Game.Join("RailgunnerBody");
             var acolyte = Game.Join("AcolyteBody");
-            End("DecompileEnding");
+            Game.End("DecompileEnding");
             Assert.True(fiend.Has("EvrotorMechaFiendDecompile"));
             Assert.False(rail.Has("EvrotorSolusRailgunnerPurge"));
-            End("PurgeEnding");
+            Game.End("PurgeEnding");
             Assert.True(rail.Has("EvrotorSolusRailgunnerPurge"));
             Assert.True(acolyte.Has("EvrotorTechAcolytePurge"));
             new SkyJumpDeathState().OnEnter();
@@ -83,11 +69,11 @@ namespace ChallengingUnlocks.Tests
             var captain = Game.Join("CaptainBody");
             var seeker = Game.Join("SeekerBody");
             new Ending().OnEnter();
-            End("UltimaEnding");
+            Game.End("UltimaEnding");
             var delta = new StatSheet();
             delta.PushStatValue(PerBodyStatDef.killsAgainst.FindStatDef("SuperRoboBallBossBody"), 1);
             captain.profile.ApplyDeltaStatSheet(delta);
-            for (int i = 0; i < 3; i++) OpenLegendary(seeker);
+            for (int i = 0; i < 3; i++) Game.OpenChest(seeker, "GoldChest");
 
             Assert.True(falseSon.Has("EvrotorZenithFalseSon"));
             Assert.True(falseSon.Has("EvrotorAdornedFalseSon"));
@@ -102,10 +88,10 @@ namespace ChallengingUnlocks.Tests
         {
             var seeker = Game.Join("SeekerBody");
             var commando = Game.Join("CommandoBody");
-            OpenLegendary(seeker);
-            OpenLegendary(seeker);
+            Game.OpenChest(seeker, "GoldChest");
+            Game.OpenChest(seeker, "GoldChest");
             Game.NewRun();
-            OpenLegendary(seeker);
+            Game.OpenChest(seeker, "GoldChest");
             var delta = new StatSheet();
             delta.PushStatValue(PerBodyStatDef.killsAgainst.FindStatDef("SuperRoboBallBossBody"), 1);
             commando.profile.ApplyDeltaStatSheet(delta);

@@ -8,15 +8,6 @@ namespace ChallengingUnlocks.Tests
     {
         public VoidRunTests() { Game.Start(); }
 
-        static void EnterPlanetarium()
-        {
-            var stage = new GameObject("Stage").AddComponent<Stage>();
-            stage.sceneDef = new SceneDef { cachedName = "voidraid" };
-            Stage.onServerStageBegin?.Invoke(stage);
-        }
-
-        static void End(string ending) => Run.onServerGameOver?.Invoke(Run.instance, new GameEndingDef { cachedName = ending });
-
         [Fact]
         public void AVoidEndingGrantsEachVoidRunSurvivorItsAchievement()
         {
@@ -24,10 +15,10 @@ namespace ChallengingUnlocks.Tests
             var rex = Game.Join("TreebotBody");
             var captain = Game.Join("CaptainBody");
             var commando = Game.Join("CommandoBody");
-            EnterPlanetarium();
+            Game.EnterStage("voidraid");
             // A player who died on the way still counts by the body they played.
             captain.master.body = null;
-            End("VoidEnding");
+            Game.End("VoidEnding");
             Assert.True(acrid.Has("EvrotorShackledAcrid"));
             Assert.True(rex.Has("EvrotorLunarVoidRex"));
             Assert.True(captain.Has("EvrotorBondrewdCaptain"));
@@ -39,8 +30,8 @@ namespace ChallengingUnlocks.Tests
         public void AnotherEndingGrantsNothing()
         {
             var acrid = Game.Join("CrocoBody");
-            EnterPlanetarium();
-            End("MainEnding");
+            Game.EnterStage("voidraid");
+            Game.End("MainEnding");
             Assert.False(acrid.Has("EvrotorShackledAcrid"));
         }
 
@@ -48,13 +39,13 @@ namespace ChallengingUnlocks.Tests
         public void TheBodyMustBeTheSameAtThePlanetariumAndTheEnding()
         {
             var p = Game.Join("CommandoBody");
-            EnterPlanetarium();
+            Game.EnterStage("voidraid");
             p.body = Game.Spawn("CrocoBody", p.master);
-            End("VoidEnding");
+            Game.End("VoidEnding");
             Assert.False(p.Has("EvrotorShackledAcrid"));
             // A new run forgets the Planetarium, so only the body at the ending is checked.
             Game.NewRun();
-            End("VoidEnding");
+            Game.End("VoidEnding");
             Assert.True(p.Has("EvrotorShackledAcrid"));
         }
     }

@@ -106,9 +106,7 @@ namespace ChallengingUnlocks {
             TombsInstalled = SceneCatalog.FindSceneIndex(TombsScene) != SceneIndex.Invalid;
             foreach (var n in summitScenes)
                 if (SceneCatalog.FindSceneIndex(n) != SceneIndex.Invalid) SummitInstalled = true;
-            // The Cryopath text changes only when Summer.TropicsInstalled is also set, but
-            // SummitStage checks SummitInstalled alone.
-            if (Summer.TropicsInstalled && SummitInstalled)
+            if (SummitInstalled)
                 SetDesc("EvrotorDfCryopath",
                     "As Miner, open a Legendary Chest on Hollow Summit or Frozen Summit.");
             if (TombsInstalled)

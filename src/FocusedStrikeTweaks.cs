@@ -3,7 +3,8 @@
  * Install overwrites the perfect-parry damage coefficient, swaps in a new description and a 10
  * second cooldown, and patches the firing state, the preparation state and damage handling. When
  * the parry fires, ParryResult on the server and Check on the authority both send a perfect parry
- * to Refund. Refund uses a weak table keyed by state, so each state instance refunds at most once,
+ * to Refund, except one whose window caught only own or ally damage: ParryResult advances that
+ * skill's recharge by half its interval instead, and Check gives it no reset. Refund uses a weak table keyed by state, so each state instance refunds at most once,
  * and it counts against a per-body reset limit. Per-body dictionaries hold the perfect-parry
  * streak that grants Concentrated, the reset counts, and the hit classification that is cleared
  * each new window. Concentrated is traded for the game's SureProc buff on the holder's next
@@ -235,7 +236,9 @@ namespace ChallengingUnlocks {
                 // run.
                 if (Convert.ToInt32(countF.GetValue(__instance)) > 0) {
                     ShowParryText(body);
-                    if (Util.HasEffectiveAuthority(body.gameObject)) Refund(__instance, body);
+                    if (Util.HasEffectiveAuthority(body.gameObject)) {
+                        if (OnlySelf(body)) ShortenSkill(body); else Refund(__instance, body);
+                    }
                 }
                 else {
                     resets.Remove(body);
@@ -359,7 +362,7 @@ namespace ChallengingUnlocks {
             foreach (GenericSkill g in body.GetComponents<GenericSkill>()) {
                 SkillDef d = g ? g.skillDef : null;
                 if (d && d.activationState.stateType == prepType && g.stock < g.maxStock)
-                    g.RunRecharge(g.GetFinalRechargeInterval() * 0.5f);
+                    g.RunRecharge(g.GetFinalRechargeInterval() * SelfParryRefund);
             }
         }
 
@@ -402,7 +405,7 @@ namespace ChallengingUnlocks {
         /// Lets the authority, which may be a client, claim the refund that the server-only
         /// ParryResult cannot give it. Success means the parry buff has more than one stack, or a
         /// state of the declaring type has a positive parry count; the refunded table stops the
-        /// check repeating every frame.
+        /// check repeating every frame. A parry that caught only own or ally damage is not reset.
         /// </summary>
         static void Check(EntityState __instance) {
             try {
@@ -414,7 +417,7 @@ namespace ChallengingUnlocks {
                     bool ok = p && body.GetBuffCount(p) > 1;
                     if (!ok && countF != null && countF.DeclaringType.IsInstanceOfType(__instance))
                         ok = Convert.ToInt32(countF.GetValue(__instance)) > 0;
-                    if (ok) Refund(__instance, body);
+                    if (ok && !OnlySelf(body)) Refund(__instance, body);
                 }
             }
             catch { }

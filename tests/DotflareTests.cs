@@ -30,7 +30,7 @@ namespace ChallengingUnlocks.Tests
             var commando = Game.Join("CommandoBody");
             for (int i = 0; i < 100; i++) Game.Interact(commando.body, new GameObject("Chest1").AddComponent<ChestBehavior>().gameObject);
             var miner = Game.Join("MinerBody");
-            Game.EnterStage("skymeadow", order: 5);
+            Game.EnterStage("hollowsummit_wormsworms", order: 5);
             Game.OpenChest(miner, "GoldChest");
             var merc = Game.Join("MercBody");
             Game.EnterStage("goolake");
@@ -56,6 +56,17 @@ namespace ChallengingUnlocks.Tests
             Assert.True(merc.Has("EvrotorDfShaitan"));
             Assert.True(fiend.Has("EvrotorDfDeepDemon"));
             Assert.False(huntress.Has("EvrotorDfNoble"));
+        }
+
+        [Fact]
+        public void WithTheSummitStagesInstalledCryopathNamesAndCountsOnlyThem()
+        {
+            Assert.Contains("Hollow Summit", Language.GetString("ACHIEVEMENT_EVROTORDFCRYOPATH_DESCRIPTION"));
+            var miner = Game.Join("MinerBody");
+            Game.EnterStage("skymeadow", order: 5);
+            Game.OpenChest(miner, "GoldChest");
+            Game.End("MainEnding", karma: 8);
+            Assert.False(miner.Has("EvrotorDfCryopath"));
         }
 
         [Fact]

@@ -87,6 +87,7 @@ namespace ChallengingUnlocks.Tests
             { "MageUtility", new[] { "MageBody", "MAGE_UTILITY_WALL_NAME", "MAGE_SKILLSMAS_UTILITY_WATER_NAME", "MAGE_UTILITY_ICE_NAME" } },
             { "MageSpecial", new[] { "MageBody", "MAGE_SPECIAL_NAME", "MAGE_SKILLSMAS_SPECIAL_WATER_NAME" } },
             { "MercUtility", new[] { "MercBody", "MERC_UTILITY_NAME", "MERC_SKILLSMAS_BLADEROLL_NAME" } },
+            { "MercSecondary", new[] { "MercBody", "MERC_SECONDARY_SKILLSRETURNS_PARRY_NAME" } },
             { "TreebotUtility", new[] { "TreebotBody", "TREEBOT_UTILITY_NAME", "TREEBOT_SKILLSMAS_WALKINGHEALER_NAME" } },
             { "CaptainUtility", new[] { "CaptainBody", "CAPTAIN_UTILITY_NAME", "CAPTAIN_SKILLSMAS_LENDMICROBOTS_NAME" } },
         };
@@ -140,6 +141,10 @@ namespace ChallengingUnlocks.Tests
                     BodyCatalog.FindBodyPrefab(slot.Value[0]).AddComponent<GenericSkill>().skillFamily = family;
                     families.Add(family);
                 }
+                SkillDefs["MERC_SECONDARY_SKILLSRETURNS_PARRY_NAME"].activationState = new EntityStates.SerializableEntityStateType(typeof(SkillsReturns.SkillStates.Merc.Parry.PrepParry));
+                BuffCatalog.Register(SkillsReturns.SkillStates.Merc.Parry.FireParry.parryBuff = new BuffDef { name = "MercParry" });
+                // The summit stages are installed; the tropics are not.
+                SceneCatalog.sceneDefs.Add(new SceneDef { cachedName = "hollowsummit_wormsworms" });
                 ContentManager.skillFamilies = families.ToArray();
                 SkillCatalog.SetSkillFamilies(ContentManager.skillFamilies);
                 SkillCatalog.SetSkillDefs(SkillDefs.Values.ToArray());

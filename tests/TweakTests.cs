@@ -83,6 +83,30 @@ namespace ChallengingUnlocks.Tests
         }
 
         [Fact]
+        public void AParryOfOnlyOwnDamageShortensFocusedStrikeAndAnEnemyHitResetsIt()
+        {
+            var merc = Game.Spawn("MercBody");
+            var skill = merc.gameObject.AddComponent<GenericSkill>();
+            skill.skillDef = Game.SkillDefs["MERC_SECONDARY_SKILLSRETURNS_PARRY_NAME"];
+            foreach (var attacker in new[] { merc, Game.Spawn("BeetleBody", null, TeamIndex.Monster) })
+            {
+                skill.stock = 0;
+                skill.rechargeStopwatch = 0;
+                InState<PrepParry>(merc);
+                merc.AddBuff(FireParry.parryBuff);
+                merc.healthComponent.TakeDamage(new DamageInfo { attacker = attacker.gameObject, damage = 1 });
+                merc.RemoveBuff(FireParry.parryBuff);
+                var parry = InState<FireParry>(merc);
+                parry.parryCount = 1;
+                parry.FireAttackServer();
+                parry.FixedUpdate();
+                InState<PrepParry>(merc);
+                if (attacker == merc) { Assert.Equal(0, skill.stock); Assert.Equal(5f, skill.rechargeStopwatch); }
+            }
+            Assert.Equal(1, skill.stock);
+        }
+
+        [Fact]
         public void AnImperfectParryBreaksTheStreak()
         {
             var merc = Game.Spawn("MercBody");

@@ -11,7 +11,17 @@ namespace UnityEngine
         internal bool destroyed;
         public virtual string name { get; set; } = "";
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
-        public static void Destroy(Object o) { if (!ReferenceEquals(o, null)) o.destroyed = true; }
+        // As in the engine, a destroyed object equals null, and destroying a GameObject destroys its components.
+        public static bool operator ==(Object a, Object b) => ReferenceEquals(a, b) || (!a && !b);
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public override bool Equals(object other) => (other == null || other is Object) && this == other as Object;
+        public override int GetHashCode() => instanceId;
+        public static void Destroy(Object o)
+        {
+            if (ReferenceEquals(o, null)) return;
+            o.destroyed = true;
+            if (o is GameObject go) foreach (var c in go.components) c.destroyed = true;
+        }
         public override string ToString() => name;
         private static int nextId;
         private readonly int instanceId = ++nextId;
@@ -152,7 +162,7 @@ namespace UnityEngine
     {
         readonly Dictionary<int, Texture> textures = new Dictionary<int, Texture>();
         public Shader shader { get; set; }
-        public bool HasProperty(int id) => true;
+        public bool HasProperty(int id) => textures.ContainsKey(id);
         public Texture GetTexture(int id) => textures.TryGetValue(id, out var t) ? t : null;
         public void SetTexture(int id, Texture t) => textures[id] = t;
     }

@@ -115,7 +115,8 @@ namespace ChallengingUnlocks.Tests
             if (plugin == null)
             {
                 BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cu-tests-" + Guid.NewGuid().ToString("N"));
-                // The loader creates the hard dependency first, then this plug-in.
+                // The loader loads the installed mods' assemblies, creates the hard dependency first, then this plug-in.
+                foreach (var mod in new[] { "OptionalMods", "DullerBanditCape" }) System.Reflection.Assembly.Load(mod);
                 var manager = new GameObject("BepInEx_Manager");
                 manager.AddComponent<EnemiesReturns.EnemiesReturnsPlugin>();
                 plugin = manager.AddComponent<Plugin>();

@@ -113,5 +113,18 @@ namespace ChallengingUnlocks.Tests
             AdvanceCorruption(20f);
             Assert.True(fiend.Has("EvrotorNoirVoidfiend"));
         }
+
+        [Fact]
+        public void AVoidFiendWhoseBodyIsDestroyedWhileCorruptedIsNotGranted()
+        {
+            var gone = Game.Join("VoidSurvivorBody");
+            var living = Game.Join("VoidSurvivorBody");
+            foreach (var p in new[] { gone, living }) p.body.AddBuff(DLC1Content.Buffs.VoidSurvivorCorruptMode);
+            AdvanceCorruption(30f);
+            Object.Destroy(gone.body.gameObject);
+            AdvanceCorruption(30f);
+            Assert.False(gone.Has("EvrotorNoirVoidfiend"));
+            Assert.True(living.Has("EvrotorNoirVoidfiend"));
+        }
     }
 }

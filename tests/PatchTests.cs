@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Reflection.Emit;
 using EntityStates.VoidSurvivor.CorruptMode;
 using RoR2;
 using UnityEngine;
@@ -18,19 +17,6 @@ namespace ChallengingUnlocks.Tests
             slot.characterBody = p.body;
             slot.ready = ready;
             slot.FireScanner();
-        }
-
-        /// <summary>The Duller Bandit Cape mod, as the loader would have loaded it: its assembly and its texture bundle.</summary>
-        static AssetBundle LoadDullerCape()
-        {
-            var asm = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("DullerBanditCape"), AssemblyBuilderAccess.Run);
-            var type = asm.DefineDynamicModule("DullerBanditCape").DefineType("DullerBanditCapeMain", TypeAttributes.Public);
-            type.DefineField("assetBundle", typeof(AssetBundle), FieldAttributes.Public | FieldAttributes.Static);
-            var main = type.CreateType();
-            var bundle = new AssetBundle();
-            bundle.assets["texBanditAltSkinDiffuseMergedDull"] = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = "dull" };
-            main.GetField("assetBundle").SetValue(null, bundle);
-            return bundle;
         }
 
         [Fact]
@@ -76,21 +62,27 @@ namespace ChallengingUnlocks.Tests
         [Fact]
         public void DullerCapeKeepsItsTextureOnPlaguedOnly()
         {
-            var bundle = LoadDullerCape();
-            DullerCapeKeeper.Install();
+            var bundle = DullerBanditCape.DullerBanditCapeMain.assetBundle;
             var model = BodyCatalog.FindBodyPrefab("Bandit2Body").GetComponent<ModelLocator>().modelTransform;
             var watcher = model.GetComponent<DullerCapeWatcher>();
             Assert.NotNull(watcher);
-            var plagued = new Material { name = "matBandit2AltSkinHallowBody (Instance)" };
-            var other = new Material { name = "matBandit2" };
-            model.gameObject.AddComponent<SkinnedMeshRenderer>().sharedMaterial = plagued;
-            var part = new GameObject("Cape");
-            part.transform.SetParent(model);
-            part.AddComponent<SkinnedMeshRenderer>().sharedMaterial = other;
-            typeof(DullerCapeWatcher).GetMethod("LateUpdate", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(watcher, null);
             int mainTex = Shader.PropertyToID("_MainTex");
+            var plagued = new Material { name = "matBandit2AltSkinHallowBody (Instance)" };
+            plagued.SetTexture(mainTex, new Texture2D(2, 2, TextureFormat.RGBA32, false));
+            var other = new Material { name = "matBandit2" };
+            other.SetTexture(mainTex, null);
+            var untextured = new Material { name = "matBandit2AltSkinHallowBody" };
+            model.gameObject.AddComponent<SkinnedMeshRenderer>().sharedMaterial = plagued;
+            foreach (var m in new[] { other, untextured })
+            {
+                var part = new GameObject("Cape");
+                part.transform.SetParent(model);
+                part.AddComponent<SkinnedMeshRenderer>().sharedMaterial = m;
+            }
+            typeof(DullerCapeWatcher).GetMethod("LateUpdate", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(watcher, null);
             Assert.Same(bundle.assets["texBanditAltSkinDiffuseMergedDull"], plagued.GetTexture(mainTex));
             Assert.Null(other.GetTexture(mainTex));
+            Assert.Null(untextured.GetTexture(mainTex));
         }
     }
 }

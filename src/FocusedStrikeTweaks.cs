@@ -4,8 +4,9 @@
  * second cooldown, and patches the firing state, the preparation state and damage handling. When
  * the parry fires, ParryResult on the server and Check on the authority both send a perfect parry
  * to Refund, except one whose window caught only own or ally damage: ParryResult advances that
- * skill's recharge by half its interval instead, and Check gives it no reset. Refund uses a weak table keyed by state, so each state instance refunds at most once,
- * and it counts against a per-body reset limit. Per-body dictionaries hold the perfect-parry
+ * skill's recharge by half its interval instead, and Check gives it no reset. Refund uses a weak
+ * table keyed by state, so each state instance refunds at most once, and it counts against a
+ * per-body reset limit. Per-body dictionaries hold the perfect-parry
  * streak that grants Concentrated, the reset counts, and the hit classification that is cleared
  * each new window. Concentrated is traded for the game's SureProc buff on the holder's next
  * qualifying hit, and it borrows that buff's icon and visuals.

@@ -18,9 +18,11 @@ SkinDef Skin(string token) { var s = ScriptableObject.CreateInstance<SkinDef>();
 BodyCatalog.Add("MercBody", Skin("ORBITAL_SKIN_HONOR_NAME"), Skin("ORBITAL_SKIN_MALICE_NAME"), Skin("SKIN_MERC_DEFAULT"));
 BodyCatalog.Add("Bandit2Body", Skin("BIGBADPIGEON_SKIN_NOIRBANDIT_NAME"));
 
-// The loader: a fresh config folder, the installed mods' assemblies, the hard dependency first, then this plug-in.
+// The loader: a fresh config folder, the installed mods' assemblies listed under their GUIDs, the hard dependency first, then this plug-in.
 BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "cu-example-" + Guid.NewGuid().ToString("N"));
 foreach (var mod in new[] { "OptionalMods", "DullerBanditCape" }) System.Reflection.Assembly.Load(mod);
+foreach (var guid in new[] { "Wolfo.WolfoQoL_Client", "com.themysticsword.skillsmas", "com.Forced_Reassembly.SkillsReturns", "com.Borbo.ArtificerExtended" })
+    BepInEx.Bootstrap.Chainloader.PluginInfos[guid] = new BepInEx.PluginInfo();
 var manager = new GameObject("BepInEx_Manager");
 manager.AddComponent<EnemiesReturns.EnemiesReturnsPlugin>();
 Console.WriteLine($"EnemiesReturns Anointed skins before Awake: {EnemiesReturns.EnemiesReturnsPlugin.EnableAnointedSkins.Value}");

@@ -406,7 +406,8 @@ namespace ChallengingUnlocks {
         /// Lets the authority, which may be a client, claim the refund that the server-only
         /// ParryResult cannot give it. Success means the parry buff has more than one stack, or a
         /// state of the declaring type has a positive parry count; the refunded table stops the
-        /// check repeating every frame. A parry that caught only own or ally damage is not reset.
+        /// check repeating every frame. A parry that caught only own or ally damage is not reset,
+        /// and a failed one ends the authority's reset run, as ParryResult does on the server.
         /// </summary>
         static void Check(EntityState __instance) {
             try {
@@ -419,6 +420,7 @@ namespace ChallengingUnlocks {
                     if (!ok && countF != null && countF.DeclaringType.IsInstanceOfType(__instance))
                         ok = Convert.ToInt32(countF.GetValue(__instance)) > 0;
                     if (ok && !OnlySelf(body)) Refund(__instance, body);
+                    else if (!ok) resets.Remove(body);
                 }
             }
             catch { }

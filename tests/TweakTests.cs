@@ -107,6 +107,27 @@ namespace ChallengingUnlocks.Tests
         }
 
         [Fact]
+        public void OnAClientAFailedParryStartsTheResetLimitAgain()
+        {
+            var merc = Game.Spawn("MercBody");
+            var skill = merc.gameObject.AddComponent<GenericSkill>();
+            skill.skillDef = Game.SkillDefs["MERC_SECONDARY_SKILLSRETURNS_PARRY_NAME"];
+            UnityEngine.Networking.NetworkServer.active = false;
+            try
+            {
+                foreach (var count in new[] { 1, 1, 1, 0, 1 })
+                {
+                    skill.stock = 0;
+                    var parry = InState<FireParry>(merc);
+                    parry.parryCount = count;
+                    parry.FixedUpdate();
+                }
+            }
+            finally { UnityEngine.Networking.NetworkServer.active = true; }
+            Assert.Equal(1, skill.stock);
+        }
+
+        [Fact]
         public void AnImperfectParryBreaksTheStreak()
         {
             var merc = Game.Spawn("MercBody");

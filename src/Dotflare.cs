@@ -163,9 +163,7 @@ namespace ChallengingUnlocks
             foreach (var s in summitScenes)
                 if (SceneCatalog.FindSceneIndex(s) != SceneIndex.Invalid)
                     SummitInstalled = true;
-            // The Miner text changes only when both the tropics content and a summit scene are
-            // present, while SummitStage checks SummitInstalled alone.
-            if (Summer.TropicsInstalled && SummitInstalled)
+            if (SummitInstalled)
                 SetDesc("BinmaDfCryopath", "As Miner, open a Legendary Chest on Hollow Summit or Frozen Summit.");
             if (TombsInstalled)
                 SetDesc("BinmaDfDeepDemon", "As 「V??oid Fiend』, defeat the monster locked in the cage on Sunken Tombs.");

@@ -314,7 +314,7 @@ namespace ChallengingUnlocks {
 			if ((f & KF.Frozen) != 0) { var h = v.healthComponent; if (!h || !h.isInFrozenState) return false; }
 			if ((f & KF.Burning) != 0 && !(v.HasBuff(RoR2Content.Buffs.OnFire) || v.HasBuff(DLC1Content.Buffs.StrongerBurn))) return false;
 			if ((f & KF.Poisoned) != 0 && !(v.HasBuff(RoR2Content.Buffs.Poisoned) || v.HasBuff(RoR2Content.Buffs.Blight))) return false;
-			if ((f & KF.Hemorrhage) != 0) { var dc = DotController.FindDotController(v.gameObject); if (!dc || !dc.HasDotActive(DotController.DotIndex.Helfire)) return false; }
+			if ((f & KF.Hemorrhage) != 0) { var dc = DotController.FindDotController(v.gameObject); if (!dc || !dc.HasDotActive(DotController.DotIndex.SuperBleed)) return false; }
 			// Stunned means the victim's state machine named "Body" is currently in StunState.
 			if ((f & KF.Stunned) != 0) { var esmS = EntityStateMachine.FindByCustomName(v.gameObject, "Body"); if (!esmS || !(esmS.state is EntityStates.StunState)) return false; }
 			return true;

@@ -263,7 +263,7 @@ namespace RoR2
 
     public class DotController : MonoBehaviour
     {
-        public enum DotIndex { None = -1, Bleed, Burn, Helfire }
+        public enum DotIndex { None = -1, Bleed, Burn, SuperBleed }
         public readonly List<DotIndex> active = new List<DotIndex>();
         public bool HasDotActive(DotIndex i) => active.Contains(i);
         public static DotController FindDotController(GameObject go) => go ? go.GetComponent<DotController>() : null;

@@ -419,8 +419,8 @@ namespace ChallengingUnlocks {
                     bool ok = p && body.GetBuffCount(p) > 1;
                     if (!ok && countF != null && countF.DeclaringType.IsInstanceOfType(__instance))
                         ok = Convert.ToInt32(countF.GetValue(__instance)) > 0;
-                    if (ok && !OnlySelf(body)) Refund(__instance, body);
-                    else if (!ok) resets.Remove(body);
+                    if (!ok) resets.Remove(body);
+                    else if (!OnlySelf(body)) Refund(__instance, body);
                 }
             }
             catch { }

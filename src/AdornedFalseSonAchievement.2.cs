@@ -1,20 +1,24 @@
+/*
+ * Binds the game's BasePerSurvivorClearUltimaAchievement to FalseSonBody by body name; the nested
+ * server class adds nothing to the base server tracker it reuses.
+ */
 using RoR2;
 using RoR2.Achievements;
 
-namespace ChallengingUnlocks
-{
-    /// <summary>
-    /// The nested ProvidenceServer is only a subclass of the base server achievement, named here as
-    /// the tracker type.
-    /// </summary>
-    [RegisterAchievement("EvrotorAdornedFalseSon", "Skins.Evrotor.EvrotorAdornedFalseSon", null, 5, typeof(ProvidenceServer))]
-    public class AdornedFalseSonAchievement : BasePerSurvivorClearUltimaAchievement
-    {
-        protected override BodyIndex LookUpRequiredBodyIndex()
-        {
-            return BodyCatalog.FindBodyIndex("FalseSonBody");
-        }
+namespace ChallengingUnlocks;
 
-        protected class ProvidenceServer : BasePerSurvivorClearUltimaAchievement.BasePerSurvivorClearUltimaServerAchievement { }
+[RegisterAchievement(
+    "EvrotorAdornedFalseSon",
+    "Skins.Evrotor.EvrotorAdornedFalseSon",
+    null,
+    5,
+    typeof(AdornedFalseSonAchievement.ProvidenceServer))]
+public class AdornedFalseSonAchievement : BasePerSurvivorClearUltimaAchievement
+{
+    protected override BodyIndex LookUpRequiredBodyIndex()
+    {
+        return BodyCatalog.FindBodyIndex("FalseSonBody");
     }
+
+    protected class ProvidenceServer : BasePerSurvivorClearUltimaServerAchievement { }
 }

@@ -1,24 +1,20 @@
-/*
- * Binds the game's BasePerSurvivorClearUltimaAchievement to FalseSonBody by body name; the nested
- * server class adds nothing to the base server tracker it reuses.
- */
 using RoR2;
 using RoR2.Achievements;
 
-namespace ChallengingUnlocks;
-
-[RegisterAchievement(
-    "EvrotorAdornedFalseSon",
-    "Skins.Evrotor.EvrotorAdornedFalseSon",
-    null,
-    5,
-    typeof(AdornedFalseSonAchievement.ProvidenceServer))]
-public class AdornedFalseSonAchievement : BasePerSurvivorClearUltimaAchievement
+namespace ChallengingUnlocks
 {
-    protected override BodyIndex LookUpRequiredBodyIndex()
+    /// <summary>
+    /// The nested ProvidenceServer is only a subclass of the base server achievement, named here as
+    /// the tracker type.
+    /// </summary>
+    [RegisterAchievement("EvrotorAdornedFalseSon", "Skins.Evrotor.EvrotorAdornedFalseSon", null, 5, typeof(ProvidenceServer))]
+    public class AdornedFalseSonAchievement : BasePerSurvivorClearUltimaAchievement
     {
-        return BodyCatalog.FindBodyIndex("FalseSonBody");
-    }
+        protected override BodyIndex LookUpRequiredBodyIndex()
+        {
+            return BodyCatalog.FindBodyIndex("FalseSonBody");
+        }
 
-    protected class ProvidenceServer : BasePerSurvivorClearUltimaServerAchievement { }
+        protected class ProvidenceServer : BasePerSurvivorClearUltimaAchievement.BasePerSurvivorClearUltimaServerAchievement { }
+    }
 }

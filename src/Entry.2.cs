@@ -1,3 +1,7 @@
+/*
+ * Holds one unlock entry's definition: identifiers, text, kind, positional arguments and optional
+ * scene data. BodyIdx starts as None.
+ */
 using System;
 using RoR2;
 
@@ -5,50 +9,25 @@ namespace ChallengingUnlocks;
 
 internal class Entry
 {
-    public string Id;
-    public string Mod;
-    public string Body;
-    public string Token;
-    public string Title;
-    public string Desc;
+    public string Id, Mod, Body, Token, Title, Desc;
     public Kind Kind;
     public object[] Args;
     public string[] Scenes;
     public string SceneDesc;
     public object[] SceneArgs;
     public bool ScenesActive;
-    /// <summary>
-    /// Stays None until something assigns the resolved body.
-    /// </summary>
     public BodyIndex BodyIdx = BodyIndex.None;
 
     public Entry(string id, string mod, string body, string token, string title, string desc, Kind kind)
     {
-        Id = id;
-        Mod = mod;
-        Body = body;
-        Token = token;
-        Title = title;
-        Desc = desc;
-        Kind = kind;
+        Id = id; Mod = mod; Body = body; Token = token; Title = title; Desc = desc; Kind = kind;
     }
 
     /// <summary>
-    /// Args must hold index n. Convert accepts other boxed number types, and 2.5 becomes 2 because
-    /// it rounds to even.
+    /// Read Args by position through Convert; an index past the end throws, as does a value that
+    /// Convert cannot turn into the type.
     /// </summary>
-    public int I(int n)
-    {
-        return Convert.ToInt32(Args[n]);
-    }
-
-    public float F(int n)
-    {
-        return Convert.ToSingle(Args[n]);
-    }
-
-    public bool B(int n)
-    {
-        return Convert.ToBoolean(Args[n]);
-    }
+    public int I(int n) { return Convert.ToInt32(Args[n]); }
+    public float F(int n) { return Convert.ToSingle(Args[n]); }
+    public bool B(int n) { return Convert.ToBoolean(Args[n]); }
 }

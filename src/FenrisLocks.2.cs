@@ -1,61 +1,86 @@
+/*
+ * Locks some of another add-on's skill variants on Captain and Railgunner behind achievements, and
+ * reports on the host when a player earns one. Attach finds each matching variant on the body
+ * prefab and gives it an UnlockableDef from Plugin.Unlockables. Init subscribes to the server
+ * death event and checks each kill against three feats. FenrisLocks grants nothing itself: Grant
+ * only raises OnGrant with the achievement id and the killer's master, and subscribers do the
+ * rest.
+ */
+using BepInEx.Bootstrap;
+using EntityStates;
+using HarmonyLib;
+using R2API;
+using R2API.Networking;
+using R2API.Networking.Interfaces;
+using RoR2;
+using RoR2.Achievements;
+using RoR2.Skills;
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
-using RoR2;
-using RoR2.Skills;
-using RoR2.UI;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
 
 namespace ChallengingUnlocks
 {
-    // Locks the Fenris skill variants behind their achievements and grants those achievements from qualifying kills.
     internal static class FenrisLocks
     {
         /// <summary>
-        /// Static and shared: every installed FenrisServer receives every grant and filters by
-        /// identifier and master.
+        /// Receives an achievement id and the master who earned it; nothing happens unless
+        /// something has subscribed.
         /// </summary>
         internal static event Action<string, CharacterMaster> OnGrant;
 
         /// <summary>
-        /// A throwing subscriber is logged, and subscribers after it in the invocation list are not
-        /// called for that grant.
+        /// Holds prefab names passed to NoteProbePrefab; they are compared as prefixes of a kill's
+        /// inflictor name. Null prefabs are ignored, and duplicate names collapse in the set.
         /// </summary>
-        private static void Grant(string id, CharacterMaster m) { try { OnGrant?.Invoke(id, m); } catch (Exception e) { Plugin.Log.LogError(e); } }
+        private static readonly HashSet<string> probePrefabs = new HashSet<string>();
 
-        /// <summary>
-        /// Only variants whose activation state lies in a namespace starting with FenrisSkills are
-        /// touched, then filtered further by match.
-        /// </summary>
+        internal static void NoteProbePrefab(GameObject prefab)
+        {
+            if (prefab != null) probePrefabs.Add(prefab.name);
+        }
+
+        private static void Grant(string id, CharacterMaster m)
+        {
+            Action<string, CharacterMaster> handler = OnGrant;
+            // The handler is copied before the null check so an unsubscribe in between can't null
+            // it. Exceptions are logged here so a failing subscriber doesn't stop the other grant
+            // checks for the same kill.
+            if (handler != null) try { handler(id, m); } catch (Exception e) { Plugin.Log.LogError(e); }
+        }
+
         private static void Lock(string bodyName, Func<Type, bool> match, string id)
         {
-            GameObject body = BodyCatalog.FindBodyPrefab(bodyName);
-            if (body == null) return;
-            foreach (GenericSkill gs in body.GetComponents<GenericSkill>())
+            GameObject prefab = BodyCatalog.FindBodyPrefab(bodyName);
+            if (prefab == null) return;
+            foreach (GenericSkill slot in prefab.GetComponents<GenericSkill>())
             {
-                SkillFamily fam = gs.skillFamily;
-                if (fam == null || fam.variants == null) continue;
-                for (int i = 0; i < fam.variants.Length; i++)
+                SkillFamily family = slot.skillFamily;
+                if (family == null || family.variants == null) continue;
+                for (int i = 0; i < family.variants.Length; i++)
                 {
-                    SkillDef def = fam.variants[i].skillDef;
+                    SkillDef def = family.variants[i].skillDef;
                     if (def == null) continue;
                     Type t = def.activationState.stateType;
-                    if (t == null || t.Namespace == null || !t.Namespace.StartsWith("FenrisSkills") || !match(t)) continue;
-                    // A missing id throws here, which Attach logs, and the locks after it are not
-                    // applied.
-                    UnlockableDef u = Plugin.Unlockables[id];
-                    // When several variants match, they share one unlockable, so the last match's
-                    // name token and icon are the ones kept.
-                    u.nameToken = def.skillNameToken;
-                    fam.variants[i].unlockableDef = u;
+                    // Only variants whose activation state type lives in a namespace starting with
+                    // FenrisSkills are touched, so the game's own variants and other add-ons'
+                    // variants stay unlocked.
+                    if (t == null || t.Namespace == null || !t.Namespace.StartsWith("FenrisSkills")) continue;
+                    if (!match(t)) continue;
+
+                    // Several matching variants share one UnlockableDef; its name token and icon
+                    // are overwritten on each match, so the last matching variant supplies them.
+                    UnlockableDef unlock = Plugin.Unlockables[id];
+                    unlock.nameToken = def.skillNameToken;
+                    family.variants[i].unlockableDef = unlock;
                     if (def.icon != null)
                     {
-                        u.achievementIcon = def.icon;
-                        AchievementDef ach = AchievementManager.GetAchievementDef(id);
-                        if (ach != null) ach.SetAchievedIcon(def.icon);
+                        unlock.achievementIcon = def.icon;
+                        AchievementManager.GetAchievementDef(id)?.SetAchievedIcon(def.icon);
                     }
-                    Plugin.Log.LogInfo("Locked skill " + def.skillName + " on " + bodyName + ".");
+                    Plugin.Log.LogInfo($"Locked skill {def.skillName} on {bodyName}.");
                 }
             }
         }
@@ -64,60 +89,48 @@ namespace ChallengingUnlocks
         {
             try
             {
-                // Every Fenris variant on Captain goes behind the one Captain achievement.
                 Lock("CaptainBody", t => true, "EvrotorFenrisCaptainAtlas");
+                // These two filters split every FenrisSkills variant on Railgunner:
+                // FireMineExplosive gets the Kinetic unlock and each other variant gets the Pyro
+                // unlock.
                 Lock("RailgunnerBody", t => t.Name == "FireMineExplosive", "EvrotorFenrisRailKinetic");
-                // The two Railgunner filters split the variants: FireMineExplosive is Kinetic, and
-                // every other Fenris variant is Pyro.
                 Lock("RailgunnerBody", t => t.Name != "FireMineExplosive", "EvrotorFenrisRailPyro");
             }
             catch (Exception e) { Plugin.Log.LogError(e); }
         }
 
-        private static readonly HashSet<string> probePrefabs = new HashSet<string>();
-
-        internal static void NoteProbePrefab(GameObject prefab)
-        {
-            if (prefab != null) probePrefabs.Add(prefab.name);
-        }
-
         internal static void Init()
         {
-            GlobalEventManager.onDeathProcServer += report => {
+            GlobalEventManager.onDeathProcServer += report =>
+            {
                 try
                 {
                     if (!NetworkServer.active || report == null || report.attackerMaster == null || report.victimBody == null) return;
                     CharacterMaster attacker = report.attackerMaster;
-                    // This check runs before the boss filter and tests the inflictor, not the
-                    // attacker's body; FenrisServer checks the body.
+
+                    // Captain's feat: killing a body whose name starts with BrotherHurtBody with
+                    // an inflictor named like an airstrike or like a noted probe prefab.
                     if (report.victimBody.name.StartsWith("BrotherHurtBody") && report.damageInfo != null && report.damageInfo.inflictor != null)
                     {
-                        string infl = report.damageInfo.inflictor.name;
-                        bool strike = infl.Contains("Airstrike");
-                        // Spawned copies carry the prefab name plus a suffix such as "(Clone)",
-                        // hence StartsWith rather than equality.
-                        foreach (string pre in probePrefabs) if (infl.StartsWith(pre)) strike = true;
-                        if (strike) Grant("EvrotorFenrisCaptainAtlas", attacker);
+                        string inflictor = report.damageInfo.inflictor.name;
+                        bool probe = inflictor.Contains("Airstrike");
+                        // StartsWith lets spawned copies match, since Unity adds "(Clone)" to the
+                        // names of instantiated objects.
+                        foreach (string p in probePrefabs) { if (inflictor.StartsWith(p)) probe = true; }
+                        if (probe) Grant("EvrotorFenrisCaptainAtlas", attacker);
                     }
-                    if (!report.victimIsBoss) return;
-                    CharacterBody v = report.victimBody;
-                    // Either burn buff counts; the DLC1 one is skipped when its def is null. Pyro
-                    // and Kinetic are tested separately, so one kill can grant both.
-                    if (v.HasBuff(RoR2Content.Buffs.OnFire) || (DLC1Content.Buffs.StrongerBurn != null && v.HasBuff(DLC1Content.Buffs.StrongerBurn)))
-                        Grant("EvrotorFenrisRailPyro", attacker);
-                    CharacterBody a = report.attackerBody;
-                    // The attacker must be airborne at the moment of the kill.
-                    if (a != null && a.characterMotor != null && !a.characterMotor.isGrounded)
-                        Grant("EvrotorFenrisRailKinetic", attacker);
+                    // Both boss checks run independently, so one kill of a burning boss while
+                    // airborne grants Pyro and Kinetic together.
+                    if (report.victimIsBoss)
+                    {
+                        CharacterBody victim = report.victimBody;
+                        if (victim.HasBuff(RoR2Content.Buffs.OnFire) || (DLC1Content.Buffs.StrongerBurn != null && victim.HasBuff(DLC1Content.Buffs.StrongerBurn))) Grant("EvrotorFenrisRailPyro", attacker);
+                        CharacterBody body = report.attackerBody;
+                        if (body != null && body.characterMotor != null && !body.characterMotor.isGrounded) Grant("EvrotorFenrisRailKinetic", attacker);
+                    }
                 }
                 catch (Exception e) { Plugin.Log.LogError(e); }
             };
         }
     }
-
-    [RegisterAchievement("EvrotorFenrisCaptainAtlas", "Skins.Evrotor.EvrotorFenrisCaptainAtlas", "CompleteMainEnding", 5, typeof(FenrisServer))]
-    public class CaptainAtlasAchievement : ServerTrackedAchievement { }
-
-    [RegisterAchievement("EvrotorFenrisRailKinetic", "Skins.Evrotor.EvrotorFenrisRailKinetic", null, 5, typeof(FenrisServer))]
-    public class RailKineticAchievement : ServerTrackedAchievement { }
 }

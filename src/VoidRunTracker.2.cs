@@ -1,81 +1,76 @@
-using System;
+/*
+ * Records which survivor each player uses at two points of a run: on entering the voidraid stage,
+ * and on reaching the VoidEnding game over. Qualifies then checks that a player finished the void
+ * ending as a given body. Init clears both maps at run start and fills the first at stage begin.
+ * At game over it fills the second, then calls Plugin.RaiseVoidRunComplete, so listeners can query
+ * Qualifies once the end snapshot exists.
+ */
 using System.Collections.Generic;
 using RoR2;
 
-namespace ChallengingUnlocks
+namespace ChallengingUnlocks;
+
+internal static class VoidRunTracker
 {
-    // Records which body each player had on entering the Void Planetarium and at the void ending; a void run counts for a body held at both.
-    internal static class VoidRunTracker
+    private static readonly Dictionary<CharacterMaster, BodyIndex> atPlanetarium = new Dictionary<CharacterMaster, BodyIndex>();
+    private static readonly Dictionary<CharacterMaster, BodyIndex> atEnd = new Dictionary<CharacterMaster, BodyIndex>();
+
+    /// <summary>
+    /// Prefers the live body; with none, it falls back to the master's body prefab, else None.
+    /// </summary>
+    private static BodyIndex BodyOf(CharacterMaster m)
     {
-        /// <summary>
-        /// Keyed by master and cleared at each run start; a player's entry is overwritten by every
-        /// later snapshot.
-        /// </summary>
-        private static readonly Dictionary<CharacterMaster, BodyIndex> atPlanetarium = new Dictionary<CharacterMaster, BodyIndex>();
-        private static readonly Dictionary<CharacterMaster, BodyIndex> atEnd = new Dictionary<CharacterMaster, BodyIndex>();
-
-        /// <summary>
-        /// Falls back to the master's body prefab when no live body exists, so a dead player still
-        /// records the body they played.
-        /// </summary>
-        private static BodyIndex BodyOf(CharacterMaster m)
-        {
-            if (m == null) return BodyIndex.None;
-            CharacterBody b = m.GetBody();
-            if (b != null) return b.bodyIndex;
-            return m.bodyPrefab ? BodyCatalog.FindBodyIndex(m.bodyPrefab) : BodyIndex.None;
-        }
-
-        private static void Snapshot(Dictionary<CharacterMaster, BodyIndex> into)
-        {
-            foreach (PlayerCharacterMasterController pcmc in PlayerCharacterMasterController.instances)
-                if (pcmc != null && pcmc.master != null) into[pcmc.master] = BodyOf(pcmc.master);
-        }
-
-        internal static void Init()
-        {
-            // Clearing here keeps one run's snapshots from qualifying a later run.
-            Run.onRunStartGlobal += run => { atPlanetarium.Clear(); atEnd.Clear(); };
-            Stage.onServerStageBegin += stage => {
-                if (stage != null && stage.sceneDef != null && stage.sceneDef.cachedName == "voidraid") Snapshot(atPlanetarium);
-            };
-            // Snapshot before raising the event, because handlers call Qualifies, which reads
-            // atEnd.
-            Run.onServerGameOver += (run, ending) => {
-                if (ending == null || ending.cachedName != "VoidEnding") return;
-                Snapshot(atEnd);
-                Plugin.RaiseVoidRunComplete();
-            };
-        }
-
-        internal static bool Qualifies(NetworkUser user, string bodyName)
-        {
-            if (user == null || user.master == null) return false;
-            BodyIndex want = BodyCatalog.FindBodyIndex(bodyName);
-            if (want == BodyIndex.None) return false;
-            // With no Planetarium snapshot this run, only the body held at the ending is checked.
-            bool planet = atPlanetarium.Count == 0 || (atPlanetarium.TryGetValue(user.master, out BodyIndex sp) && sp == want);
-            return planet && atEnd.TryGetValue(user.master, out BodyIndex se) && se == want;
-        }
+        if (m == null) return BodyIndex.None;
+        var body = m.GetBody();
+        if (body != null) return body.bodyIndex;
+        if (m.bodyPrefab) return BodyCatalog.FindBodyIndex(m.bodyPrefab);
+        return BodyIndex.None;
     }
 
     /// <summary>
-    /// The three Void achievements share ShackledServer; Plugin.VoidRunBodies picks the body per
-    /// identifier, and an identifier missing there never grants.
+    /// Writes one entry per player master, so a later snapshot replaces an earlier one for the same
+    /// master.
     /// </summary>
-    [RegisterAchievement("EvrotorShackledAcrid", "Skins.Evrotor.EvrotorShackledAcrid", "BeatArena", 5, typeof(ShackledServer))]
-    public class ShackledAchievement : ServerTrackedAchievement { }
-
-    public class ShackledServer : RoR2.Achievements.BaseServerAchievement
+    private static void Snapshot(Dictionary<CharacterMaster, BodyIndex> into)
     {
-        public override void OnInstall() { base.OnInstall(); Plugin.OnVoidRunComplete += Handle; }
-        public override void OnUninstall() { Plugin.OnVoidRunComplete -= Handle; base.OnUninstall(); }
+        foreach (var pc in PlayerCharacterMasterController.instances)
+            if (pc != null && pc.master != null)
+                into[pc.master] = BodyOf(pc.master);
+    }
 
-        private void Handle()
+    internal static void Init()
+    {
+        Run.onRunStartGlobal += _ =>
         {
-            if (achievementDef != null && Plugin.VoidRunBodies.TryGetValue(achievementDef.identifier, out string body)
-                && VoidRunTracker.Qualifies(networkUser, body))
-                Grant();
+            atPlanetarium.Clear();
+            atEnd.Clear();
+        };
+        RoR2.Stage.onServerStageBegin += stage =>
+        {
+            if (stage != null && stage.sceneDef != null && stage.sceneDef.cachedName == "voidraid")
+                Snapshot(atPlanetarium);
+        };
+        Run.onServerGameOver += (run, ending) =>
+        {
+            if (ending == null || ending.cachedName != "VoidEnding") return;
+            Snapshot(atEnd);
+            Plugin.RaiseVoidRunComplete();
+        };
+    }
+
+    internal static bool Qualifies(NetworkUser user, string bodyName)
+    {
+        if (user == null || user.master == null) return false;
+        var wanted = BodyCatalog.FindBodyIndex(bodyName);
+        if (wanted == BodyIndex.None) return false;
+        // With no voidraid snapshot, only the end body matters; with one, the player must also
+        // appear in it with the same body. Mage at voidraid and Mage at the end passes; Huntress
+        // then Mage fails.
+        if (atPlanetarium.Count == 0 || (atPlanetarium.TryGetValue(user.master, out var before) && before == wanted))
+        {
+            if (atEnd.TryGetValue(user.master, out var after))
+                return after == wanted;
         }
+        return false;
     }
 }

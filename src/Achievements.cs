@@ -36,7 +36,7 @@ namespace ChallengingUnlocks {
             }
             // An id missing from Plugin.NoirBodies never grants, so each identifier below needs a
             // matching key there.
-            if (Plugin.NoirBodies.TryGetValue(id, out string body) && Util2.PlaysAs(this.networkUser, body)) {
+            if (Plugin.NoirBodies.TryGetValue(id, out string body) && Players.PlaysAs(this.networkUser, body)) {
                 this.Grant();
             }
         }

@@ -390,7 +390,7 @@ namespace ChallengingUnlocks
             // Revives of other players' masters are ignored, since every installed tracker
             // receives the same event.
             if (master == null || networkUser == null || networkUser.master != master) return;
-            if (!Util2.PlaysAs(networkUser, "FalseSonBody")) return;
+            if (!Players.PlaysAs(networkUser, "FalseSonBody")) return;
             Grant();
         }
     }

@@ -73,7 +73,7 @@ namespace ChallengingUnlocks
         }
     }
 
-    internal static class Util2
+    internal static class Players
     {
         /// <summary>
         /// The live body is preferred. The saved body preference is used only when there is no

@@ -269,7 +269,7 @@ namespace ChallengingUnlocks {
             if (base.networkUser == null || base.networkUser.master != master) return;
             string body;
             // An id without a Bodies entry never grants.
-            if (Dotflare.Bodies.TryGetValue(id, out body) && Util2.PlaysAs(base.networkUser, body))
+            if (Dotflare.Bodies.TryGetValue(id, out body) && Players.PlaysAs(base.networkUser, body))
                 base.Grant();
         }
     }

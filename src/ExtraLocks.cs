@@ -166,7 +166,7 @@ namespace ChallengingUnlocks
                     // so they are dropped unless the player is on the mapped body.
                     if (IsOurs(__instance.achievementDef) && UsesVanillaCheck(__instance)
                         && ParentOrder.Bodies.TryGetValue(__instance.achievementDef.identifier, out var body)
-                        && body != null && !Util2.PlaysAs(user, body)) return false;
+                        && body != null && !Players.PlaysAs(user, body)) return false;
                     if (user != null && NetworkServer.active)
                     {
                         // The key is player netId plus identifier, so a Grant repeated within a
@@ -500,7 +500,7 @@ namespace ChallengingUnlocks
             if (achievementDef == null || id != achievementDef.identifier) return;
             if (networkUser == null || networkUser.master != master) return;
             if (!bodies.TryGetValue(id, out var body)) return;
-            if (body == null || Util2.PlaysAs(networkUser, body)) Grant();
+            if (body == null || Players.PlaysAs(networkUser, body)) Grant();
         }
     }
 

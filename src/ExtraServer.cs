@@ -26,7 +26,7 @@ namespace ChallengingUnlocks {
         void Handle(string id, CharacterMaster master) {
             if (achievementDef == null || id != achievementDef.identifier || base.networkUser == null || base.networkUser.master != master) return;
             string body; if (!bodies.TryGetValue(id, out body)) return;
-            if (body == null || Util2.PlaysAs(base.networkUser, body)) Grant();
+            if (body == null || Players.PlaysAs(base.networkUser, body)) Grant();
         }
     }
 }

@@ -27,7 +27,7 @@ namespace ChallengingUnlocks
         private void Handle(CharacterMaster master)
         {
             if (networkUser == null || networkUser.master != master) return;
-            if (!Util2.PlaysAs(networkUser, "SeekerBody")) return;
+            if (!Players.PlaysAs(networkUser, "SeekerBody")) return;
             if (run != Run.instance) { run = Run.instance; count = 0; }
             // The third chest and every later one in the same run call Grant.
             if (++count >= 3) Grant();

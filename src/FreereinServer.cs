@@ -29,7 +29,7 @@ namespace ChallengingUnlocks {
 
         void Handle(CharacterMaster master) {
             if (networkUser == null || networkUser.master != master) return;
-            if (!Util2.PlaysAs(networkUser, "SeekerBody")) return;
+            if (!Players.PlaysAs(networkUser, "SeekerBody")) return;
             if (run != Run.instance) { run = Run.instance; count = 0; }
             // Because the increment comes first, the third chest makes the count 3; later chests
             // call Grant again.

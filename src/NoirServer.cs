@@ -25,7 +25,7 @@ namespace ChallengingUnlocks {
             // master match.
             if (master != null && networkUser.master != master) return;
             string body;
-            if (Plugin.NoirBodies.TryGetValue(id, out body) && Util2.PlaysAs(networkUser, body)) Grant();
+            if (Plugin.NoirBodies.TryGetValue(id, out body) && Players.PlaysAs(networkUser, body)) Grant();
         }
     }
 }

@@ -100,7 +100,7 @@ namespace ChallengingUnlocks
                     // Our achievements with a game-side check only count for a player on the expected body.
                     if (IsOurs(__instance.achievementDef) && UsesVanillaCheck(__instance) &&
                         ParentOrder.Bodies.TryGetValue(__instance.achievementDef.identifier, out string body) && body != null
-                        && !Util2.PlaysAs(user, body))
+                        && !Players.PlaysAs(user, body))
                         return false;
 
                     // Clients and achievements without a user send nothing, yet Grant is still

@@ -38,7 +38,7 @@ namespace ChallengingUnlocks
             if (achievementDef == null || id != achievementDef.identifier
                 || networkUser == null || networkUser.master != master) return;
             Entry e;
-            if (SkillLocks.ById.TryGetValue(id, out e) && Util2.PlaysAs(networkUser, e.Body)) Grant();
+            if (SkillLocks.ById.TryGetValue(id, out e) && Players.PlaysAs(networkUser, e.Body)) Grant();
         }
     }
 

@@ -27,7 +27,7 @@ namespace ChallengingUnlocks
 			private void OnFalseSonDefeated()
 			{
 				// SafeGrant keeps every player's tracker on, so the body is checked here too.
-				if (Util2.PlaysAs(base.networkUser, "AcolyteBody")) base.Grant();
+				if (Players.PlaysAs(base.networkUser, "AcolyteBody")) base.Grant();
 			}
 		}
 

@@ -113,7 +113,7 @@ namespace ChallengingUnlocks {
             if (networkUser == null || networkUser.master != master) return;
             // An id with no entry in Dotflare.Bodies never grants, and the player must also be
             // playing the mapped body.
-            if (Dotflare.Bodies.TryGetValue(id, out body) && Util2.PlaysAs(networkUser, body)) Grant();
+            if (Dotflare.Bodies.TryGetValue(id, out body) && Players.PlaysAs(networkUser, body)) Grant();
         }
     }
 
@@ -140,7 +140,7 @@ namespace ChallengingUnlocks {
             // Any identifier other than EvrotorSummerRailgunner, including a null achievementDef,
             // falls back to VoidSurvivorBody, so this one class serves both Summer unlocks.
             var body = achievementDef != null && achievementDef.identifier == "EvrotorSummerRailgunner" ? "RailgunnerBody" : "VoidSurvivorBody";
-            if (Util2.PlaysAs(networkUser, body)) Grant();
+            if (Players.PlaysAs(networkUser, body)) Grant();
         }
     }
 }

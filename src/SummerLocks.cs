@@ -80,7 +80,7 @@ namespace ChallengingUnlocks
             // Any identifier other than the Railgunner one is treated as the VoidSurvivorBody
             // achievement.
             string body = achievementDef != null && achievementDef.identifier == "EvrotorSummerRailgunner" ? "RailgunnerBody" : "VoidSurvivorBody";
-            if (Util2.PlaysAs(networkUser, body)) Grant();
+            if (Players.PlaysAs(networkUser, body)) Grant();
         }
     }
 

@@ -30,7 +30,7 @@ namespace ChallengingUnlocks
         {
             // The master comparison keeps another player's unlock from granting to this one.
             if (achievementDef != null && id == achievementDef.identifier && networkUser != null &&
-                networkUser.master == master && bodies.TryGetValue(id, out string body) && Util2.PlaysAs(networkUser, body))
+                networkUser.master == master && bodies.TryGetValue(id, out string body) && Players.PlaysAs(networkUser, body))
                 Grant();
         }
     }
@@ -56,7 +56,7 @@ namespace ChallengingUnlocks
             // grants. There is no master check, so on one defeat every player whose body matches
             // is granted.
             if (achievementDef != null && Plugin.JudgementBodies.TryGetValue(achievementDef.identifier, out string body)
-                && (body == null || Util2.PlaysAs(networkUser, body)))
+                && (body == null || Players.PlaysAs(networkUser, body)))
                 Grant();
         }
     }

@@ -43,7 +43,7 @@ namespace ChallengingUnlocks
     /// Each member is its own bit, so conditions combine with OR; Close|Boss is 1+4 = 5, and None
     /// (0) means no condition.
     /// </summary>
-    [Flags] internal enum KF {
+    [Flags] internal enum KillFilter {
         None=0, Close=1, Far=2, Boss=4, Cloaked=8, LightsOut=16, Hemorrhage=32,
         Stunned=64, Frozen=128, Burning=256, Poisoned=512, Overloading=1024, Elite=2048,
         /// <summary>

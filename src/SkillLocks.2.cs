@@ -90,33 +90,33 @@ namespace ChallengingUnlocks
             // SkillsReturns
             Add(new Entry("EvrotorSkCombatKnife", SkillsReturns, "CommandoBody",
                 "COMMANDO_SECONDARY_SKILLSRETURNS_SLASHKNIFE_NAME", "Commando: Up Close", "As Commando, kill 10 enemies from within 5m in a single run.",
-                Kind.KillRun) { Args = new object[] { 10, KF.Close } });
+                Kind.KillRun) { Args = new object[] { 10, KillFilter.Close } });
             // The flags combine with AND: the kill must be within 5m and the victim must be a
             // boss.
             Add(new Entry("EvrotorSkPointBlank", SkillsReturns, "CommandoBody",
                 "COMMANDO_SPECIAL_SKILLSRETURNS_SHOTGUNBLAST_NAME", "Commando: Point Blank", "As Commando, kill a boss from within 5m.",
-                Kind.KillRun) { Args = new object[] { 1, KF.Close | KF.Boss } });
+                Kind.KillRun) { Args = new object[] { 1, KillFilter.Close | KillFilter.Boss } });
 
             Add(new Entry("EvrotorSkTrackerGlaive", Skillsmas, "HuntressBody",
                 "HUNTRESS_SKILLSMAS_TRACKERGLAIVE_NAME", "Huntress: Ricochet", "As Huntress, kill 3 enemies within 0.5 seconds.",
-                Kind.KillWindow) { Args = new object[] { 3, 0.5f, KF.None } });
+                Kind.KillWindow) { Args = new object[] { 3, 0.5f, KillFilter.None } });
             Add(new Entry("EvrotorSkPierce", SkillsReturns, "HuntressBody",
                 "HUNTRESS_PRIMARY_SKILLSRETURNS_CHARGEBOW_NAME", "Huntress: Long Shot", "As Huntress, kill an enemy from 80m away.",
-                Kind.KillRun) { Args = new object[] { 1, KF.Far } });
+                Kind.KillRun) { Args = new object[] { 1, KillFilter.Far } });
 
             Add(new Entry("EvrotorSkSmokeMachine", Skillsmas, "Bandit2Body",
                 "BANDIT2_SKILLSMAS_SMOKEZONE_NAME", "Bandit: Unseen", "As Bandit, kill 15 enemies while cloaked in a single run.",
-                Kind.KillRun) { Args = new object[] { 15, KF.Cloaked } });
+                Kind.KillRun) { Args = new object[] { 15, KillFilter.Cloaked } });
             Add(new Entry("EvrotorSkFlashbang", SkillsReturns, "Bandit2Body",
                 "BANDIT2_UTILITY_SKILLSRETURNS_FLASHBANG_NAME", "Bandit: Dazed and Confused", "As Bandit, kill 10 stunned enemies in a single run.",
-                Kind.KillRun) { Args = new object[] { 10, KF.Stunned } });
+                Kind.KillRun) { Args = new object[] { 10, KillFilter.Stunned } });
             Add(new Entry("EvrotorSkDynamite", SkillsReturns, "Bandit2Body",
                 "BANDIT2_SECONDARY_SKILLSRETURNS_DYNAMITE_NAME", "Bandit: Demolition", "As Bandit, kill 5 burning enemies at once.",
-                Kind.MultiKill) { Args = new object[] { 5, KF.Burning } });
+                Kind.MultiKill) { Args = new object[] { 5, KillFilter.Burning } });
 
             Add(new Entry("EvrotorSkCrate", Skillsmas, "ToolbotBody",
                 "TOOLBOT_SKILLSMAS_CRATE_NAME", "MUL-T: Special Delivery", "As MUL-T, kill 3 enemies with a Remote Caffeinator in a single run.",
-                Kind.KillRun) { Args = new object[] { 3, KF.Caffeinator } });
+                Kind.KillRun) { Args = new object[] { 3, KillFilter.Caffeinator } });
             Add(new Entry("EvrotorSkUpdateMode", Skillsmas, "ToolbotBody",
                 "TOOLBOT_SKILLSMAS_ROBOTUPDATE_NAME", "MUL-T: Stable Build", "As MUL-T, finish a teleporter event without dropping below 50% health.",
                 Kind.Teleporter) { Args = new object[] { TP.Above50 } });
@@ -126,11 +126,11 @@ namespace ChallengingUnlocks
                 Kind.Teleporter) { Args = new object[] { TP.NoDamage } });
             Add(new Entry("EvrotorSkMortars", SkillsReturns, "EngiBody",
                 "ENGI_PRIMARY_SKILLSRETURNS_MORTARS_NAME", "Engineer: Bombardment", "As Engineer, kill 10 enemies within 3 seconds.",
-                Kind.KillWindow) { Args = new object[] { 10, 3f, KF.None } });
+                Kind.KillWindow) { Args = new object[] { 10, 3f, KillFilter.None } });
 
             Add(new Entry("EvrotorSkCryoBolt", Skillsmas, "MageBody",
                 "MAGE_SKILLSMAS_PRIMARY_ICE_NAME", "Artificer: Cold Snap", "As Artificer, kill 25 frozen enemies in a single run.",
-                Kind.KillRun) { Args = new object[] { 25, KF.Frozen } });
+                Kind.KillRun) { Args = new object[] { 25, KillFilter.Frozen } });
             Add(new Entry("EvrotorSkGeodeBolt", Skillsmas, "MageBody",
                 "MAGE_SKILLSMAS_PRIMARY_ROCK_NAME", "Artificer: Bedrock", "As Artificer, have barrier worth 50% of your maximum health.",
                 Kind.BarrierFrac) { Args = new object[] { 0.5f } });
@@ -142,7 +142,7 @@ namespace ChallengingUnlocks
                 SceneDesc = "As Artificer, heal 1000 health in a single visit to Sunken Tombs.", SceneArgs = new object[] { 1000f } });
             Add(new Entry("EvrotorSkLitRocket", Skillsmas, "MageBody",
                 "MAGE_SKILLSMAS_SECONDARY_FIRE_NAME", "Artificer: Kindling", "As Artificer, kill 30 burning enemies in a single run.",
-                Kind.KillRun) { Args = new object[] { 30, KF.Burning } });
+                Kind.KillRun) { Args = new object[] { 30, KillFilter.Burning } });
             Add(new Entry("EvrotorSkBoulder", Skillsmas, "MageBody",
                 "MAGE_SKILLSMAS_SECONDARY_ROCK_NAME", "Artificer: Landslide", "As Artificer, kill 3 enemies with a single attack.",
                 Kind.MultiVictim) { Args = new object[] { 3, true } });
@@ -154,19 +154,19 @@ namespace ChallengingUnlocks
                 SceneDesc = "As Artificer, hit the same enemy 30 times within 3 seconds on Sunset Tropics or Midnight Tropics." });
             Add(new Entry("EvrotorSkBrimstone", Skillsmas, "MageBody",
                 "MAGE_SKILLSMAS_UTILITY_FIRE_NAME", "Artificer: Wildfire", "As Artificer, kill 5 burning enemies within 3 seconds.",
-                Kind.KillWindow) { Args = new object[] { 5, 3f, KF.Burning } });
+                Kind.KillWindow) { Args = new object[] { 5, 3f, KillFilter.Burning } });
             Add(new Entry("EvrotorSkThunderbolt", Skillsmas, "MageBody",
                 "MAGE_SKILLSMAS_UTILITY_LIGHTNING_NAME", "Artificer: Lightning Rod", "As Artificer, kill 10 Overloading elites in a single run.",
-                Kind.KillRun) { Args = new object[] { 10, KF.Overloading } });
+                Kind.KillRun) { Args = new object[] { 10, KillFilter.Overloading } });
             Add(new Entry("EvrotorSkTectonic", Skillsmas, "MageBody",
                 "MAGE_SKILLSMAS_UTILITY_ROCK_NAME", "Artificer: High Ground", "As Artificer, kill an enemy from 30m above it.",
-                Kind.KillRun) { Args = new object[] { 1, KF.Above } });
+                Kind.KillRun) { Args = new object[] { 1, KillFilter.Above } });
             Add(new Entry("EvrotorSkCumulonimbus", Skillsmas, "MageBody",
                 "MAGE_SKILLSMAS_UTILITY_WATER_NAME", "Artificer: Rainmaker", "As Artificer, clear Wetland Aspect.",
                 Kind.StageClear) { Args = new object[] { "foggyswamp", "foggyswampdownpour" } });
             Add(new Entry("EvrotorSkFlashFrost", Skillsmas, "MageBody",
                 "MAGE_SKILLSMAS_SPECIAL_ICE_NAME", "Artificer: Flash Freeze", "As Artificer, kill 5 frozen enemies within 3 seconds.",
-                Kind.KillWindow) { Args = new object[] { 5, 3f, KF.Frozen } });
+                Kind.KillWindow) { Args = new object[] { 5, 3f, KillFilter.Frozen } });
             Add(new Entry("EvrotorSkSuperbolide", Skillsmas, "MageBody",
                 "MAGE_SKILLSMAS_SPECIAL_ROCK_NAME", "Artificer: Extinction Event", "As Artificer, deal 3000% damage in a single hit.",
                 Kind.SingleHit) { Args = new object[] { 30f } });
@@ -182,7 +182,7 @@ namespace ChallengingUnlocks
                 "As Mercenary, use Whirlwind 20 times in a row, each time as soon as it comes off cooldown.", Kind.Client) { Args = new object[0] });
             Add(new Entry("EvrotorSkZandatsu", Skillsmas, "MercBody",
                 "MERC_SKILLSMAS_ZANDATSU_NAME", "Mercenary: Headhunter", "As Mercenary, kill 3 elites within 5 seconds.",
-                Kind.KillWindow) { Args = new object[] { 3, 5f, KF.Elite } });
+                Kind.KillWindow) { Args = new object[] { 3, 5f, KillFilter.Elite } });
             Add(new Entry("EvrotorSkCrossingStorms", Skillsmas, "MercBody",
                 "MERC_SKILLSMAS_XSLASH_NAME", "Mercenary: Crossfire", "As Mercenary, hit 10 enemies with a single attack.",
                 Kind.MultiVictim) { Args = new object[] { 10, false } });
@@ -200,10 +200,10 @@ namespace ChallengingUnlocks
 
             Add(new Entry("EvrotorSkOrganism", Skillsmas, "CrocoBody",
                 "CROCO_SKILLSMAS_POISONBUBBLE_NAME", "Acrid: Outbreak", "As Acrid, kill 50 poisoned enemies in a single run.",
-                Kind.KillRun) { Args = new object[] { 50, KF.Poisoned } });
+                Kind.KillRun) { Args = new object[] { 50, KillFilter.Poisoned } });
             Add(new Entry("EvrotorSkNeutropenia", Skillsmas, "CrocoBody",
                 "CROCO_SKILLSMAS_POISONEXTENSION_NAME", "Acrid: Epidemic", "As Acrid, kill 5 poisoned enemies within 2 seconds.",
-                Kind.KillWindow) { Args = new object[] { 5, 2f, KF.Poisoned } });
+                Kind.KillWindow) { Args = new object[] { 5, 2f, KillFilter.Poisoned } });
 
             Add(new Entry("EvrotorSkHelpingHand", Skillsmas, "CaptainBody",
                 "CAPTAIN_SKILLSMAS_LENDMICROBOTS_NAME", "Captain: Fleet Command", "As Captain, have 4 drones alive at once.", Kind.Drones)
@@ -344,36 +344,36 @@ namespace ChallengingUnlocks
         /// victim's radius, so a victim with radius 1 counts up to 6m. Far needs at least 80m.
         /// Above needs the attacker at least 30m higher.
         /// </summary>
-        private static bool Matches(KF f, DamageReport r)
+        private static bool Matches(KillFilter f, DamageReport r)
         {
             CharacterBody a = r.attackerBody, v = r.victimBody;
             if (!a || !v) return false;
             float d = Vector3.Distance(a.corePosition, v.corePosition);
-            if ((f & KF.Close) != 0 && d > 5f + v.radius) return false;
-            if ((f & KF.Far) != 0 && d < 80f) return false;
-            if ((f & KF.Above) != 0) { if (a.corePosition.y - v.corePosition.y < 30f) return false; }
-            if ((f & KF.Boss) != 0 && !v.isBoss) return false;
-            if ((f & KF.FinalBoss) != 0 && !IsFinalBoss(v)) return false;
-            if ((f & KF.Caffeinator) != 0)
+            if ((f & KillFilter.Close) != 0 && d > 5f + v.radius) return false;
+            if ((f & KillFilter.Far) != 0 && d < 80f) return false;
+            if ((f & KillFilter.Above) != 0) { if (a.corePosition.y - v.corePosition.y < 30f) return false; }
+            if ((f & KillFilter.Boss) != 0 && !v.isBoss) return false;
+            if ((f & KillFilter.FinalBoss) != 0 && !IsFinalBoss(v)) return false;
+            if ((f & KillFilter.Caffeinator) != 0)
             {
                 GameObject inflictor = r.damageInfo.inflictor;
                 if (!inflictor || inflictor.name.IndexOf("VendingMachine", StringComparison.OrdinalIgnoreCase) < 0) return false;
             }
-            if ((f & KF.Elite) != 0 && !v.isElite) return false;
-            if ((f & KF.Cloaked) != 0 && !a.hasCloakBuff) return false;
-            if ((f & KF.LightsOut) != 0 && (r.damageInfo.damageType.damageType & DamageType.ResetCooldownsOnKill) == 0) return false;
-            if ((f & KF.Overloading) != 0 && !v.HasBuff(RoR2Content.Buffs.AffixBlue)) return false;
-            if ((f & KF.Frozen) != 0) { if (!v.healthComponent || !v.healthComponent.isInFrozenState) return false; }
+            if ((f & KillFilter.Elite) != 0 && !v.isElite) return false;
+            if ((f & KillFilter.Cloaked) != 0 && !a.hasCloakBuff) return false;
+            if ((f & KillFilter.LightsOut) != 0 && (r.damageInfo.damageType.damageType & DamageType.ResetCooldownsOnKill) == 0) return false;
+            if ((f & KillFilter.Overloading) != 0 && !v.HasBuff(RoR2Content.Buffs.AffixBlue)) return false;
+            if ((f & KillFilter.Frozen) != 0) { if (!v.healthComponent || !v.healthComponent.isInFrozenState) return false; }
             // StrongerBurn also counts as burning.
-            if ((f & KF.Burning) != 0) { if (!v.HasBuff(RoR2Content.Buffs.OnFire) && !v.HasBuff(DLC1Content.Buffs.StrongerBurn)) return false; }
+            if ((f & KillFilter.Burning) != 0) { if (!v.HasBuff(RoR2Content.Buffs.OnFire) && !v.HasBuff(DLC1Content.Buffs.StrongerBurn)) return false; }
             // Blight also counts as poisoned.
-            if ((f & KF.Poisoned) != 0) { if (!v.HasBuff(RoR2Content.Buffs.Poisoned) && !v.HasBuff(RoR2Content.Buffs.Blight)) return false; }
-            if ((f & KF.Hemorrhage) != 0)
+            if ((f & KillFilter.Poisoned) != 0) { if (!v.HasBuff(RoR2Content.Buffs.Poisoned) && !v.HasBuff(RoR2Content.Buffs.Blight)) return false; }
+            if ((f & KillFilter.Hemorrhage) != 0)
             {
                 DotController dc = DotController.FindDotController(v.gameObject);
                 if (!dc || !dc.HasDotActive(DotController.DotIndex.SuperBleed)) return false;
             }
-            if ((f & KF.Stunned) != 0)
+            if ((f & KillFilter.Stunned) != 0)
             {
                 // The victim's "Body" state machine must be in StunState when the death is
                 // reported.
@@ -397,15 +397,15 @@ namespace ChallengingUnlocks
                     case Kind.KillRun:
                         // Matches is checked first, so non-matching kills are never counted. Every
                         // kill past the threshold grants again.
-                        if (Matches((KF)e.Args[1], r) && Bump(K(e.Id, m)) >= e.I(0)) Grant(e.Id, m);
+                        if (Matches((KillFilter)e.Args[1], r) && Bump(K(e.Id, m)) >= e.I(0)) Grant(e.Id, m);
                         break;
                     case Kind.KillWindow:
-                        if (Matches((KF)e.Args[2], r) && InWindow(K(e.Id, m), e.F(1)) >= e.I(0)) Grant(e.Id, m);
+                        if (Matches((KillFilter)e.Args[2], r) && InWindow(K(e.Id, m), e.F(1)) >= e.I(0)) Grant(e.Id, m);
                         break;
                     case Kind.MultiKill:
                         // The filter is optional when Args holds only the count. The 0.15s window
                         // stands in for "at once".
-                        if (e.Args.Length < 2 || Matches((KF)e.Args[1], r))
+                        if (e.Args.Length < 2 || Matches((KillFilter)e.Args[1], r))
                             if (InWindow(K(e.Id, m), 0.15f) >= e.I(0)) Grant(e.Id, m);
                         break;
                     case Kind.MultiVictim:

@@ -109,33 +109,33 @@ namespace ChallengingUnlocks {
 			Add(new Entry("EvrotorSkPhaseBeam", Skillsmas, "CommandoBody", "COMMANDO_SKILLSMAS_TRUEFMJ_NAME", "Commando: Collateral", "As Commando, hit 5 enemies with a single attack.", Kind.MultiVictim) { Args = new object[] { 5, false } });
 			Add(new Entry("EvrotorSkLiftOff", Skillsmas, "CommandoBody", "COMMANDO_SKILLSMAS_JETUP_NAME", "Commando: Hang Time", "As Commando, stay airborne for 15 seconds.", Kind.Airborne) { Args = new object[] { 15f } });
 
-			Add(new Entry("EvrotorSkCombatKnife", SkillsReturns, "CommandoBody", "COMMANDO_SECONDARY_SKILLSRETURNS_SLASHKNIFE_NAME", "Commando: Up Close", "As Commando, kill 10 enemies from within 5m in a single run.", Kind.KillRun) { Args = new object[] { 10, KF.Close } });
+			Add(new Entry("EvrotorSkCombatKnife", SkillsReturns, "CommandoBody", "COMMANDO_SECONDARY_SKILLSRETURNS_SLASHKNIFE_NAME", "Commando: Up Close", "As Commando, kill 10 enemies from within 5m in a single run.", Kind.KillRun) { Args = new object[] { 10, KillFilter.Close } });
 			// Matches rejects on the first failing flag, so combined flags must all hold: this one
 			// needs a boss killed within 5m plus its radius, and a count of 1 makes it a one-kill
 			// condition.
-			Add(new Entry("EvrotorSkPointBlank", SkillsReturns, "CommandoBody", "COMMANDO_SPECIAL_SKILLSRETURNS_SHOTGUNBLAST_NAME", "Commando: Point Blank", "As Commando, kill a boss from within 5m.", Kind.KillRun) { Args = new object[] { 1, KF.Close | KF.Boss } });
+			Add(new Entry("EvrotorSkPointBlank", SkillsReturns, "CommandoBody", "COMMANDO_SPECIAL_SKILLSRETURNS_SHOTGUNBLAST_NAME", "Commando: Point Blank", "As Commando, kill a boss from within 5m.", Kind.KillRun) { Args = new object[] { 1, KillFilter.Close | KillFilter.Boss } });
 
 			// Three qualifying kills must fall inside one sliding 0.5-second window: kills at 0.0,
 			// 0.3 and 0.45 grant, while 0.0, 0.3 and 0.6 do not, because the first has aged out by
 			// the third.
-			Add(new Entry("EvrotorSkTrackerGlaive", Skillsmas, "HuntressBody", "HUNTRESS_SKILLSMAS_TRACKERGLAIVE_NAME", "Huntress: Ricochet", "As Huntress, kill 3 enemies within 0.5 seconds.", Kind.KillWindow) { Args = new object[] { 3, 0.5f, KF.None } });
-			Add(new Entry("EvrotorSkPierce", SkillsReturns, "HuntressBody", "HUNTRESS_PRIMARY_SKILLSRETURNS_CHARGEBOW_NAME", "Huntress: Long Shot", "As Huntress, kill an enemy from 80m away.", Kind.KillRun) { Args = new object[] { 1, KF.Far } });
+			Add(new Entry("EvrotorSkTrackerGlaive", Skillsmas, "HuntressBody", "HUNTRESS_SKILLSMAS_TRACKERGLAIVE_NAME", "Huntress: Ricochet", "As Huntress, kill 3 enemies within 0.5 seconds.", Kind.KillWindow) { Args = new object[] { 3, 0.5f, KillFilter.None } });
+			Add(new Entry("EvrotorSkPierce", SkillsReturns, "HuntressBody", "HUNTRESS_PRIMARY_SKILLSRETURNS_CHARGEBOW_NAME", "Huntress: Long Shot", "As Huntress, kill an enemy from 80m away.", Kind.KillRun) { Args = new object[] { 1, KillFilter.Far } });
 
-			Add(new Entry("EvrotorSkSmokeMachine", Skillsmas, "Bandit2Body", "BANDIT2_SKILLSMAS_SMOKEZONE_NAME", "Bandit: Unseen", "As Bandit, kill 15 enemies while cloaked in a single run.", Kind.KillRun) { Args = new object[] { 15, KF.Cloaked } });
-			Add(new Entry("EvrotorSkFlashbang", SkillsReturns, "Bandit2Body", "BANDIT2_UTILITY_SKILLSRETURNS_FLASHBANG_NAME", "Bandit: Dazed and Confused", "As Bandit, kill 10 stunned enemies in a single run.", Kind.KillRun) { Args = new object[] { 10, KF.Stunned } });
+			Add(new Entry("EvrotorSkSmokeMachine", Skillsmas, "Bandit2Body", "BANDIT2_SKILLSMAS_SMOKEZONE_NAME", "Bandit: Unseen", "As Bandit, kill 15 enemies while cloaked in a single run.", Kind.KillRun) { Args = new object[] { 15, KillFilter.Cloaked } });
+			Add(new Entry("EvrotorSkFlashbang", SkillsReturns, "Bandit2Body", "BANDIT2_UTILITY_SKILLSRETURNS_FLASHBANG_NAME", "Bandit: Dazed and Confused", "As Bandit, kill 10 stunned enemies in a single run.", Kind.KillRun) { Args = new object[] { 10, KillFilter.Stunned } });
 			// MultiKill groups kills in a fixed 0.15-second window in OnKill, so five burning
 			// enemies must die within 0.15 seconds of the newest kill.
-			Add(new Entry("EvrotorSkDynamite", SkillsReturns, "Bandit2Body", "BANDIT2_SECONDARY_SKILLSRETURNS_DYNAMITE_NAME", "Bandit: Demolition", "As Bandit, kill 5 burning enemies at once.", Kind.MultiKill) { Args = new object[] { 5, KF.Burning } });
+			Add(new Entry("EvrotorSkDynamite", SkillsReturns, "Bandit2Body", "BANDIT2_SECONDARY_SKILLSRETURNS_DYNAMITE_NAME", "Bandit: Demolition", "As Bandit, kill 5 burning enemies at once.", Kind.MultiKill) { Args = new object[] { 5, KillFilter.Burning } });
 
-			Add(new Entry("EvrotorSkCrate", Skillsmas, "ToolbotBody", "TOOLBOT_SKILLSMAS_CRATE_NAME", "MUL-T: Special Delivery", "As MUL-T, kill 3 enemies with a Remote Caffeinator in a single run.", Kind.KillRun) { Args = new object[] { 3, KF.Caffeinator } });
+			Add(new Entry("EvrotorSkCrate", Skillsmas, "ToolbotBody", "TOOLBOT_SKILLSMAS_CRATE_NAME", "MUL-T: Special Delivery", "As MUL-T, kill 3 enemies with a Remote Caffeinator in a single run.", Kind.KillRun) { Args = new object[] { 3, KillFilter.Caffeinator } });
 			// Teleporter entries hold one condition in Args[0], checked in TpCharged against the
 			// flags gathered since TpBegin.
 			Add(new Entry("EvrotorSkUpdateMode", Skillsmas, "ToolbotBody", "TOOLBOT_SKILLSMAS_ROBOTUPDATE_NAME", "MUL-T: Stable Build", "As MUL-T, finish a teleporter event without dropping below 50% health.", Kind.Teleporter) { Args = new object[] { TP.Above50 } });
 
 			Add(new Entry("EvrotorSkEnergyShield", Skillsmas, "EngiBody", "ENGI_SKILLSMAS_ENERGYSHIELD_NAME", "Engineer: Fortified", "As Engineer, finish a teleporter event without taking damage.", Kind.Teleporter) { Args = new object[] { TP.NoDamage } });
-			Add(new Entry("EvrotorSkMortars", SkillsReturns, "EngiBody", "ENGI_PRIMARY_SKILLSRETURNS_MORTARS_NAME", "Engineer: Bombardment", "As Engineer, kill 10 enemies within 3 seconds.", Kind.KillWindow) { Args = new object[] { 10, 3f, KF.None } });
+			Add(new Entry("EvrotorSkMortars", SkillsReturns, "EngiBody", "ENGI_PRIMARY_SKILLSRETURNS_MORTARS_NAME", "Engineer: Bombardment", "As Engineer, kill 10 enemies within 3 seconds.", Kind.KillWindow) { Args = new object[] { 10, 3f, KillFilter.None } });
 
-			Add(new Entry("EvrotorSkCryoBolt", Skillsmas, "MageBody", "MAGE_SKILLSMAS_PRIMARY_ICE_NAME", "Artificer: Cold Snap", "As Artificer, kill 25 frozen enemies in a single run.", Kind.KillRun) { Args = new object[] { 25, KF.Frozen } });
+			Add(new Entry("EvrotorSkCryoBolt", Skillsmas, "MageBody", "MAGE_SKILLSMAS_PRIMARY_ICE_NAME", "Artificer: Cold Snap", "As Artificer, kill 25 frozen enemies in a single run.", Kind.KillRun) { Args = new object[] { 25, KillFilter.Frozen } });
 			// Checked every fixed update in Poll: with 400 full combined health, 200 barrier or
 			// more grants.
 			Add(new Entry("EvrotorSkGeodeBolt", Skillsmas, "MageBody", "MAGE_SKILLSMAS_PRIMARY_ROCK_NAME", "Artificer: Bedrock", "As Artificer, have barrier worth 50% of your maximum health.", Kind.BarrierFrac) { Args = new object[] { 0.5f } });
@@ -144,33 +144,33 @@ namespace ChallengingUnlocks {
 			// the 1000 must be healed in one visit.
 			Add(new Entry("EvrotorSkWaterBolt", Skillsmas, "MageBody", "MAGE_SKILLSMAS_PRIMARY_WATER_NAME", "Artificer: Wellspring", "As Artificer, heal 2000 health in a single run.", Kind.HealRun) {
 				Args = new object[] { 2000f }, Scenes = new[] { "sunkentombs_wormsworms" }, SceneDesc = "As Artificer, heal 1000 health in a single visit to Sunken Tombs.", SceneArgs = new object[] { 1000f } });
-			Add(new Entry("EvrotorSkLitRocket", Skillsmas, "MageBody", "MAGE_SKILLSMAS_SECONDARY_FIRE_NAME", "Artificer: Kindling", "As Artificer, kill 30 burning enemies in a single run.", Kind.KillRun) { Args = new object[] { 30, KF.Burning } });
+			Add(new Entry("EvrotorSkLitRocket", Skillsmas, "MageBody", "MAGE_SKILLSMAS_SECONDARY_FIRE_NAME", "Artificer: Kindling", "As Artificer, kill 30 burning enemies in a single run.", Kind.KillRun) { Args = new object[] { 30, KillFilter.Burning } });
 			Add(new Entry("EvrotorSkBoulder", Skillsmas, "MageBody", "MAGE_SKILLSMAS_SECONDARY_ROCK_NAME", "Artificer: Landslide", "As Artificer, kill 3 enemies with a single attack.", Kind.MultiVictim) { Args = new object[] { 3, true } });
 			// With no SceneArgs, an active map variant keeps these Args; only SceneOk limits
 			// counting to the listed maps.
 			Add(new Entry("EvrotorSkNanoStream", Skillsmas, "MageBody", "MAGE_SKILLSMAS_SECONDARY_WATER_NAME", "Artificer: Torrent", "As Artificer, hit the same enemy 30 times within 3 seconds.", Kind.HitWindow) { Args = new object[] { 30, 3f, true }, Scenes = new[] { "tropics_wormsworms", "tropicsnight_wormsworms" }, SceneDesc = "As Artificer, hit the same enemy 30 times within 3 seconds on Sunset Tropics or Midnight Tropics." });
-			Add(new Entry("EvrotorSkBrimstone", Skillsmas, "MageBody", "MAGE_SKILLSMAS_UTILITY_FIRE_NAME", "Artificer: Wildfire", "As Artificer, kill 5 burning enemies within 3 seconds.", Kind.KillWindow) { Args = new object[] { 5, 3f, KF.Burning } });
-			Add(new Entry("EvrotorSkThunderbolt", Skillsmas, "MageBody", "MAGE_SKILLSMAS_UTILITY_LIGHTNING_NAME", "Artificer: Lightning Rod", "As Artificer, kill 10 Overloading elites in a single run.", Kind.KillRun) { Args = new object[] { 10, KF.Overloading } });
-			Add(new Entry("EvrotorSkTectonic", Skillsmas, "MageBody", "MAGE_SKILLSMAS_UTILITY_ROCK_NAME", "Artificer: High Ground", "As Artificer, kill an enemy from 30m above it.", Kind.KillRun) { Args = new object[] { 1, KF.Above } });
+			Add(new Entry("EvrotorSkBrimstone", Skillsmas, "MageBody", "MAGE_SKILLSMAS_UTILITY_FIRE_NAME", "Artificer: Wildfire", "As Artificer, kill 5 burning enemies within 3 seconds.", Kind.KillWindow) { Args = new object[] { 5, 3f, KillFilter.Burning } });
+			Add(new Entry("EvrotorSkThunderbolt", Skillsmas, "MageBody", "MAGE_SKILLSMAS_UTILITY_LIGHTNING_NAME", "Artificer: Lightning Rod", "As Artificer, kill 10 Overloading elites in a single run.", Kind.KillRun) { Args = new object[] { 10, KillFilter.Overloading } });
+			Add(new Entry("EvrotorSkTectonic", Skillsmas, "MageBody", "MAGE_SKILLSMAS_UTILITY_ROCK_NAME", "Artificer: High Ground", "As Artificer, kill an enemy from 30m above it.", Kind.KillRun) { Args = new object[] { 1, KillFilter.Above } });
 			// StageClear Args are base scene names; TpCharged grants when the stage's base name
 			// equals any of them.
 			Add(new Entry("EvrotorSkCumulonimbus", Skillsmas, "MageBody", "MAGE_SKILLSMAS_UTILITY_WATER_NAME", "Artificer: Rainmaker", "As Artificer, clear Wetland Aspect.", Kind.StageClear) { Args = new object[] { "foggyswamp", "foggyswampdownpour" } });
-			Add(new Entry("EvrotorSkFlashFrost", Skillsmas, "MageBody", "MAGE_SKILLSMAS_SPECIAL_ICE_NAME", "Artificer: Flash Freeze", "As Artificer, kill 5 frozen enemies within 3 seconds.", Kind.KillWindow) { Args = new object[] { 5, 3f, KF.Frozen } });
+			Add(new Entry("EvrotorSkFlashFrost", Skillsmas, "MageBody", "MAGE_SKILLSMAS_SPECIAL_ICE_NAME", "Artificer: Flash Freeze", "As Artificer, kill 5 frozen enemies within 3 seconds.", Kind.KillWindow) { Args = new object[] { 5, 3f, KillFilter.Frozen } });
 			Add(new Entry("EvrotorSkSuperbolide", Skillsmas, "MageBody", "MAGE_SKILLSMAS_SPECIAL_ROCK_NAME", "Artificer: Extinction Event", "As Artificer, deal 3000% damage in a single hit.", Kind.SingleHit) { Args = new object[] { 30f } });
 			// When the tropics scenes exist, ApplyScenes sets Args to Scenes, so clearing
 			// shipgraveyard no longer grants.
 			Add(new Entry("EvrotorSkCrashingWave", Skillsmas, "MageBody", "MAGE_SKILLSMAS_SPECIAL_WATER_NAME", "Artificer: Shipwrecked", "As Artificer, clear Siren's Call.", Kind.StageClear) { Args = new object[] { "shipgraveyard" }, Scenes = new[] { "tropics_wormsworms", "tropicsnight_wormsworms" }, SceneDesc = "As Artificer, clear Sunset Tropics or Midnight Tropics." });
 
 			Add(new Entry("EvrotorSkRiptide", Skillsmas, "MercBody", "MERC_SKILLSMAS_BLADEROLL_NAME", "Mercenary: Perpetual Motion", "As Mercenary, use Whirlwind 20 times in a row, each time as soon as it comes off cooldown.", Kind.Client) { Args = new object[0] });
-			Add(new Entry("EvrotorSkZandatsu", Skillsmas, "MercBody", "MERC_SKILLSMAS_ZANDATSU_NAME", "Mercenary: Headhunter", "As Mercenary, kill 3 elites within 5 seconds.", Kind.KillWindow) { Args = new object[] { 3, 5f, KF.Elite } });
+			Add(new Entry("EvrotorSkZandatsu", Skillsmas, "MercBody", "MERC_SKILLSMAS_ZANDATSU_NAME", "Mercenary: Headhunter", "As Mercenary, kill 3 elites within 5 seconds.", Kind.KillWindow) { Args = new object[] { 3, 5f, KillFilter.Elite } });
 			Add(new Entry("EvrotorSkCrossingStorms", Skillsmas, "MercBody", "MERC_SKILLSMAS_XSLASH_NAME", "Mercenary: Crossfire", "As Mercenary, hit 10 enemies with a single attack.", Kind.MultiVictim) { Args = new object[] { 10, false } });
 			Add(new Entry("EvrotorSkFocusedStrike", SkillsReturns, "MercBody", "MERC_SECONDARY_SKILLSRETURNS_PARRY_NAME", "Mercenary: Riposte", "As Mercenary, successfully parry an attack from the final boss with Deus Ex Machina.", Kind.Parry) { Args = new object[0] });
 
 			Add(new Entry("EvrotorSkUprooting", Skillsmas, "TreebotBody", "TREEBOT_SKILLSMAS_SPIKYROOTS_NAME", "REX: Deep Roots", "As REX, heal 3000 health in a single run.", Kind.HealRun) { Args = new object[] { 3000f } });
 			Add(new Entry("EvrotorSkStimulate", Skillsmas, "TreebotBody", "TREEBOT_SKILLSMAS_WALKINGHEALER_NAME", "REX: Clean Bill of Health", "As REX, finish a teleporter event at full health.", Kind.Teleporter) { Args = new object[] { TP.FullHealth } });
 
-			Add(new Entry("EvrotorSkOrganism", Skillsmas, "CrocoBody", "CROCO_SKILLSMAS_POISONBUBBLE_NAME", "Acrid: Outbreak", "As Acrid, kill 50 poisoned enemies in a single run.", Kind.KillRun) { Args = new object[] { 50, KF.Poisoned } });
-			Add(new Entry("EvrotorSkNeutropenia", Skillsmas, "CrocoBody", "CROCO_SKILLSMAS_POISONEXTENSION_NAME", "Acrid: Epidemic", "As Acrid, kill 5 poisoned enemies within 2 seconds.", Kind.KillWindow) { Args = new object[] { 5, 2f, KF.Poisoned } });
+			Add(new Entry("EvrotorSkOrganism", Skillsmas, "CrocoBody", "CROCO_SKILLSMAS_POISONBUBBLE_NAME", "Acrid: Outbreak", "As Acrid, kill 50 poisoned enemies in a single run.", Kind.KillRun) { Args = new object[] { 50, KillFilter.Poisoned } });
+			Add(new Entry("EvrotorSkNeutropenia", Skillsmas, "CrocoBody", "CROCO_SKILLSMAS_POISONEXTENSION_NAME", "Acrid: Epidemic", "As Acrid, kill 5 poisoned enemies within 2 seconds.", Kind.KillWindow) { Args = new object[] { 5, 2f, KillFilter.Poisoned } });
 
 			// Poll counts drones at most about once a second, through CountDrones.
 			Add(new Entry("EvrotorSkHelpingHand", Skillsmas, "CaptainBody", "CAPTAIN_SKILLSMAS_LENDMICROBOTS_NAME", "Captain: Fleet Command", "As Captain, have 4 drones alive at once.", Kind.Drones) { Args = new object[] { 4 } });
@@ -290,33 +290,33 @@ namespace ChallengingUnlocks {
 		static bool IsPlayer(CharacterMaster m) { return m && m.playerCharacterMasterController; }
 
 		// Whether a damage report satisfies a filter.
-		static bool Matches(KF f, DamageReport r) {
+		static bool Matches(KillFilter f, DamageReport r) {
 			// Each set flag adds one requirement and the first failure returns false; a filter
 			// with none of these flags set passes any report that has both bodies.
 			var a = r.attackerBody; var v = r.victimBody;
 			if (!a || !v) return false;
 			// Distances are between core positions; the close limit grows with the victim's
 			// radius, so a victim of radius 2 counts up to 7m away.
-			if ((f & KF.Close) != 0 && Vector3.Distance(a.corePosition, v.corePosition) > 5f + v.radius) return false;
-			if ((f & KF.Far) != 0 && Vector3.Distance(a.corePosition, v.corePosition) < 80f) return false;
+			if ((f & KillFilter.Close) != 0 && Vector3.Distance(a.corePosition, v.corePosition) > 5f + v.radius) return false;
+			if ((f & KillFilter.Far) != 0 && Vector3.Distance(a.corePosition, v.corePosition) < 80f) return false;
 			// Needs the attacker's core at least 30m higher than the victim's, whatever the
 			// horizontal distance.
-			if ((f & KF.Above) != 0 && a.corePosition.y - v.corePosition.y < 30f) return false;
-			if ((f & KF.Boss) != 0 && !v.isBoss) return false;
-			if ((f & KF.FinalBoss) != 0 && !IsFinalBoss(v)) return false;
+			if ((f & KillFilter.Above) != 0 && a.corePosition.y - v.corePosition.y < 30f) return false;
+			if ((f & KillFilter.Boss) != 0 && !v.isBoss) return false;
+			if ((f & KillFilter.FinalBoss) != 0 && !IsFinalBoss(v)) return false;
 			// The damage's inflictor object must exist and have "VendingMachine" somewhere in its
 			// name, compared without case.
-			if ((f & KF.Caffeinator) != 0) { var inf = r.damageInfo.inflictor; if (!inf || inf.name.IndexOf("VendingMachine", System.StringComparison.OrdinalIgnoreCase) < 0) return false; }
-			if ((f & KF.Elite) != 0 && !v.isElite) return false;
-			if ((f & KF.Cloaked) != 0 && !a.hasCloakBuff) return false;
-			if ((f & KF.LightsOut) != 0 && (r.damageInfo.damageType.damageType & DamageType.ResetCooldownsOnKill) == 0) return false;
-			if ((f & KF.Overloading) != 0 && !v.HasBuff(RoR2Content.Buffs.AffixBlue)) return false;
-			if ((f & KF.Frozen) != 0) { var h = v.healthComponent; if (!h || !h.isInFrozenState) return false; }
-			if ((f & KF.Burning) != 0 && !(v.HasBuff(RoR2Content.Buffs.OnFire) || v.HasBuff(DLC1Content.Buffs.StrongerBurn))) return false;
-			if ((f & KF.Poisoned) != 0 && !(v.HasBuff(RoR2Content.Buffs.Poisoned) || v.HasBuff(RoR2Content.Buffs.Blight))) return false;
-			if ((f & KF.Hemorrhage) != 0) { var dc = DotController.FindDotController(v.gameObject); if (!dc || !dc.HasDotActive(DotController.DotIndex.SuperBleed)) return false; }
+			if ((f & KillFilter.Caffeinator) != 0) { var inf = r.damageInfo.inflictor; if (!inf || inf.name.IndexOf("VendingMachine", System.StringComparison.OrdinalIgnoreCase) < 0) return false; }
+			if ((f & KillFilter.Elite) != 0 && !v.isElite) return false;
+			if ((f & KillFilter.Cloaked) != 0 && !a.hasCloakBuff) return false;
+			if ((f & KillFilter.LightsOut) != 0 && (r.damageInfo.damageType.damageType & DamageType.ResetCooldownsOnKill) == 0) return false;
+			if ((f & KillFilter.Overloading) != 0 && !v.HasBuff(RoR2Content.Buffs.AffixBlue)) return false;
+			if ((f & KillFilter.Frozen) != 0) { var h = v.healthComponent; if (!h || !h.isInFrozenState) return false; }
+			if ((f & KillFilter.Burning) != 0 && !(v.HasBuff(RoR2Content.Buffs.OnFire) || v.HasBuff(DLC1Content.Buffs.StrongerBurn))) return false;
+			if ((f & KillFilter.Poisoned) != 0 && !(v.HasBuff(RoR2Content.Buffs.Poisoned) || v.HasBuff(RoR2Content.Buffs.Blight))) return false;
+			if ((f & KillFilter.Hemorrhage) != 0) { var dc = DotController.FindDotController(v.gameObject); if (!dc || !dc.HasDotActive(DotController.DotIndex.SuperBleed)) return false; }
 			// Stunned means the victim's state machine named "Body" is currently in StunState.
-			if ((f & KF.Stunned) != 0) { var esmS = EntityStateMachine.FindByCustomName(v.gameObject, "Body"); if (!esmS || !(esmS.state is EntityStates.StunState)) return false; }
+			if ((f & KillFilter.Stunned) != 0) { var esmS = EntityStateMachine.FindByCustomName(v.gameObject, "Body"); if (!esmS || !(esmS.state is EntityStates.StunState)) return false; }
 			return true;
 		}
 
@@ -333,15 +333,15 @@ namespace ChallengingUnlocks {
 				case Kind.KillRun:
 					// The && stops Bump from running when the filter fails, so only matching kills
 					// are counted.
-					if (Matches((KF)e.Args[1], r) && Bump(K(e.Id, m)) >= e.I(0)) Grant(e.Id, m);
+					if (Matches((KillFilter)e.Args[1], r) && Bump(K(e.Id, m)) >= e.I(0)) Grant(e.Id, m);
 					break;
 				case Kind.KillWindow:
-					if (Matches((KF)e.Args[2], r) && InWindow(K(e.Id, m), e.F(1)) >= e.I(0)) Grant(e.Id, m);
+					if (Matches((KillFilter)e.Args[2], r) && InWindow(K(e.Id, m), e.F(1)) >= e.I(0)) Grant(e.Id, m);
 					break;
 				case Kind.MultiKill:                                       // nearly every kill is a separate instance of damage, so this groups near-simultaneous ones
 					// An entry with fewer than two Args has no filter, so any kill enters the
 					// window.
-					if (e.Args.Length < 2 || Matches((KF)e.Args[1], r))
+					if (e.Args.Length < 2 || Matches((KillFilter)e.Args[1], r))
 						if (InWindow(K(e.Id, m), 0.15f) >= e.I(0)) Grant(e.Id, m);
 					break;
 				case Kind.MultiVictim:                                     // entries that count kills rather than hits (Landslide)

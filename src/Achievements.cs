@@ -11,8 +11,6 @@ namespace ChallengingUnlocks {
     /// and keeps its own id.
     /// </summary>
     public class NoirServer : BaseServerAchievement {
-        public NoirServer() { }
-
         public override void OnInstall() {
             base.OnInstall();
             // Subscribe after base install and unsubscribe before base uninstall, so a Grant never

@@ -64,13 +64,13 @@ namespace ChallengingUnlocks
     /// on the host.
     /// </summary>
     [RegisterAchievement("EvrotorSkOrganism", "Skins.Evrotor.EvrotorSkOrganism", null, 5u, typeof(SkillServer))]
-    public class SkOrganismAchievement : ServerTrackedAchievement { public SkOrganismAchievement() { } }
+    public class SkOrganismAchievement : ServerTrackedAchievement { }
 
     [RegisterAchievement("EvrotorNoirEngi", "Skins.Evrotor.EvrotorNoirEngi", null, 5u, typeof(NoirServer))]
-    public class NoirEngi : ServerTrackedAchievement { public NoirEngi() { } }
+    public class NoirEngi : ServerTrackedAchievement { }
 
     [RegisterAchievement("EvrotorNoirToolbot", "Skins.Evrotor.EvrotorNoirToolbot", null, 5u, typeof(NoirServer))]
-    public class NoirToolbot : ServerTrackedAchievement { public NoirToolbot() { } }
+    public class NoirToolbot : ServerTrackedAchievement { }
 
     [HarmonyPatch(typeof(SkinCatalog), "Init")]
     internal static class DotflareDisable
@@ -265,10 +265,6 @@ namespace ChallengingUnlocks
                 + " enabled=" + rend.enabled + " material=" + (mat ? mat.name + " (" + (mat.shader ? mat.shader.name : "no shader") + ")" : "none")
                 + (smr ? " bones=" + smr.bones.Length + "/" + m.bindposes.Length : ""));
         }
-
-        private void OnEnable()
-        {
-        }
     }
 
     /// <summary>
@@ -396,32 +392,32 @@ namespace ChallengingUnlocks
     }
 
     [RegisterAchievement("EvrotorSkNeutropenia", "Skins.Evrotor.EvrotorSkNeutropenia", null, 5u, typeof(SkillServer))]
-    public class SkNeutropeniaAchievement : ServerTrackedAchievement { public SkNeutropeniaAchievement() { } }
+    public class SkNeutropeniaAchievement : ServerTrackedAchievement { }
 
     [RegisterAchievement("EvrotorJudgementBandit", "Skins.Evrotor.EvrotorJudgementBandit", null, 5u, typeof(JudgementServer))]
-    public class JudgementBandit : JudgementAchievement { public JudgementBandit() { } }
+    public class JudgementBandit : JudgementAchievement { }
 
     [RegisterAchievement("EvrotorSkUpdateMode", "Skins.Evrotor.EvrotorSkUpdateMode", null, 5u, typeof(SkillServer))]
-    public class SkUpdateModeAchievement : ServerTrackedAchievement { public SkUpdateModeAchievement() { } }
+    public class SkUpdateModeAchievement : ServerTrackedAchievement { }
 
     [RegisterAchievement("EvrotorDfSherwood", "Skins.Evrotor.EvrotorDfSherwood", null, 5u, typeof(DotflareServer))]
-    public class DfSherwoodAchievement : ServerTrackedAchievement { public DfSherwoodAchievement() { } }
+    public class DfSherwoodAchievement : ServerTrackedAchievement { }
 
     [RegisterAchievement("EvrotorBondrewdCaptain", "Skins.Evrotor.EvrotorBondrewdCaptain", null, 5u, typeof(ShackledServer))]
-    public class BondrewdCaptainAchievement : ServerTrackedAchievement { public BondrewdCaptainAchievement() { } }
+    public class BondrewdCaptainAchievement : ServerTrackedAchievement { }
 
     [RegisterAchievement("EvrotorLunarDragonUnlock", "Skins.Evrotor.EvrotorLunarDragonUnlock", null, 5u, typeof(JudgementServer))]
-    public class JudgementLunarDragon : JudgementAchievement { public JudgementLunarDragon() { } }
+    public class JudgementLunarDragon : JudgementAchievement { }
 
     [RegisterAchievement("EvrotorSkFocusedStrike", "Skins.Evrotor.EvrotorSkFocusedStrike", null, 5u, typeof(SkillServer))]
-    public class SkFocusedStrikeAchievement : ServerTrackedAchievement { public SkFocusedStrikeAchievement() { } }
+    public class SkFocusedStrikeAchievement : ServerTrackedAchievement { }
 
     [RegisterAchievement("EvrotorSummerVoidFiend", "Skins.Evrotor.EvrotorSummerVoidFiend", "CompleteVoidEnding", 5u, typeof(SummerServer))]
-    public class SummerVoidAchievement : ServerTrackedAchievement { public SummerVoidAchievement() { } }
+    public class SummerVoidAchievement : ServerTrackedAchievement { }
 
     [RegisterAchievement("EvrotorExecutionerTaser", "Skins.Evrotor.EvrotorExecutionerTaser", null, 5u, typeof(ExtraServer))]
-    public class ExeTaserAchievement : ServerTrackedAchievement { public ExeTaserAchievement() { } }
+    public class ExeTaserAchievement : ServerTrackedAchievement { }
 
     [RegisterAchievement("EvrotorSkBrimstone", "Skins.Evrotor.EvrotorSkBrimstone", null, 5u, typeof(SkillServer))]
-    public class SkBrimstoneAchievement : ServerTrackedAchievement { public SkBrimstoneAchievement() { } }
+    public class SkBrimstoneAchievement : ServerTrackedAchievement { }
 }

@@ -506,17 +506,14 @@ namespace ChallengingUnlocks
 
     [RegisterAchievement("EvrotorTF2Engineer",
         "Skins.Evrotor.EvrotorTF2Engineer", null, 5, typeof(ExtraServer))]
-    public class TF2EngiAchievement : ServerTrackedAchievement
-    { public TF2EngiAchievement() { } }
+    public class TF2EngiAchievement : ServerTrackedAchievement { }
 
     [RegisterAchievement("EvrotorTF2EngineerMonsoon",
         "Skins.Evrotor.EvrotorTF2EngineerMonsoon", null, 5, typeof(ExtraServer))]
-    public class TF2EngiMonsoonAchievement : ServerTrackedAchievement
-    { public TF2EngiMonsoonAchievement() { } }
+    public class TF2EngiMonsoonAchievement : ServerTrackedAchievement { }
 
     [RegisterAchievement("EvrotorRocketUnlock",
         "Skins.Evrotor.EvrotorRocketUnlock", null, 5, typeof(ExtraServer))]
-    public class RocketAchievement : ServerTrackedAchievement
-    { public RocketAchievement() { } }
+    public class RocketAchievement : ServerTrackedAchievement { }
 
 }

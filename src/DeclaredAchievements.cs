@@ -123,7 +123,7 @@ namespace ChallengingUnlocks
                 if (allField != null && allField.FieldType == typeof(AchievementDef[]))
                 {
                     object current = allField.GetValue(null);
-                    if (current == null || current == (object)defs) allField.SetValue(null, keptDefs);
+                    if (current == null || current == defs) allField.SetValue(null, keptDefs);
                 }
 
                 var names = namesField == null ? null : namesField.GetValue(null) as Dictionary<string, AchievementDef>;

@@ -123,9 +123,8 @@ namespace ChallengingUnlocks {
         static void RenameMercSkin(string token, string suffix) {
             var body = BodyCatalog.FindBodyPrefab("MercBody");
             var loc = body ? body.GetComponent<ModelLocator>() : null;
-            // The cast to UnityEngine.Object makes the test use Unity's destroyed-object check on
-            // modelTransform.
-            var skins = loc && (UnityEngine.Object)loc.modelTransform
+            // Unity's bool conversion also treats a destroyed modelTransform as missing.
+            var skins = loc && loc.modelTransform
                 ? loc.modelTransform.GetComponent<ModelSkinController>() : null;
             if (!skins || skins.skins == null) return;
             foreach (var s in skins.skins)

@@ -28,7 +28,7 @@ namespace ChallengingUnlocks {
     internal static class FocusedStrikeTweaks {
         /// <summary>
         /// Created by the static initializer, so it exists before Install runs; while its buffIndex
-        /// is -1, ParryResult adds nothing and HasLook ignores it.
+        /// is None, ParryResult adds nothing and HasLook ignores it.
         /// </summary>
         internal static readonly BuffDef Concentrated = MakeBuff();
         /// <summary>
@@ -221,7 +221,7 @@ namespace ChallengingUnlocks {
         /// body gives false.
         /// </summary>
         static bool HasLook(CharacterBody body, BuffDef def) {
-            return body && (body.HasBuff(def) || (int)Concentrated.buffIndex != -1 && body.HasBuff(Concentrated));
+            return body && (body.HasBuff(def) || Concentrated.buffIndex != BuffIndex.None && body.HasBuff(Concentrated));
         }
 
         // The parry just resolved. A perfect one refunds the cooldown, keeps track of the run,
@@ -244,7 +244,7 @@ namespace ChallengingUnlocks {
                 else {
                     resets.Remove(body);
                 }
-                if ((int)Concentrated.buffIndex == -1) return;
+                if (Concentrated.buffIndex == BuffIndex.None) return;
                 int run;
                 streak.TryGetValue(body, out run);
                 // Example: a body at streak 2 parries perfectly, so run becomes 3, Concentrated is

@@ -88,9 +88,9 @@ namespace ChallengingUnlocks {
 		/// every fixed update, raises OnGrant on every check and subscribers see repeats.
 		/// </summary>
 		internal static void Grant(string id, CharacterMaster m) {
-			// The cast makes Unity's overloaded equality treat a destroyed master as null; the
-			// delegate is copied to a local before the null test, the usual event pattern.
-			var h = OnGrant; if (h == null || (Object)m == null) return;
+			// Unity's overloaded equality treats a destroyed master as null; the delegate is
+			// copied to a local before the null test, the usual event pattern.
+			var h = OnGrant; if (h == null || m == null) return;
 			// A throwing subscriber is logged rather than propagated, so the handler loop that
 			// called Grant goes on to the remaining entries.
 			try { h(id, m); } catch (System.Exception e) { Plugin.Log.LogError(e); }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
@@ -75,13 +76,11 @@ namespace ChallengingUnlocks
                     // two parents.
                     if (oldParent != null && oldParent.childAchievementIdentifiers != null)
                         oldParent.childAchievementIdentifiers =
-                            System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(oldParent.childAchievementIdentifiers,
-                                c => c != def.identifier));
+                            oldParent.childAchievementIdentifiers.Where(c => c != def.identifier).ToArray();
                     def.prerequisiteAchievementIdentifier = unlock.identifier;
                     var kids = unlock.childAchievementIdentifiers ?? new string[0];
-                    if (!System.Linq.Enumerable.Contains(kids, def.identifier))
-                        unlock.childAchievementIdentifiers = System.Linq.Enumerable.ToArray(
-                            System.Linq.Enumerable.Concat(kids, new[] { def.identifier }));
+                    if (!kids.Contains(def.identifier))
+                        unlock.childAchievementIdentifiers = kids.Concat(new[] { def.identifier }).ToArray();
                     moved++;
                 }
                 // Private static method reached by reflection. If it isn't found the order isn't

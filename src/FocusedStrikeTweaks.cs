@@ -110,7 +110,7 @@ namespace ChallengingUnlocks {
                 if (t == null || prepType == null) return;
                 // Runs the state's static constructor now, so its field initializers have already
                 // run and cannot overwrite the coefficient set below.
-                System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(t.TypeHandle);
+                RuntimeHelpers.RunClassConstructor(t.TypeHandle);
 
                 FieldInfo perfectF = AccessTools.Field(t, "perfectDamageCoefficient");
                 FieldInfo normalF = AccessTools.Field(t, "damageCoefficient");

@@ -1,12 +1,9 @@
 using System;
 using System.Runtime.CompilerServices;
 using BepInEx;
-using HarmonyX = HarmonyLib.Harmony;
 using R2API;
 using RoR2;
 using UnityEngine;
-
-#pragma warning disable CS0618
 
 namespace ChallengingUnlocks
 {

@@ -607,11 +607,11 @@ namespace ChallengingUnlocks {
 		}
 
 		// The entries whose mod isn't installed or whose skill isn't in any skill family of the game.
-		internal static System.Collections.Generic.HashSet<string> Inactive() {
-			var hidden = new System.Collections.Generic.HashSet<string>();
+		internal static HashSet<string> Inactive() {
+			var hidden = new HashSet<string>();
 			// Every skill name token in the game's skill families, compared against each entry's
 			// token below.
-			var attached = new System.Collections.Generic.HashSet<string>();     // every skillDef token in the game
+			var attached = new HashSet<string>();     // every skillDef token in the game
 			try {
 				foreach (var fam in RoR2.ContentManagement.ContentManager.skillFamilies) {
 					if (fam == null || fam.variants == null) continue;

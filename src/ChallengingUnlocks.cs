@@ -4,8 +4,8 @@
  * where the matching local user is granted that achievement. Most achievement classes only bind an
  * id and unlock to a server tracker named in their attribute. DotflareDisable removes listed skins
  * before the skin catalog is built, and DotflareBoneFixer rewires bones when a listed mesh is
- * shown. RiptideAchievementBase counts chained Mercenary dashes on the client. The patches pass
- * game events on to CorruptTracker, Noir and Plugin.
+ * shown. RiptideAchievementBase counts chained Mercenary dashes on the client. CorruptLossPatch
+ * passes lost buffs on to CorruptTracker.
  */
 using HarmonyLib;
 using R2API.Networking.Interfaces;

@@ -1,9 +1,8 @@
 /*
  * Registers the Dotflare skin achievements. Two derive from the game's per-survivor achievement
  * bases, and each chooses its survivor by body name in LookUpRequiredBodyIndex. Each pairs with a
- * nested server class that only reuses the matching server base. The other three are plain
- * ServerTrackedAchievement classes tracked by DotflareServer. DfDeepDemon names CompleteVoidEnding
- * as its prerequisite achievement.
+ * nested server class that only reuses the matching server base. The third is a plain
+ * ServerTrackedAchievement class tracked by DotflareServer.
  */
 using RoR2;
 using RoR2.Achievements;

@@ -1,5 +1,5 @@
 /*
- * Registers three achievements that share JudgementAchievement's behaviour and the JudgementServer
+ * Registers two achievements that share JudgementAchievement's behaviour and the JudgementServer
  * tracker. They differ only in identifier and unlockable name.
  */
 using RoR2;

@@ -1,7 +1,5 @@
 /*
- * Forwards each delta stat sheet applied to a user profile to SteelCaptainAchievement, and grants
- * a void-run achievement when a void run completes and VoidRunTracker accepts the user for the
- * body mapped to that identifier.
+ * Forwards each delta stat sheet applied to a user profile to SteelCaptainAchievement.
  */
 using System;
 using RoR2;

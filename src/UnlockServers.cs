@@ -1,5 +1,5 @@
 /*
- * Three server achievements each subscribe a handler to an event in OnInstall and unsubscribe it
+ * Two server achievements each subscribe a handler to an event in OnInstall and unsubscribe it
  * in OnUninstall. A handler calls Grant only when the event matches this achievement's identifier
  * and the player meets the body rule. Grant then passes through SafeGrant's prefix.
  */

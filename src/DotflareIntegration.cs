@@ -9,9 +9,9 @@ namespace ChallengingUnlocks {
     internal static class Dotflare {
         /// <summary>
         /// The descriptions are built from these constants, so changing one changes the shown text
-        /// too. ElderGoal takes effect only as ElderGoal - 3.
+        /// too.
         /// </summary>
-        internal const int ChestGoal = 100, PodGoal = 5, FrozenGoal = 25, LightsOutGoal = 5, LongShotGoal = 10, FungusGoal = 6, ElderGoal = 5;
+        internal const int ChestGoal = 100, PodGoal = 5, FrozenGoal = 25, LightsOutGoal = 5, LongShotGoal = 10, FungusGoal = 6, ElderGoal = 2;
         internal const float LongShotRange = 50f, AirTimeGoal = 20f, HeartGoal = 1000f;
         /// <summary>
         /// Maps achievement id to the body name a player must be using to earn it. D fills it.
@@ -202,10 +202,10 @@ namespace ChallengingUnlocks {
                     var n = r.victimMaster.name;
                     if (n.Contains("Fire")) eldersDown.Add("fire");
                     if (n.Contains("Ice")) eldersDown.Add("ice");
-                    // ElderGoal - 3 is 2, so both "fire" and "ice" must be in the set; the set
+                    // ElderGoal is 2, so both "fire" and "ice" must be in the set; the set
                     // ignores repeat kills of the same kind. It is cleared at every server stage
                     // start, so both kills must happen on one visit.
-                    if (eldersDown.Count >= ElderGoal - 3) GrantAll("EvrotorDfShaitan");
+                    if (eldersDown.Count >= ElderGoal) GrantAll("EvrotorDfShaitan");
                 }
                 var atk = r.attackerMaster; var ab = r.attackerBody;
                 // Kills need an attacker master on a different team; deaths within one team never

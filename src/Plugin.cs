@@ -36,7 +36,7 @@ namespace ChallengingUnlocks
     [BepInPlugin(Plugin.Guid, "Challenging Unlocks", "1.9.5")]
     [BepInDependency("com.bepis.r2api.networking", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("com.bepis.r2api", BepInDependency.DependencyFlags.HardDependency)]
-    [NetworkCompatibility(R2API.Utils.CompatibilityLevel.EveryoneMustHaveMod, R2API.Utils.VersionStrictness.EveryoneNeedSameModVersion)]
+    [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.EveryoneNeedSameModVersion)]
     [BepInDependency("com.Viliger.EnemiesReturns", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("Wolfo.WolfoQoL_Client", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.themysticsword.skillsmas", BepInDependency.DependencyFlags.SoftDependency)]

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -239,7 +241,7 @@ namespace ChallengingUnlocks
             victim = __args.Length > 1 ? __args[1] as HealthComponent : null;
         }
 
-        static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> code)
+        static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code)
         {
             var frozen = AccessTools.PropertyGetter(typeof(HealthComponent), "isInFrozenState");
             var ice = AccessTools.Method(typeof(PolarVortexFix), "IceHit");
@@ -252,10 +254,10 @@ namespace ChallengingUnlocks
                 // IceHit's argument, so the stack stays balanced whether the original used call or
                 // callvirt. Every FindBodyIndex(string) call in the method is swapped for
                 // MatchBoss, not just the first.
-                if ((ci.opcode == System.Reflection.Emit.OpCodes.Callvirt || ci.opcode == System.Reflection.Emit.OpCodes.Call) && object.Equals(ci.operand, frozen))
-                    yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Call, ice);
-                else if (ci.opcode == System.Reflection.Emit.OpCodes.Call && object.Equals(ci.operand, find))
-                    yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Call, boss);
+                if ((ci.opcode == OpCodes.Callvirt || ci.opcode == OpCodes.Call) && object.Equals(ci.operand, frozen))
+                    yield return new CodeInstruction(OpCodes.Call, ice);
+                else if (ci.opcode == OpCodes.Call && object.Equals(ci.operand, find))
+                    yield return new CodeInstruction(OpCodes.Call, boss);
                 else
                     yield return ci;
             }

@@ -219,7 +219,7 @@ namespace ChallengingUnlocks {
 			// TpCharged already matches the stage against its Args.
 			if (!e.ScenesActive || e.Kind == Kind.StageClear) return true;
 			string sc = CurrentScene();
-			foreach (var s0 in e.Scenes) if (s0 == sc) return true;
+			foreach (var s in e.Scenes) if (s == sc) return true;
 			return false;
 		}
 

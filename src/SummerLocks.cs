@@ -27,11 +27,8 @@ namespace ChallengingUnlocks
             foreach (string scene in tropicsScenes)
                 if (SceneCatalog.FindSceneIndex(scene) != SceneIndex.Invalid) TropicsInstalled = true;
             if (!TropicsInstalled) return;
-            // Example key: ACHIEVEMENT_EVROTORSUMMERRAILGUNNER_DESCRIPTION.
-            string ids = "EvrotorSummerRailgunner".ToUpperInvariant();
-            Plugin.Tokens["ACHIEVEMENT_" + ids + "_DESCRIPTION"] = "As Railgunner, open a Legendary Chest on Sunset Tropics or Midnight Tropics.";
-            ids = "EvrotorSummerVoidFiend".ToUpperInvariant();
-            Plugin.Tokens["ACHIEVEMENT_" + ids + "_DESCRIPTION"] = "As 「V??oid Fiend』, open a Legendary Chest on Sunset Tropics or Midnight Tropics.";
+            Plugin.Tokens["ACHIEVEMENT_EVROTORSUMMERRAILGUNNER_DESCRIPTION"] = "As Railgunner, open a Legendary Chest on Sunset Tropics or Midnight Tropics.";
+            Plugin.Tokens["ACHIEVEMENT_EVROTORSUMMERVOIDFIEND_DESCRIPTION"] = "As 「V??oid Fiend』, open a Legendary Chest on Sunset Tropics or Midnight Tropics.";
             Plugin.Log.LogInfo("Sunset Tropics detected; Summer skins require the Tropics.");
         }
 
